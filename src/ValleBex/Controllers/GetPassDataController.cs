@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.AspNetCore.Http;
+using ValleBex.SqlLiteDB;
+using Microsoft.AspNetCore.Mvc;
+
+namespace ValleBex.Controllers
+{
+    [Route("api/[controller]")]
+    [ApiController]
+    public class GetPassDataController : ControllerBase
+    {
+        [Route("GetAllIssuePassData")]
+        public IActionResult GetAllIssuePassData(string id)
+        {
+            IList<PassData> passDatas = new List<PassData>();
+            try
+            {
+                if (PassList.lstIssuePassData.Count().Equals(0))
+                {
+                    var iSqlLdb = new SqlLiteLogic();
+                    PassList.lstIssuePassData = iSqlLdb.GetAllBarcodeDetails();
+                }
+
+                if (!String.IsNullOrEmpty(id))
+                {
+                    passDatas = PassList.lstIssuePassData.Where(p =>
+                    (p.SychPlazaID != null) && p.SychPlazaID.Split(',').Contains(id) == false).ToList();
+
+                    if (passDatas.Count() > 0)
+                    {
+                        var scd = from x in PassList.lstIssuePassData
+                                  join y in passDatas
+                                  on x.BarcodeData equals y.BarcodeData
+                                  select new { x, y };
+                        foreach (var s in scd)
+                        {
+                            if (s.x.SychPlazaID.Split(',', StringSplitOptions.None).Contains(id)==false)
+                            {
+                                s.x.SychPlazaID += String.Format("{0},", id);
+                            }
+                        }
+                    }
+                    else
+                        return NotFound();
+                }
+            }
+            catch (Exception Ex)
+            {
+                Common.WriteErrorLog("Err=" + Ex.Message, "GetPassData");
+            }
+            return Ok(passDatas);
+        }
+    }
+}

@@ -1,0 +1,275 @@
+using ApiClient;
+using CSEncryption;
+using Microsoft.AspNetCore.Mvc;
+using Newtonsoft.Json;
+using ValleBex.Controllers;
+using ValleBex.SqlLiteDB;
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using UpiHelper;
+using System.Xml;
+using TransactionLogger = ValleBex.Controllers.TransactionLogger;
+
+namespace ValleBex.UPI
+{
+    [Route("api/[controller]")]
+    [ApiController]
+    public class JIOUPI : ControllerBase
+    {
+        // ------------------------------------------------------
+        // 1. GENERATE QR ENDPOINT
+        // ------------------------------------------------------
+        [HttpPost("generate-qr")]
+        public async Task<ActionResult<string>> Generate([FromBody] QrRequest request)
+        {
+            try
+            {
+                // 1️ Extract bank URL from headers
+                var bankuri = Request.Headers["BankUri"].FirstOrDefault();
+                if (string.IsNullOrWhiteSpace(bankuri))
+                    return BadRequest("Missing BankUri header.");
+
+
+                // -----------------------------------------------
+                // 2️⃣ Prepare request message
+                // -----------------------------------------------
+                ReqQrCodeGenerate obj = new()
+                {
+                    Head = new ReqHead()
+                    {
+                        Ver = request.Ver,
+                        requestTimestamp = request.RequestTimestamp?.ToString("yyyy-MM-ddTHH:mm:ss") ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss"),
+                        OrgId = request.OrgId,
+                        TxnId = request.TxnId
+                    },
+
+                    Body = new ReqBody()
+                    {
+                        mid = request.Mid,
+                        orderId = request.OrderId,
+                        PlazaCode = request.PlazaCode,
+                        PlazaName = request.PlazaName,
+                        amount = request.Amount,
+                        Tollamount = request.TollAmount,
+                        Fareamount = request.FareAmount,
+                        MerchantName = request.MerchantName,
+                        txnType = request.txnType,
+                        overloadFee = request.overloadFee
+                    },
+
+                    Signature = ""
+                };
+
+                // -----------------------------------------------
+                // 3️⃣ Convert C# object → XML
+                // -----------------------------------------------
+                string xmlReq = XmlHelper.Serialize(obj);
+                TransactionLogger.LogToTextFile(null, "JIO QR REQUEST " + xmlReq);
+
+
+                // -----------------------------------------------
+                // 4️⃣ Locate X509 Certificate file
+                // -----------------------------------------------
+                string certificatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "obtero", "qos.example.pfx");
+                // -----------------------------------------------
+                // 5️⃣ Sign XML
+                // -----------------------------------------------
+                XmlDocument xmlDoc = new XmlDocument() { PreserveWhitespace = true };
+                xmlDoc.LoadXml(xmlReq);
+
+                var signedDoc = XmlSignatureHelper.SignXmlDocumentEnveloped(xmlDoc, certificatePath, "<CERT_PASSWORD>"); 
+                var data = signedDoc.OuterXml;
+
+                Console.WriteLine(data);
+
+                // -----------------------------------------------
+                // 6️⃣ Call UPI Gateway API
+                // -----------------------------------------------
+                var response = await ApiClient.ApiClient.PostJsonAsync(bankuri, data , "");
+
+                // -----------------------------------------------
+                // 7️⃣ Convert XML response → C#
+                // -----------------------------------------------
+                var serializer = new XmlSerializer(typeof(RespQrCodeGenerate));
+                RespQrCodeGenerate resObj;
+
+                using (StringReader reader = new StringReader(response.Data))
+                    resObj = (RespQrCodeGenerate)serializer.Deserialize(reader);
+
+
+                var json = Newtonsoft.Json.JsonConvert.SerializeObject(resObj);
+                Console.WriteLine(json); 
+                TransactionLogger.LogToTextFile(null, "JIO QR RESPONSE " + json);
+                // -----------------------------------------------
+                // 8️⃣ Convert C# → JSON & return to client
+                // -----------------------------------------------
+                var re = JsonConvert.DeserializeObject<RespQrCodeGenerate>(json);
+                return Ok(JsonConvert.SerializeObject(re));
+            }
+            catch (Exception ex)
+            {
+                TransactionLogger.LogToTextFile(null, "JIO QR ERROR  : " + ex.ToString());
+                return BadRequest();
+            }
+        }
+
+        // ------------------------------------------------------
+        // 3. PAYMENT STATUS WEBHOOK
+        // ------------------------------------------------------
+        [HttpPost("payment-status")]
+        public async Task<IActionResult> PaymentStatusWebhook()
+        {
+            try
+            {
+                Request.EnableBuffering();
+                // Read raw XML
+                string body;
+                using (var reader = new StreamReader(Request.Body, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 1024, leaveOpen: true))
+                {
+                    var _body = await reader.ReadToEndAsync();
+                    body = _body;
+
+                    // ✅ Rewind stream for later reads
+                    Request.Body.Position = 0;
+                }
+
+                if (!string.IsNullOrWhiteSpace(body))
+                {
+
+                    TransactionLogger.LogToTextFile(null, "JIO CALLBACK DATA : " + body);
+                    // Deserialize XML to DTO
+                    XmlSerializer serializer = new XmlSerializer(typeof(PlazaCallBackResponse));
+
+                    PlazaCallBackResponse parsedData;
+                    using (StringReader sre = new StringReader(body))
+                    {
+                        parsedData = (PlazaCallBackResponse)serializer.Deserialize(sre);
+                    }
+
+                    if (parsedData != null)
+                    {
+                        var Calldt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                        string sqlUpdate = @"update merchanttransactions set Callbackresponsedatetime='" + Calldt + "' , CallBackResCode='" + SqlValue(parsedData.RESPCODE) + "' ,CallBackResDesc='" + SqlValue(parsedData.status) + @"'
+                                    where QRReqId = '" + SqlValue(parsedData.orderId) + @"'";
+                        int Intresult = MySqlHelper.ExecuteIUQuery(sqlUpdate, 0);
+                    }
+                }
+
+                return Ok(new
+                {
+                    message = "JIO-BANK Webhook received",
+                    body = body
+                });
+            }
+            catch (Exception ex)
+            {
+                TransactionLogger.LogToTextFile(null, "JIO CALLBACK ERROR  : " + ex.ToString());
+                return BadRequest(new { error = ex.Message });
+            }
+        }
+
+
+
+		// ------------------------------------------------------
+		// Check tran Status
+		// ------------------------------------------------------
+
+		[HttpPost("tran-status")]
+		public async Task<ActionResult<string>> TranStatus() 
+		{
+            TranStatusResponse response = new TranStatusResponse()
+            {
+                Status = 0,
+                Message = "Transaction Failed/Pending"
+            };
+
+            try
+			{
+				var bankuri = Request.Headers["BankUri"].FirstOrDefault();
+				var merchantKey = Request.Headers["MerchantKey"].FirstOrDefault();
+				var body="";
+
+				using (var reader = new StreamReader(Request.Body, Encoding.UTF8))
+				{
+					body = await reader.ReadToEndAsync();
+				}
+
+				var certificatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "obtero", "qos.example.pfx");
+
+                var body_ = JsonConvert.DeserializeObject<CheckStatus>(body);
+
+                PlazaReqChktxnStatus obj = new PlazaReqChktxnStatus()
+                {
+                    Head = new PlazaReqChktxnStatusHead()
+                    {
+                        OrgId = body_.Extra3,
+                        Ver = "1.0",
+                        BankCode = "YES"
+                    },
+
+                    Body = new PlazaReqChktxnStatusBody()
+                    {
+                        Mid = merchantKey,
+                        OrderId = body_.TransactionId,
+                        PlazaCode = body_.Extra2,
+                        CustRefNo = "",
+                        NpciTranId = "",
+                        PspRefNo = ""
+                    },
+
+                    Signature = ""
+                };
+
+                TransactionLogger.LogToTextFile(null, "JIO TRAN STATUS REQUEST   : " + JsonConvert.SerializeObject(obj));
+
+                // -----------------------------------------------
+                // 3️⃣ Convert C# object → XML
+                // -----------------------------------------------
+                string xmlReq = XmlHelper.Serialize(obj);
+
+                // -----------------------------------------------
+                // 5️⃣ Sign XML
+                // -----------------------------------------------
+                XmlDocument xmlDoc = new XmlDocument() { PreserveWhitespace = true };
+                xmlDoc.LoadXml(xmlReq);
+
+                var signedDoc = XmlSignatureHelper.SignXmlDocumentEnveloped(xmlDoc, certificatePath, "<CERT_PASSWORD>");
+                var data = signedDoc.OuterXml;
+
+                Console.WriteLine(data);
+                var resp = await ApiClient.ApiClient.PostJsonAsync(bankuri, data, "");
+
+                TransactionLogger.LogToTextFile(null, "JIO TRAN STATUS RESPONSE  : " + JsonConvert.SerializeObject(resp));
+                var serializer = new XmlSerializer(typeof(PlazaRespChktxnStatus));
+
+                PlazaRespChktxnStatus resObj;
+                using (StringReader reader = new StringReader(resp.Data))
+                    resObj = (PlazaRespChktxnStatus)serializer.Deserialize(reader);
+
+                if (resObj.Body.RESPCODE == "00")
+                {
+                    response.Status = 1;
+                    response.Message = "Transaction Success";
+                    return Ok(response);
+                }
+
+                response.Message = "Transaction " + resObj.Body.status;
+                return Ok(response);
+            }
+            catch (Exception ex)
+			{
+				TransactionLogger.LogToTextFile(null, "JIO TRAN STATUS ERROR : " + ex.ToString());
+				return BadRequest(response);
+			}
+		}
+
+        private static string SqlValue(object value)
+        {
+            return value?.ToString()?.Replace("\\", "\\\\").Replace("'", "''");
+        }
+	}
+}
