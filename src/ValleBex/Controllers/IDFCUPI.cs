@@ -141,7 +141,7 @@ namespace ValleBex.Controllers
         { 
 
             keyHex = Config.IdfcSecretKey;
-            var response = new ValleBex.UPI.UpiHelper.TranStatusResponse
+            var response = new UpiHelper.TranStatusResponse
             {
                 Status = 0,
                 Message = "Transaction Failed/Pending"
@@ -168,7 +168,7 @@ namespace ValleBex.Controllers
                     requstbody = reader.ReadToEndAsync().Result;
                     }
 
-                var reqobj = JsonConvert.DeserializeObject<ValleBex.UPI.UpiHelper.CheckStatus>(requstbody);
+                var reqobj = JsonConvert.DeserializeObject<UpiHelper.CheckStatus>(requstbody);
                 var helper= Config.IdfcMcHmac.Split("|");
                 // Use TerminalId from header (if present) for safety
                 var reqData = new
@@ -446,7 +446,7 @@ namespace ValleBex.Controllers
             private readonly string Kid;
             private readonly string GrantType;
             private readonly string ClientAssertionType;
-            private const string PfxPassword = "<PFX_PASSWORD>";
+            private const string PfxPassword = "<CERT_PASSWORD>";
 
             public GenerateToken(string tokenUrl, string audience, string clientId, string kid, string grantType, string clientAssertionType)
             {

@@ -18,7 +18,7 @@ namespace ValleBex.SqlLiteDB
         /// <summary>
         /// Barcode data inserts into Local Db table
         /// </summary>
-        public bool SaveBarcodeDetails(PassData pd,bool IsIssue)
+        public bool SaveBarcodeDetails(PassData pd,bool IsIssue = true)
         {
             bool Result = false;
             // Rows without barcode, validity or plate are refused. GetAllBarcodeDetails and the

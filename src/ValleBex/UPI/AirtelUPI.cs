@@ -10,7 +10,7 @@ using Microsoft.Extensions.Configuration;
 using ValleBex.Controllers;
 using ValleBex.Mode;
 using ValleBex.SqlLiteDB;
-using static AirtelNewModel;
+using ETC.Models;
 using static UpiHelper;
 
 namespace ValleBex.UPI
@@ -41,7 +41,7 @@ namespace ValleBex.UPI
                 string xmlBody = xml;
                 TransactionLogger.LogToTextFile(null, "AIRTEL QR GENERATION REQ : " + xml, true);
                
-                var apiResponse = await ApiClient.PostJsonXMLNew(bankUrl, xmlBody);
+                var apiResponse = await ApiClient.ApiClient.PostJsonXMLNew(bankUrl, xmlBody);
                 TransactionLogger.LogToTextFile(null, "AIRTEL QR GENERATION RESPONSE : " + Newtonsoft.Json.JsonConvert.SerializeObject(apiResponse), true);
                 if (apiResponse == null)
                 {
@@ -84,16 +84,16 @@ namespace ValleBex.UPI
                     body = await reader.ReadToEndAsync();
                 }
                 UpiHelper.CheckStatus model = Newtonsoft.Json.JsonConvert.DeserializeObject<UpiHelper.CheckStatus>(body);
-                ValleBex.AirtelHelper.AirteHelper.RootObject obj = new ValleBex.AirtelHelper.AirteHelper.RootObject
+                OBTEROHelper.RootObject obj = new OBTEROHelper.RootObject
                 {
-                    Head = new AirtelHelper.AirteHelper.Head
+                    Head = new OBTEROHelper.Head
                     {
                         msgId = "MSG" + model.TransactionId.Substring(3),
                         orgId = model.Extra1,
                         ts = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                         ver = "1.0"
                     },
-                    Txn = new AirtelHelper.AirteHelper.Txn
+                    Txn = new OBTEROHelper.Txn
                     {
                         id = "TXN" + model.TransactionId.Substring(3),
                         note = "",
@@ -102,11 +102,11 @@ namespace ValleBex.UPI
                         refUrl = "",
                         ts = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                         type = "ChkTxn",
-                        TxnStatusReqList = new AirtelHelper.AirteHelper.TxnStatusReqList
+                        TxnStatusReqList = new OBTEROHelper.TxnStatusReqList
                         {
-                            StatusList = new List<AirtelHelper.AirteHelper.StatusList>
+                            StatusList = new List<OBTEROHelper.StatusList>
                             {
-                                new AirtelHelper.AirteHelper.StatusList
+                                new OBTEROHelper.StatusList
                                 {
                                     laneId = model.Extra3,
                                     plazaId = model.Extra2,
@@ -124,8 +124,8 @@ namespace ValleBex.UPI
                 };
 
                 var xmlData = Newtonsoft.Json.JsonConvert.SerializeObject(obj);
-                CheckTran.ReqUPIChkTxn model1 =
-                  Newtonsoft.Json.JsonConvert.DeserializeObject<CheckTran.ReqUPIChkTxn>(xmlData);
+                OBTEROCheckTran.ReqUPIChkTxn model1 =
+                  Newtonsoft.Json.JsonConvert.DeserializeObject<OBTEROCheckTran.ReqUPIChkTxn>(xmlData);
                 if (model1 == null)
                 {
                     return BadRequest("Invalid JSON payload");
@@ -140,7 +140,7 @@ namespace ValleBex.UPI
                 string xmlBody = xml;
                 TransactionLogger.LogToTextFile(null, "AIRTEL TRANSACTION STATUS REQ XML: " + xmlBody, true);
                 string api = bankUrl;
-                var apiResponse = await ApiClient.PostJsonAsyncXml(api, xmlBody);
+                var apiResponse = await ApiClient.ApiClient.PostJsonAsyncXml(api, xmlBody);
                 TransactionLogger.LogToTextFile(null, "AIRTEL TRANSACTION STATUS RESPONSE: " + apiResponse?.ToString(), true);
                 var data = Mode.AirtelQrResponse.DeserializeTranStatus(apiResponse.Data);
                 var s1 = Newtonsoft.Json.JsonConvert.SerializeObject(data);
@@ -180,7 +180,7 @@ namespace ValleBex.UPI
                 UpiHelper.CheckStatus checkStatus = Newtonsoft.Json.JsonConvert.DeserializeObject<UpiHelper.CheckStatus>(requestJson);
                 string idSuffix = checkStatus.TransactionId.Substring(3);
 
-                var statusItem = new AirtelHelper.AirteHelper.StatusList
+                var statusItem = new OBTEROHelper.StatusList
                 {
                     laneId = checkStatus.Extra3,
                     plazaId = checkStatus.Extra2,
@@ -191,16 +191,16 @@ namespace ValleBex.UPI
                     feSessionId = "",
                     channel = ""
                 };
-                var request = new AirtelHelper.AirteHelper.RootObject
+                var request = new OBTEROHelper.RootObject
                 {
-                    Head = new AirtelHelper.AirteHelper.Head
+                    Head = new OBTEROHelper.Head
                     {
                         msgId = "MSG" + idSuffix,
                         orgId = checkStatus.Extra1,
                         ts = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                         ver = "1.0"
                     },
-                    Txn = new AirtelHelper.AirteHelper.Txn
+                    Txn = new OBTEROHelper.Txn
                     {
                         id = "TXN" + idSuffix,
                         note = "",
@@ -209,14 +209,14 @@ namespace ValleBex.UPI
                         refUrl = "",
                         ts = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                         type = "ChkTxn",
-                        TxnStatusReqList = new AirtelHelper.AirteHelper.TxnStatusReqList
+                        TxnStatusReqList = new OBTEROHelper.TxnStatusReqList
                         {
-                            StatusList = new List<AirtelHelper.AirteHelper.StatusList> { statusItem }
+                            StatusList = new List<OBTEROHelper.StatusList> { statusItem }
                         }
                     }
                 };
 
-                CheckTran.ReqUPIChkTxn chkTxn = Newtonsoft.Json.JsonConvert.DeserializeObject<CheckTran.ReqUPIChkTxn>(
+                OBTEROCheckTran.ReqUPIChkTxn chkTxn = Newtonsoft.Json.JsonConvert.DeserializeObject<OBTEROCheckTran.ReqUPIChkTxn>(
                     Newtonsoft.Json.JsonConvert.SerializeObject(request));
                 if (chkTxn == null)
                 {
@@ -228,7 +228,7 @@ namespace ValleBex.UPI
                 string signedXml = await Task.Run(() => XmlAutoSignIn.CreateSignedXml(chkTxn, certPath, certPassword));
                 TransactionLogger.LogToTextFile(null, "AIRTEL TRANSACTION STATUS REQ XML: " + signedXml, true);
 
-                var bankResponse = await ApiClient.PostJsonAsyncXml(bankUrl, signedXml);
+                var bankResponse = await ApiClient.ApiClient.PostJsonAsyncXml(bankUrl, signedXml);
                 TransactionLogger.LogToTextFile(null, "AIRTEL TRANSACTION STATUS RESPONSE: " + bankResponse?.ToString(), true);
                 var statusResponse = Mode.AirtelQrResponse.DeserializeTranStatus(bankResponse.Data);
                 var statusJson = Newtonsoft.Json.JsonConvert.SerializeObject(statusResponse);

@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 using ETC.Models;
 using Newtonsoft.Json;
 using ValleBex.Controllers;
-using static ETC.Models.ReqGenerateQR;
-using static UPiStatus;
 using static UpiHelper;
-using ETC.Models.OBTEROHelper;
+using static ETC.Models.OBTEROHelper;
 using static ETC.Models.OBTEROCheckTran;
 using RootObject = ETC.Models.OBTEROHelper.RootObject;
 using System.IO;
@@ -18,7 +16,7 @@ using ValleBex.Mode;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Data.Sqlite;
 using System.Xml.Serialization;
-using ETC.Models.ICICPaymentStatusModel;
+using static ETC.Models.ICICPaymentStatusModel;
 using ValleBex.SqlLiteDB;
 using Microsoft.AspNetCore.Http;
 
@@ -52,7 +50,7 @@ namespace ValleBex.UPI
                 }
 
                 // 3. Sign XML
-                string xml = ReqGenerateQrSignerOBTERO.CreateSignedXmlOBTERO(
+                string xml = ReqGenerateQrSigner.CreateSignedXml(
                 reqGenerateQR,
                 privateKeyPath,
                   "PFX_PASSWORD_PLACEHOLDER"
@@ -63,7 +61,7 @@ namespace ValleBex.UPI
                 TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION REQ : " + xml, true);
 
                 // 4. Call OBTERO API (XML)
-                ApiClient.ApiResponse<string> response = await ApiClient.PostJsonXMLNew(apiUrl, requestXml, "");
+                ApiClient.ApiResponse<string> response = await ApiClient.ApiClient.PostJsonXMLNew(apiUrl, requestXml, "");
 
                 TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION RESPONSE : " + JsonConvert.SerializeObject(response), true);
 
@@ -180,7 +178,7 @@ namespace ValleBex.UPI
                 TransactionLogger.LogToTextFile(null, "OBTERO TRANSACTION STATUS REQ XML: " + xml, true);
 
                 // 5. Call OBTERO API (XML)
-                ApiClient.ApiResponse<string> response = await ApiClient.PostJsonAsyncXml(apiUrl, requestXml, "");
+                ApiClient.ApiResponse<string> response = await ApiClient.ApiClient.PostJsonAsyncXml(apiUrl, requestXml, "");
                 TransactionLogger.LogToTextFile(null, "OBTERO TRANSACTION STATUS RESPONSE: " + response, true);
 
                 var tranStatus = OBTEROQrResponse.DeserializeTranStatus(response.Data);

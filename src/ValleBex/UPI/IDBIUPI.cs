@@ -2,9 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Utilities;
 using ValleBex.Controllers;
-using ValleBex.QRPaymentProcess;
 using ValleBex.SqlLiteDB;
-using ValleBex.WhatApp;
 using System;
 using System.IO;
 using System.Linq;
@@ -12,7 +10,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using static ValleBex.QRPaymentProcess.AXISUPI;
 using static UpiHelper;
 
 namespace ValleBex.UPI
@@ -67,7 +64,7 @@ namespace ValleBex.UPI
                     req = encrypted
                 };
                 string bodyRequest = JsonConvert.SerializeObject(enreq);
-                var response = await ApiClient.PostJsonAsync(BankUri, bodyRequest);
+                var response = await ApiClient.ApiClient.PostJsonAsync(BankUri, bodyRequest);
                 string jsonResult = JsonConvert.SerializeObject(response);
                 string outresult = string.Empty;
                 if (response.Status && !string.IsNullOrEmpty(response.Data))
@@ -315,7 +312,7 @@ namespace ValleBex.UPI
                         };
                         string bodyRequest = JsonConvert.SerializeObject(enreq);
 
-                        var responseQR = await ApiClient.PostJsonAsync(BankUri, bodyRequest);
+                        var responseQR = await ApiClient.ApiClient.PostJsonAsync(BankUri, bodyRequest);
                         string qrrespone = JsonConvert.SerializeObject(responseQR);
                         string qrrestatus = string.Empty;
                         if (responseQR.Status && !string.IsNullOrEmpty(responseQR.Data))

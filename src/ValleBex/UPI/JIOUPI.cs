@@ -1,5 +1,4 @@
 using ApiClient;
-using CSEncryption;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using ValleBex.Controllers;
@@ -10,8 +9,9 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using UpiHelper;
+using static UpiHelper;
 using System.Xml;
+using Microsoft.AspNetCore.Http;
 using TransactionLogger = ValleBex.Controllers.TransactionLogger;
 
 namespace ValleBex.UPI

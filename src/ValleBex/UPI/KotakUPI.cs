@@ -1,13 +1,10 @@
 using ApiClient;
-using CSEncryption;
-using MessengerConsoleApp1.AppUtility;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Newtonsoft.Json;
 using ValleBex.Controllers;
 using ValleBex.SqlLiteDB;
-using ValleBex.Transactions;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,9 +13,7 @@ using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
-using UpiHelper;
-using static CSEncryption.AesGcm256;
-using static ValleBex.SqlLiteDB.tablecolumns;
+using static UpiHelper;
 using TransactionLogger = ValleBex.Controllers.TransactionLogger;
 
 namespace ValleBex.UPI
@@ -287,7 +282,7 @@ namespace ValleBex.UPI
                 }
                 TransactionLogger.LogToTextFile(null, "KOTAK Webhook response :\n" + rawData);
 
-                var data = JsonConvert.DeserializeObject<KotakPaymentStatusResponse>(rawData, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+                var data = JsonConvert.DeserializeObject<TransactionCheckResponse>(rawData, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
                 string paymentStatus = "0110";
                 if (string.Equals(data.settlementStatus?.Trim(), "SETTLED", StringComparison.OrdinalIgnoreCase))

@@ -6,7 +6,7 @@ using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using static CheckTran;
+using static ETC.Models.OBTEROCheckTran;
 
 namespace ValleBex.UPI
 {

@@ -19,7 +19,7 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Serialization;
-using UpiHelper;
+using static UpiHelper;
 using static ValleBex.UPI.YESUPI;
 
 namespace ValleBex.UPI
@@ -69,7 +69,7 @@ namespace ValleBex.UPI
                 string unsignedXml = ValleBex.UPI.XmlHelper.Serialize(reqObj);
 
 
-                TransactionLogger.LogToTextFile(id: null, title: "YES  QR GENERATION REQ : " + unsignedXml);
+                TransactionLogger.LogToTextFile(null, "YES  QR GENERATION REQ : " + unsignedXml);
 
                 var doc = new XmlDocument { PreserveWhitespace = true };
                 doc.LoadXml(unsignedXml);
@@ -82,7 +82,7 @@ namespace ValleBex.UPI
                 var response = await ApiClient.ApiClient.PostJsonAsync(bankUri, stringToCheck);
                 
 
-                TransactionLogger.LogToTextFile(id: null, title: "YES  QR GENERATION RESPONSE : " + JsonConvert.SerializeObject(response));
+                TransactionLogger.LogToTextFile(null, "YES  QR GENERATION RESPONSE : " + JsonConvert.SerializeObject(response));
 
                 var deserializer = new XmlSerializer(typeof(RespQrCodeGenerate));
                 RespQrCodeGenerate resObj;
@@ -101,7 +101,7 @@ namespace ValleBex.UPI
             catch (Exception ex)
             {
 
-                TransactionLogger.LogToTextFile(id: null, title: "YES  QR GENERATION EX : " + ex.ToString());
+                TransactionLogger.LogToTextFile(null, "YES  QR GENERATION EX : " + ex.ToString());
 
                 return BadRequest();
             }
@@ -129,7 +129,7 @@ namespace ValleBex.UPI
 
                 if(!string.IsNullOrWhiteSpace(body))
                 {
-                    TransactionLogger.LogToTextFile(id: null, title: "YES QR BANK WEB HOOK RECEIVED : " + body);
+                    TransactionLogger.LogToTextFile(null, "YES QR BANK WEB HOOK RECEIVED : " + body);
 
                     XmlSerializer deserializer = new XmlSerializer(typeof(PlazaCallBackResponse));
                     PlazaCallBackResponse result;
@@ -143,7 +143,7 @@ namespace ValleBex.UPI
                         string ReqQry =  @"update merchanttransactions set Callbackresponsedatetime='" + resptimestamp + "' , CallBackResCode='" + EscapeSql(result.RESPCODE) + "' ,CallBackResDesc='" + EscapeSql(result.status) + "'" +
                                         "\r\n                                    where QRReqId = '" + EscapeSql(result.orderId) + "'";
 
-                        MySqlHelper.ExecuteIUQuery(strQuery: ReqQry, type: 0);
+                        MySqlHelper.ExecuteIUQuery(ReqQry, 0);
                     }
 
                 }
@@ -152,7 +152,7 @@ namespace ValleBex.UPI
             }
             catch(Exception ex)
             {
-                TransactionLogger.LogToTextFile(id: null, title: "YES  WEB HOOK ERROR : " + ex.ToString());
+                TransactionLogger.LogToTextFile(null, "YES  WEB HOOK ERROR : " + ex.ToString());
 
                 return BadRequest(new {error =  ex.Message}) ;
             }
@@ -188,7 +188,7 @@ namespace ValleBex.UPI
 
                 var certificateMerchantPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "obtero", "qos.merchant.example.pfx");
 
-                TransactionLogger.LogToTextFile(id: null, title: "YES TRAN STATUS REQUEST: " + requestBody);
+                TransactionLogger.LogToTextFile(null, "YES TRAN STATUS REQUEST: " + requestBody);
 
                 var stringRequest = JsonConvert.DeserializeObject<CheckStatus>(requestBody);
 
@@ -224,7 +224,7 @@ namespace ValleBex.UPI
 
                 var apiResponse = await ApiClient.ApiClient.PostJsonAsync(bankUri, stringToCheck);
 
-                TransactionLogger.LogToTextFile(id: null, title: "YES TRAN STATUS RESPONSE: "  + JsonConvert.SerializeObject(apiResponse));
+                TransactionLogger.LogToTextFile(null, "YES TRAN STATUS RESPONSE: "  + JsonConvert.SerializeObject(apiResponse));
 
                 XmlSerializer deserializer = new XmlSerializer(typeof(PlazaRespChktxnStatus));
                 PlazaRespChktxnStatus resObj;
@@ -242,7 +242,7 @@ namespace ValleBex.UPI
                     string ReqQry = @"update merchanttransactions set Callbackresponsedatetime='" + resptimestamp + "' , CallBackResCode='" + EscapeSql(resObj.Body.RESPCODE) + "' , CallBackResDesc='" + EscapeSql(resObj.Body.statusDesc) + "'" +
                                     "\r\n                                    where QRReqId = '" + EscapeSql(resObj.Body.orderId) + "'";
 
-                    MySqlHelper.ExecuteIUQuery(strQuery: ReqQry, type: 0);
+                    MySqlHelper.ExecuteIUQuery(ReqQry, 0);
 
                     return Ok(response);
                 }
@@ -253,7 +253,7 @@ namespace ValleBex.UPI
 
             }catch (Exception ex)
             {
-                TransactionLogger.LogToTextFile(id: null, title: "YES TRAN STATUS EXCEPTION : "  + JsonConvert.SerializeObject(ex.ToString()));
+                TransactionLogger.LogToTextFile(null, "YES TRAN STATUS EXCEPTION : "  + JsonConvert.SerializeObject(ex.ToString()));
 
                 return BadRequest(response);
             }
