@@ -15,6 +15,7 @@ cd "$root/run"
 mkdir -p "$(dirname "$db")"
 python3 -c "import sqlite3,sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())" "$db" "$root/src/ValleBex/Database/sqlite.sql"
 bash "$root/stubs/make-certs.sh" "$bin" "$(python3 -c "import json;print(json.load(open('appsettings.json'))['PrivatekeyPwd'])")"
+mkdir -p obtero && cp "$bin/obtero/api.example.pfx" obtero/ # ApiCertificatePath is read from the working directory
 dotnet "$root/stubs/StandIns/bin/Debug/net10.0/StandIns.dll" 5090 &
 trap 'kill $! 2>/dev/null' EXIT
 dotnet "$bin/ValleBex.dll"

@@ -25,7 +25,7 @@ namespace ValleBex.Tests
         public ServiceFixture()
         {
             var settings = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Build();
-            Run(Path.Combine(Root, "stubs", "make-certs.sh"), AppContext.BaseDirectory + " '" + settings["PrivatekeyPwd"] + "'");
+            Run(Path.Combine(Root, "stubs", "make-certs.sh"), AppContext.BaseDirectory + " \"" + settings["PrivatekeyPwd"] + "\"");
             string dbFile = Path.GetFullPath(settings["SqliteDBPath"] + "RALDALINPassValidateDB.db");
             Directory.CreateDirectory(Path.GetDirectoryName(dbFile));
             using (var connection = new SqliteConnection("Data Source=" + dbFile))
