@@ -47,7 +47,7 @@ namespace ValleBex.Controllers
                     return BadRequest(new { Message = "QR code generation failed", Status = "FAILED", Data = "", Error = "Amount cannot be empty" });
                 }
 
-                string body = "";
+                string body = await PayTm.CreateQrCodeAsync("1", laneId, orderId, amount);
 
 
                 var result = Newtonsoft.Json.JsonConvert.DeserializeObject<PaytmQrStatusResponse>(body);
@@ -101,7 +101,7 @@ namespace ValleBex.Controllers
                 string laneId = request.LaneId;
 
 
-                string body = "";
+                string body = await PayTm.CheckOrderStatusAsync("1", laneId, orderId);
 
               
                 var result = Newtonsoft.Json.JsonConvert.DeserializeObject<PaytmStatusResponse>(body);

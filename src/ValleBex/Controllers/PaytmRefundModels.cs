@@ -64,8 +64,9 @@ public class RefundStatusBody : RefundBody
     public string AcceptRefundStatus { get; set; }
     [JsonProperty("totalRefundAmount")]
     public string TotalRefundAmount { get; set; }
-    [JsonProperty("userCreditInitiateStatus")]
-    public string UserCreditInitiateStatus { get; set; }
+    // The gateway sends userCreditInitiateStatus in refundDetailInfoList[0] (see TransactionData).
+    [JsonIgnore]
+    public string UserCreditInitiateStatus => RefundDetailInfoList?.Count > 0 ? RefundDetailInfoList[0].UserCreditInitiateStatus : null;
     [JsonProperty("refundDetailInfoList")]
     public List<RefundDetailInfo> RefundDetailInfoList { get; set; }
 }

@@ -33,7 +33,7 @@ namespace ValleBex.Controllers
                         Error = "Amount cannot be empty"
                     });
                 }
-                string responseString = "";
+                string responseString = await PayTm.CreateQrCodeAsync("1", laneId, orderId, amount);
 
                 PaytmQrStatusResponse Res = null;
                 Res = Newtonsoft.Json.JsonConvert.DeserializeObject<PaytmQrStatusResponse>(responseString);
