@@ -106,7 +106,7 @@ namespace ValleBex.Controllers
                     var callbackdateTime = TransactionLogger.ToMySqlDateTime6(input.TimeStamp);
 
                     //Update Callback Response 
-                    string query = "update merchanttransactions set CallBackHMAC='" + MySqlEsc(input.HMAC) + "',Callbackresponsedatetime='" + callbackdateTime + "' , CallBackResCode='" + MySqlEsc(input.ResCode) + "' ,CallBackResDesc='" + MySqlEsc(input.ResDesc) + "',CallBackTxnId='" + MySqlEsc(input.TxnId) + "'\r\n" +
+                    string query = "update merchanttransactions set CallBackHMAC='" + MySqlEsc(input.HMAC) + "',Callbackresponsedatetime=" + (callbackdateTime == null ? "NULL" : "'" + callbackdateTime + "'") + " , CallBackResCode='" + MySqlEsc(input.ResCode) + "' ,CallBackResDesc='" + MySqlEsc(input.ResDesc) + "',CallBackTxnId='" + MySqlEsc(input.TxnId) + "'\r\n" +
                                  "                                 where QRReqId = '" + MySqlEsc(input.OrgTxnRefId) + "'";
                      var result = MySqlHelper.ExecuteIUQuery(query, 0);
                      
@@ -228,7 +228,7 @@ namespace ValleBex.Controllers
                         var callbackdateTime = TransactionLogger.ToMySqlDateTime6(result.TimeStamp);
 
                         //Update Callback Response 
-                        string query = "update Merchantrefund set CallBackHMAC='" + MySqlEsc(result.HMAC) + "',Callbackresponsedatetime='" + callbackdateTime + "' , CallBackResCode='" + MySqlEsc(result.ResCode) + "' ,CallBackResDesc='" + MySqlEsc(result.ResDesc) + "',CallBackTxnId='" + MySqlEsc(result.TxnId) + "'\r\n" +
+                        string query = "update Merchantrefund set CallBackHMAC='" + MySqlEsc(result.HMAC) + "',Callbackresponsedatetime=" + (callbackdateTime == null ? "NULL" : "'" + callbackdateTime + "'") + " , CallBackResCode='" + MySqlEsc(result.ResCode) + "' ,CallBackResDesc='" + MySqlEsc(result.ResDesc) + "',CallBackTxnId='" + MySqlEsc(result.TxnId) + "'\r\n" +
                                      "                                 where QRReqId = '" + MySqlEsc(result.OrgTxnRefId) + "'";
                         var result1 = MySqlHelper.ExecuteIUQuery(query, 0);
 
@@ -401,7 +401,7 @@ namespace ValleBex.Controllers
                                                 RefundResDesc     = '{MySqlEsc(result.ResDesc)}',
                                                 RefundAmount      = '{amt.ToString("0.00", CultureInfo.InvariantCulture)}',
                                                 RefundHMAC        = '{MySqlEsc(result.HMAC)}',
-                                                RefundDateTime    = '{callbackdateTime}'
+                                                RefundDateTime    = {(callbackdateTime == null ? "NULL" : "'" + callbackdateTime + "'")}
                                           where CallBackTxnId = '{MySqlEsc(req.OrgTxnId)}'
                                              or QRReqId       = '{MySqlEsc(req.OrgTxnId)}'";
                     MySqlHelper.ExecuteIUQuery(upd, 0);
