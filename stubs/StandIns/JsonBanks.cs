@@ -3,6 +3,7 @@
 // bodies and ciphers, keyed by the settings IdfcSecretKey, IdfcMcHmac, KeyIv and KeyIvYesAven of the
 // appsettings.json in the working folder (else the copies below). Every order stays pending until
 // POST /<bank>/mark-paid (body: order id) marks it paid; that answers the callback body the bank would post.
+// The IDFC token's client assertion must name the client (iss, sub) and this token endpoint's URL (aud).
 // Routes: /idfc/token, /idfc/qr, /idfc/upi (MerchantCheckTxnStatus, MerchantRefund), /idfc/refunds/{order},
 // /idbi/qr, /idbi/status, /idbi/qr/{paymentId}.png, /kotak/qr, /kotak/status.
 using System.Collections.Concurrent;
