@@ -37,6 +37,8 @@ namespace ValleBex
 
             Config.ServiceRunningOn = Convert.ToInt32(Config.Configuration.GetSection("ServiceRunningOn").Value.Trim());
             Config.CentralServerPath = Config.Configuration.GetSection("CentralServerPath").Value.Trim();
+            // This plaza's id, by which the central server marks the passes it has synced here.
+            Config.PlazaID = Convert.ToInt32(Config.Configuration.GetSection("PlazaID").Value);
             Config.ServiceRunningOn = Convert.ToInt32(Config.Configuration.GetSection("ServiceRunningOn").Value.Trim());
             Config.ExpiredBarcodeDeleteTime = Convert.ToInt32(Config.Configuration.GetSection("ExpiredBarcodeDeleteTime").Value.Trim());
             Config.ExpiredTagsDeleteTime = Convert.ToInt32(Config.Configuration.GetSection("ExpiredTagsDeleteTime").Value.Trim());
@@ -96,6 +98,7 @@ namespace ValleBex
             SqlliteThreading sl = new SqlliteThreading();
             Task.Run(async () =>
             {
+                sl.SqlLiteThread();
             });
 
 

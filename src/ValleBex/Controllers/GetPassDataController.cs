@@ -25,8 +25,12 @@ namespace ValleBex.Controllers
 
                 if (!String.IsNullOrEmpty(id))
                 {
+                    // SynchDataFromCS asks with "F,P": F "1" (its list is empty) takes every pass, "0"
+                    // only those not yet synced to plaza P.
+                    bool all = id.Contains(',') && !id.StartsWith("0,");
+                    id = id.Split(',').Last();
                     passDatas = PassList.lstIssuePassData.Where(p =>
-                    (p.SychPlazaID != null) && p.SychPlazaID.Split(',').Contains(id) == false).ToList();
+                    (p.SychPlazaID != null) && (all || p.SychPlazaID.Split(',').Contains(id) == false)).ToList();
 
                     if (passDatas.Count() > 0)
                     {

@@ -22,7 +22,7 @@ namespace ValleBex.Controllers
                     if (!da[0].Equals("0"))
                     {
                         passDatas = PassList.lstValidatedPassData.Where(p =>
-                       !p.PlazaID.Equals(da[1])).ToList();
+                       !p.PlazaID.ToString().Equals(da[1])).ToList();
                     }
                     else
                     {

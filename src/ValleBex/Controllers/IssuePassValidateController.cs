@@ -34,7 +34,7 @@ namespace ValleBex.Controllers {
                 // no pass.
                 PassData PD = PassList.lstIssuePassData.FirstOrDefault(p => p.BarcodeData == id);
                 if (PD != null) {
-                    if (PD.ValidateType.Equals("1")) {   // UPI lane                
+                    if (PD.ValidateType.Equals(1)) {   // UPI lane                
                         if (PD.FinalOut.Equals(0)) {
                             ret = "1"; //Allow
                         }
@@ -63,7 +63,7 @@ namespace ValleBex.Controllers {
                 Common.WriteErrorLog(id + ", Err=" + ex.Message, "GetIssueEntryValidated");
                 return BadRequest(ex.Message);
             }
-            return Accepted(ret);
+            return Accepted("0", ret);
         }
         #endregion
 
@@ -81,14 +81,14 @@ namespace ValleBex.Controllers {
         }
 
         /// <summary>
-        /// Only ValidateType "2" is judged; any other type, or an unknown barcode, answers "0".
+        /// Only ValidateType 2 is judged; any other type, or an unknown barcode, answers "0".
         /// </summary>
         private IActionResult GetIssueRJInValidated(String id) {
             string ret = "0";
             try {
                 PassData PD = PassList.lstIssuePassData.FirstOrDefault(p => p.BarcodeData == id);
                 if (PD != null) {
-                    if (PD.ValidateType.Equals("2")) {  // RETURN                        
+                    if (PD.ValidateType.Equals(2)) {  // RETURN                        
                         if (PD.FinalOut.Equals(0)) {
                             if (!PD.FisrtOut.Equals(0)) {
                                 ret = "1"; //Allow
@@ -112,7 +112,7 @@ namespace ValleBex.Controllers {
                 Common.WriteErrorLog(id + ", Err=" + ex.Message, "GetIssueRJInValidated");
                 return BadRequest(ex.Message);
             }
-            return Accepted(ret);            
+            return Accepted("0", ret);            
         }
         #endregion
 

@@ -191,6 +191,7 @@ namespace ValleBex.Controllers
                                 var _issue = new SqlLiteLogic();
                                 var ret = _issue.SaveBarcodeDetails(pd,true);
                             }                           
+                            PassList.AddValidatedPass(_passDetails ?? pd);
 
                             if (gBaseDta.ServiceRunningOn.Equals("2"))
                             {
@@ -286,7 +287,7 @@ namespace ValleBex.Controllers
 
                         }
 
-                        if (IsGoodSent && !returnCentralstatus.Contains("1/"))
+                        if (!returnCentralstatus.Contains("1/"))
                         {
                             var _resultPass = PassList.lstIssuePassDataFailled.FirstOrDefault(p => p.Equals(id));
 
@@ -356,7 +357,7 @@ namespace ValleBex.Controllers
                     {
                         returnCentralstatus = PostDataToCentral(ApiPath, item, out IsGoodSent);
                         returnCentralstatus = Regex.Replace(returnCentralstatus, "[^0-9a-zA-Z/._]", string.Empty);
-                        if (IsGoodSent && returnCentralstatus.Contains("1/"))
+                        if (IsGoodSent && returnCentralstatus.Equals("1"))
                         {
                             PassList.lstValidatedPassDataFilled.Remove(item);
                         }

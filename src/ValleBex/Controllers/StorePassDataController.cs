@@ -68,7 +68,7 @@ namespace ValleBex.Controllers
                 Common.WriteErrorLog(reqParam + ", Err=" + ex.Message, "StorePass");
                 return BadRequest(ex.Message);
             }
-            return Accepted(myBody);
+            return Accepted("0", myBody);
         }
 
         [HttpPost]
@@ -147,6 +147,7 @@ namespace ValleBex.Controllers
                                     }).ToList();
                             SqlLiteLogic obj = new SqlLiteLogic();
                             bool isSaved = obj.SaveBarcodeDetails(pd, false);
+                            PassList.AddValidatedPass(result);
                             myBody = "1";
                         }
                     }
@@ -157,7 +158,7 @@ namespace ValleBex.Controllers
                 Common.WriteErrorLog(reqParam + ", Err=" + ex.Message, "StorePass");
                 return BadRequest(ex.Message);
             }
-            return Accepted(myBody);
+            return Accepted("0", myBody);
         }
 
 
@@ -201,6 +202,7 @@ namespace ValleBex.Controllers
                                     }).ToList();
                             SqlLiteLogic obj = new SqlLiteLogic();
                             bool isSaved = obj.SaveBarcodeDetails(pd, false);
+                            PassList.AddValidatedPass(result);
                             myBody = "1";
                         }
                     }
@@ -211,7 +213,7 @@ namespace ValleBex.Controllers
                 Common.WriteErrorLog(reqParam + ", Err=" + ex.Message, "StorePass");
                 return BadRequest(ex.Message);
             }
-            return Accepted(myBody);
+            return Accepted("0", myBody);
         }
         #endregion
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Newtonsoft.Json;
 
 namespace ValleBex.SqlLiteDB
 {
@@ -15,5 +16,17 @@ namespace ValleBex.SqlLiteDB
         public static List<string> lstValidatedPassDataFilled = new List<string>();
 
         public static List<MLFFQualTag> lstMLLFData = new List<MLFFQualTag>();
+
+        /// <summary>
+        /// Keeps the latest state of a validated pass, once per barcode, for /api/GetValidatedPass. It is
+        /// a copy, so that job marks it synced per plaza apart from the issue pass.
+        /// </summary>
+        public static void AddValidatedPass(PassData pd)
+        {
+            PassData copy = JsonConvert.DeserializeObject<PassData>(JsonConvert.SerializeObject(pd));
+            copy.SychPlazaID = "";
+            lstValidatedPassData.RemoveAll(p => p.BarcodeData == copy.BarcodeData);
+            lstValidatedPassData.Add(copy);
+        }
     }
 }

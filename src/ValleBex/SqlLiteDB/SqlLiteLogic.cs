@@ -24,7 +24,7 @@ namespace ValleBex.SqlLiteDB
             // Rows without barcode, validity or plate are refused. GetAllBarcodeDetails and the
             // expiry purge filter on these columns.
             if (pd.BarcodeData == null || pd.BarcodeData.Length == 0 
-                || string.IsNullOrEmpty(pd.dtValidity)|| string.IsNullOrEmpty(pd.PlateNumber))
+                || (IsIssue && (string.IsNullOrEmpty(pd.dtValidity)|| string.IsNullOrEmpty(pd.PlateNumber))))
             {
                 return Result;
             }
@@ -37,7 +37,15 @@ namespace ValleBex.SqlLiteDB
                 {
                     using (SQLiteDBContext objDB = new SQLiteDBContext())
                     {
-                        objDB.tblBarcodeDetails.Add(pd);
+                        if (IsIssue) objDB.tblBarcodeDetails.Add(pd);
+                        else
+                        {
+                            // A validation (IsIssue false) carries only the barcode and its marks:
+                            // they update the stored row, which must exist.
+                            PassData row = objDB.tblBarcodeDetails.FirstOrDefault(x => x.BarcodeData == pd.BarcodeData);
+                            if (row == null) return Result;
+                            row.FisrtOut = pd.FisrtOut; row.SecondIn = pd.SecondIn; row.FinalOut = pd.FinalOut; row.SychPlazaID = pd.SychPlazaID;
+                        }
 
                         objDB.SaveChanges();
                     }
@@ -207,10 +215,10 @@ namespace ValleBex.SqlLiteDB
                     string[] MyArr = data.Split('$');
                     if (MyArr.Length >= 4)
                     {
-                        objTag.ID = objTag.LaneID + DateTime.Now.ToString("yyMMddHHmmssfff");
                         objTag.TagID = MyArr[0].Trim();
                         objTag.Direction = Convert.ToInt32(MyArr[1].Trim());
                         objTag.LaneID = Convert.ToInt32(MyArr[2].Trim());
+                        objTag.ID = objTag.LaneID + DateTime.Now.ToString("yyMMddHHmmssfff");
                         objTag.TransTime = MyArr[3].Trim();
                         Common.WriteEventLog("Received TagID=" + objTag.TagID + ", Direction=" + objTag.Direction + ", LaneID=" + objTag.LaneID + ", lane Time=" + objTag.TransTime, "ValidateTag");
                         using (var objDB = new SQLiteDBContext())
