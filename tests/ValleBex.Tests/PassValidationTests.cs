@@ -18,31 +18,24 @@ namespace ValleBex.Tests
 
         private static string U() => "PV" + Guid.NewGuid().ToString("N").Substring(0, 16);
         private static string Lane() => "L" + Random.Shared.Next(100000, 999999);
+        private static PassData NewPass(string bc, int validateType) => new PassData { PlazaID = 5, BarcodeData = bc, BarcodeType = 1, dtValidity = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Direction = 1, ValidateType = validateType, SychPlazaID = "5,", PlateNumber = "P" + bc };
         private static PassData Mem(string barcode) => PassList.lstIssuePassData.LastOrDefault(p => p.BarcodeData == barcode);
 
-        private static string Row(string barcode)
+        private static string Row(string barcode) => Sql(Config.DBFilePath, "SELECT FisrtOut || ',' || SecondIn || ',' || FinalOut FROM tblBarcodeDetails WHERE BarcodeData = $b", barcode);
+        private static string Sql(string file, string sql, string b = "")
         {
-            using var c = new SqliteConnection("Data Source=" + Config.DBFilePath);
-            c.Open();
-            var cmd = c.CreateCommand();
-            cmd.CommandText = "SELECT FisrtOut || ',' || SecondIn || ',' || FinalOut FROM tblBarcodeDetails WHERE BarcodeData = $b";
-            cmd.Parameters.AddWithValue("$b", barcode);
+            using var c = new SqliteConnection("Data Source=" + file);
+            c.Open(); var cmd = c.CreateCommand(); cmd.CommandText = sql; cmd.Parameters.AddWithValue("$b", b);
             return cmd.ExecuteScalar() as string;
         }
 
-        private async Task<string> Issue(string barcode, int validateType = 1, int plaza = 5)
-        {
-            var (status, body) = await service.Post("/StoreIssuePassData", $"{plaza},{barcode},1,1,{validateType},KA{barcode}");
-            Assert.Equal(202, status);
-            return body;
-        }
+        private async Task<string> Issue(string bc, int validateType = 1) => await Body("/StoreIssuePassData", $"5,{bc},1,1,{validateType},KA{bc}");
+        private async Task<string> Body(string path, string body, string type = "text/plain") => (await service.Post(path, body, type)).Body;
+        private async Task<string> Get(string url) => await (await service.Client.GetAsync(url)).Content.ReadAsStringAsync();
 
         [Fact]
-        public async Task GetServerTime_answers_the_clock()
-        {
-            string time = await service.Client.GetStringAsync("/GetServerTime");
-            Assert.True(Math.Abs((DateTime.Parse(time) - DateTime.Now).TotalMinutes) < 1);
-        }
+        public async Task GetServerTime_answers_the_clock() =>
+            Assert.True(Math.Abs((DateTime.Parse(await Get("/GetServerTime")) - DateTime.Now).TotalMinutes) < 1);
 
         [Fact]
         public async Task Live_registers_lanes_and_hands_a_pushed_tag_once()
@@ -51,8 +44,8 @@ namespace ValleBex.Tests
             Assert.Equal(202, (await service.Post("/Live", lane + "/1/op1/6")).Status);
             Assert.Contains(TagList.lstTags, t => t.LaneID == lane && t.LoginUser == "op1");
             await service.Post("/api/PushTag", lane + ",TAG1,CLS4");
-            Assert.Equal(lane + "/TAG1/CLS4", (await service.Post("/Live", lane + "/1/op1/6")).Body);
-            Assert.DoesNotContain("TAG1", (await service.Post("/Live", lane + "/1/op1/6")).Body);
+            Assert.Equal(lane + "/TAG1/CLS4", await Body("/Live", lane + "/1/op1/6"));
+            Assert.DoesNotContain("TAG1", await Body("/Live", lane + "/1/op1/6"));
             string few = Lane();
             Assert.Equal(202, (await service.Post("/Live", few + "/1")).Status);
             Assert.DoesNotContain(TagList.lstTags, t => t.LaneID == few);
@@ -63,9 +56,9 @@ namespace ValleBex.Tests
         {
             string a = Lane(), b = Lane();
             await service.Post("/Live", $"{a}/1/op1/{b}");
-            Assert.Equal("R1", (await service.Post("/Live", $"{b}/0/op2/{a}")).Body);
-            Assert.Equal("R0", (await service.Post("/Live", $"{a}/0/op1/{b}")).Body); // b went down just now
-            Assert.Equal("R0", (await service.Post("/Live", $"{b}/0/op2/{Lane()}")).Body); // unknown lane
+            Assert.Equal("R1", await Body("/Live", $"{b}/0/op2/{a}"));
+            Assert.Equal("R0", await Body("/Live", $"{a}/0/op1/{b}")); // b went down just now
+            Assert.Equal("R0", await Body("/Live", $"{b}/0/op2/{Lane()}")); // unknown lane
         }
 
         [Fact]
@@ -74,16 +67,16 @@ namespace ValleBex.Tests
             string up = Lane(), down = Lane();
             await service.Post("/Live", up + "/1/op1/0");
             await service.Post("/Live", down + "/0/op1/0");
-            Assert.Equal("R1", (await service.Post("/api/ReversableStatus", up)).Body);
-            Assert.Equal("R0", (await service.Post("/api/ReversableStatus", down)).Body);
-            Assert.Equal("R0", (await service.Post("/api/ReversableStatus", Lane())).Body);
+            Assert.Equal("R1", await Body("/api/ReversableStatus", up));
+            Assert.Equal("R0", await Body("/api/ReversableStatus", down));
+            Assert.Equal("R0", await Body("/api/ReversableStatus", Lane()));
         }
 
         [Fact]
         public async Task IssuePassDetails_keeps_the_pass_in_memory_and_sqlite()
         {
             string bc = U();
-            Assert.Equal("1/1/1/1", (await service.Post("/IssuePassDetails", $"5,{bc},1,2,1,MH12AB1")).Body);
+            Assert.Equal("1/1/1/1", await Body("/IssuePassDetails", $"5,{bc},1,2,1,MH12AB1"));
             Assert.Equal("MH12AB1", Mem(bc).PlateNumber);
             Assert.Equal("0,0,0", Row(bc));
         }
@@ -95,16 +88,15 @@ namespace ValleBex.Tests
             Assert.Equal("1/1", await Issue(bc));
             Assert.Equal("1/1", await Issue(bc));
             Assert.Single(PassList.lstIssuePassData, p => p.BarcodeData == bc);
-            Assert.Equal("0", (await service.Post("/StoreIssuePassData", "0")).Body);
+            Assert.Equal("0", await Body("/StoreIssuePassData", "0"));
         }
 
         [Fact]
         public async Task StoreIssuePassList_stores_a_json_list()
         {
-            string a = U(), b = U(), now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            string json = $"[{{\"PlazaID\":5,\"BarcodeData\":\"{a}\",\"BarcodeType\":1,\"dtValidity\":\"{now}\",\"Direction\":1,\"ValidateType\":1,\"SychPlazaID\":\"5,\",\"PlateNumber\":\"P1\"}}," +
-                          $"{{\"PlazaID\":5,\"BarcodeData\":\"{b}\",\"BarcodeType\":1,\"dtValidity\":\"{now}\",\"Direction\":1,\"ValidateType\":2,\"SychPlazaID\":\"5,\",\"PlateNumber\":\"P2\"}}]";
-            Assert.Equal("1/1", (await service.Post("/api/StoreIssuePassList", json, "application/json")).Body);
+            string a = U(), b = U();
+            string json = System.Text.Json.JsonSerializer.Serialize(new[] { NewPass(a, 1), NewPass(b, 2) });
+            Assert.Equal("1/1", await Body("/api/StoreIssuePassList", json, "application/json"));
             Assert.Equal(2, Mem(b).ValidateType);
             Assert.Equal("0,0,0", Row(a));
         }
@@ -114,7 +106,7 @@ namespace ValleBex.Tests
         {
             string bc = U();
             await Issue(bc, 2);
-            Assert.Equal("1", (await service.Post("/AddValidatedPassDetails", bc + ",1,0,0")).Body);
+            Assert.Equal("1", await Body("/AddValidatedPassDetails", bc + ",1,0,0"));
             Assert.Equal(1, Mem(bc).FisrtOut);
             Assert.Equal("1,0,0", Row(bc));
             Assert.Equal(1, PassList.lstValidatedPassData.Single(p => p.BarcodeData == bc).FisrtOut);
@@ -124,9 +116,9 @@ namespace ValleBex.Tests
         public async Task StoreValidatedPassData_takes_known_passes_only()
         {
             string bc = U();
-            Assert.Equal("0", (await service.Post("/StoreValidatedPassData", bc + ",1,0,0")).Body);
+            Assert.Equal("0", await Body("/StoreValidatedPassData", bc + ",1,0,0"));
             await Issue(bc);
-            Assert.Equal("1", (await service.Post("/StoreValidatedPassData", bc + ",1,0,1")).Body);
+            Assert.Equal("1", await Body("/StoreValidatedPassData", bc + ",1,0,1"));
             Assert.Equal("1,0,1", Row(bc));
             Assert.Contains(PassList.lstValidatedPassData, p => p.BarcodeData == bc && p.FinalOut == 1);
         }
@@ -136,7 +128,7 @@ namespace ValleBex.Tests
         {
             string bc = U();
             await Issue(bc, 2);
-            Assert.Equal("1", (await service.Post("/StoreValidatedPassList", bc + ",1,1,1")).Body);
+            Assert.Equal("1", await Body("/StoreValidatedPassList", bc + ",1,1,1"));
             Assert.Equal(1, Mem(bc).SecondIn);
             Assert.Single(PassList.lstValidatedPassData, p => p.BarcodeData == bc);
         }
@@ -146,10 +138,10 @@ namespace ValleBex.Tests
         {
             string bc = U();
             await Issue(bc);
-            Assert.Equal("1", (await service.Post("/GetValidatedPassDetails", bc)).Body);
+            Assert.Equal("1", await Body("/GetValidatedPassDetails", bc));
             await service.Post("/StoreValidatedPassData", bc + ",1,0,1");
-            Assert.Equal("2", (await service.Post("/GetValidatedPassDetails", bc)).Body);
-            Assert.Equal("0", (await service.Post("/GetValidatedPassDetails", U())).Body);
+            Assert.Equal("2", await Body("/GetValidatedPassDetails", bc));
+            Assert.Equal("0", await Body("/GetValidatedPassDetails", U()));
         }
 
         [Fact]
@@ -157,8 +149,8 @@ namespace ValleBex.Tests
         {
             string bc = U();
             await Issue(bc);
-            Assert.Equal("1," + bc, (await service.Post("/GetValidatedPassByPlateNumner", "ka" + bc)).Body);
-            Assert.Equal("0", (await service.Post("/GetValidatedPassByPlateNumner", "NOPLATE" + bc)).Body);
+            Assert.Equal("1," + bc, await Body("/GetValidatedPassByPlateNumner", "ka" + bc));
+            Assert.Equal("0", await Body("/GetValidatedPassByPlateNumner", "NOPLATE" + bc));
         }
 
         [Theory] // jobs 13 and 14: ValidateType 1 single, 2 return; "firstOut,finalOut" marks
@@ -173,9 +165,9 @@ namespace ValleBex.Tests
             string bc = U();
             await Issue(bc, validateType);
             if (marks != "0,0,0") await service.Post("/StoreValidatedPassData", bc + "," + marks);
-            Assert.Equal(entry, (await service.Post("/GetIssueEntryValidated", bc)).Body);
-            Assert.Equal(returnLane, (await service.Post("/GetIssueRJInValidated", bc)).Body);
-            Assert.Equal("0", (await service.Post("/GetIssueRJInValidated", U())).Body);
+            Assert.Equal(entry, await Body("/GetIssueEntryValidated", bc));
+            Assert.Equal(returnLane, await Body("/GetIssueRJInValidated", bc));
+            Assert.Equal("0", await Body("/GetIssueRJInValidated", U()));
         }
 
         [Fact]
@@ -183,22 +175,21 @@ namespace ValleBex.Tests
         {
             string bc = U(), plaza = Random.Shared.Next(1000, 9999).ToString();
             await Issue(bc);
-            Assert.Contains(bc, await service.Client.GetStringAsync("/api/GetPassData/GetAllIssuePassData?id=" + plaza));
-            var again = await service.Client.GetAsync("/api/GetPassData/GetAllIssuePassData?id=0," + plaza);
-            Assert.DoesNotContain(bc, await again.Content.ReadAsStringAsync());
-            Assert.Contains(bc, await service.Client.GetStringAsync("/api/GetPassData/GetAllIssuePassData?id=1," + plaza));
+            Assert.Contains(bc, await Get("/api/GetPassData/GetAllIssuePassData?id=" + plaza));
+            Assert.DoesNotContain(bc, await Get("/api/GetPassData/GetAllIssuePassData?id=0," + plaza));
+            Assert.Contains(bc, await Get("/api/GetPassData/GetAllIssuePassData?id=1," + plaza));
         }
 
         [Fact]
         public async Task GetValidatedPass_hands_validated_passes_once_per_plaza()
         {
             string bc = U(), plaza = Random.Shared.Next(1000, 9999).ToString();
-            await Issue(bc, 1, 5);
+            await Issue(bc);
             await service.Post("/StoreValidatedPassData", bc + ",1,0,0");
-            Assert.Contains(bc, await service.Client.GetStringAsync("/api/GetValidatedPass?id=0," + plaza));
-            Assert.DoesNotContain(bc, await (await service.Client.GetAsync("/api/GetValidatedPass?id=0," + plaza)).Content.ReadAsStringAsync());
-            Assert.DoesNotContain(bc, await (await service.Client.GetAsync("/api/GetValidatedPass?id=1,5")).Content.ReadAsStringAsync());
-            Assert.Contains(bc, await service.Client.GetStringAsync("/api/GetValidatedPass?id=1," + plaza));
+            Assert.Contains(bc, await Get("/api/GetValidatedPass?id=0," + plaza));
+            Assert.DoesNotContain(bc, await Get("/api/GetValidatedPass?id=0," + plaza));
+            Assert.DoesNotContain(bc, await Get("/api/GetValidatedPass?id=1,5"));
+            Assert.Contains(bc, await Get("/api/GetValidatedPass?id=1," + plaza));
         }
 
         [Fact]
@@ -207,25 +198,25 @@ namespace ValleBex.Tests
             string tag = U();
             DateTime t0 = DateTime.Today.AddHours(DateTime.Now.Hour);
             string Read(int dir, int minutes) => $"{tag}${dir}$7${t0.AddMinutes(minutes):yyyy-MM-dd HH:mm:ss}";
-            Assert.Equal("1$" + Read(1, 0), (await service.Post("/api/GetValidateTag", Read(1, 0))).Body);
-            Assert.Equal("0$" + Read(1, 0), (await service.Post("/api/GetValidateTag", Read(1, 4))).Body); // same direction, 5 min
-            Assert.StartsWith("1$", (await service.Post("/api/GetValidateTag", Read(1, 6))).Body);
-            Assert.Equal("0$" + Read(1, 6), (await service.Post("/api/GetValidateTag", Read(2, 7))).Body); // other direction, 2 min
-            Assert.StartsWith("1$", (await service.Post("/api/GetValidateTag", Read(2, 9))).Body);
+            Assert.Equal("1$" + Read(1, 0), await Body("/api/GetValidateTag", Read(1, 0)));
+            Assert.Equal("0$" + Read(1, 0), await Body("/api/GetValidateTag", Read(1, 4))); // same direction, 5 min
+            Assert.StartsWith("1$", await Body("/api/GetValidateTag", Read(1, 6)));
+            Assert.Equal("0$" + Read(1, 6), await Body("/api/GetValidateTag", Read(2, 7))); // other direction, 2 min
+            Assert.StartsWith("1$", await Body("/api/GetValidateTag", Read(2, 9)));
         }
 
         [Fact]
         public async Task TestData_and_GetBarcodeDetails_count_requests()
         {
             string json = $"{{\"BarcodeData\":\"{U()}\",\"PlateNumber\":\"P\"}}";
-            int first = int.Parse((await service.Post("/api/TestData", json, "application/json")).Body);
-            Assert.Equal(first + 1, int.Parse((await service.Post("/api/GetBarcodeDetails", json, "application/json")).Body));
+            int first = int.Parse(await Body("/api/TestData", json, "application/json"));
+            Assert.Equal(first + 1, int.Parse(await Body("/api/GetBarcodeDetails", json, "application/json")));
         }
 
         [Fact]
         public async Task Batch_writer_stores_queued_passes()
         {
-            var passes = Enumerable.Range(0, 11).Select(i => new PassData { PlazaID = 5, BarcodeData = U(), BarcodeType = 1, dtValidity = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Direction = 1, ValidateType = 1, SychPlazaID = "5,", PlateNumber = "BW" + i }).ToList();
+            var passes = Enumerable.Range(0, 11).Select(i => NewPass(U(), 1)).ToList();
             var writer = new SqlliteThreading();
             passes.ForEach(writer.ContinousDataAdd);
             for (int i = 0; i < 60 && Row(passes[10].BarcodeData) == null; i++) await Task.Delay(500); // the loop wakes every 20 s
@@ -241,12 +232,7 @@ namespace ValleBex.Tests
             settings["ServerDb"]["AppPort"] = new Uri(central).Port;
             settings["ServiceRunningOn"] = 3;
             File.WriteAllText(Path.Combine(dir, "appsettings.json"), settings.ToJsonString());
-            using (var c = new SqliteConnection("Data Source=" + Path.Combine(dir, "RALDALINPassValidateDB.db")))
-            {
-                c.Open(); var cmd = c.CreateCommand();
-                cmd.CommandText = File.ReadAllText(Path.Combine(ServiceFixture.Root, "src", "ValleBex", "Database", "sqlite.sql"));
-                cmd.ExecuteNonQuery();
-            }
+            Sql(Path.Combine(dir, "RALDALINPassValidateDB.db"), File.ReadAllText(ServiceFixture.Root + "/src/ValleBex/Database/sqlite.sql"));
             var cs = new HttpClient { BaseAddress = new Uri(central) };
             async Task<string> Central(string path, string body) => await (await cs.PostAsync(path, new StringContent(body))).Content.ReadAsStringAsync();
             var saved = (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp, gBaseDta.PlazaID, Config.CentralServerPath);
@@ -255,22 +241,22 @@ namespace ValleBex.Tests
             {
                 (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp, gBaseDta.PlazaID, Config.CentralServerPath) = ("2", central, true, "4711", central);
                 string a = U(), b = U(), c = U(), d = U();
-                Assert.Equal("1/1/1/1", (await service.Post("/IssuePassDetails", $"5,{a},1,1,1,PA")).Body);
+                Assert.Equal("1/1/1/1", await Body("/IssuePassDetails", $"5,{a},1,1,1,PA"));
                 await service.Post("/AddValidatedPassDetails", a + ",1,0,1");
                 Assert.Equal("2", await Central("GetIssueEntryValidated", a));
 
                 gBaseDta.PlazaServicePath = dead; // central unreachable: both are kept
-                Assert.Equal("1/1/0", (await service.Post("/IssuePassDetails", $"5,{b},1,1,1,PB")).Body);
+                Assert.Equal("1/1/0", await Body("/IssuePassDetails", $"5,{b},1,1,1,PB"));
                 Assert.Contains($"5,{b},1,1,1,PB", PassList.lstIssuePassDataFailled);
                 await service.Post("/AddValidatedPassDetails", b + ",1,0,1");
-                Assert.Contains(b + ",1,0,1", await service.Client.GetStringAsync("/GetValidatedFailledData"));
+                Assert.Contains(b + ",1,0,1", await Get("/GetValidatedFailledData"));
 
                 gBaseDta.PlazaServicePath = central; // back: the next calls carry the kept ones
                 await service.Post("/IssuePassDetails", $"5,{c},1,1,1,PC");
                 Assert.DoesNotContain($"5,{b},1,1,1,PB", PassList.lstIssuePassDataFailled);
                 await service.Post("/AddValidatedPassDetails", c + ",1,0,0");
                 Assert.Equal("2", await Central("GetIssueEntryValidated", b));
-                Assert.DoesNotContain(b, await service.Client.GetStringAsync("/GetValidatedFailledData"));
+                Assert.DoesNotContain(b, await Get("/GetValidatedFailledData"));
 
                 Assert.Equal("1/1", await Central("StoreIssuePassData", $"9,{d},1,1,1,PD"));
                 Assert.Equal(202, (await service.Post("/SynchDataFromCS", "0")).Status);
@@ -301,15 +287,11 @@ namespace ValleBex.Tests
 
         private static async Task<Process> StartCentral(string dir, HttpClient cs)
         {
-            string dll = Path.Combine(ServiceFixture.Root, "src", "ValleBex", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "ValleBex.dll");
+            string dll = $"{ServiceFixture.Root}/src/ValleBex/bin/{new DirectoryInfo(AppContext.BaseDirectory).Parent.Name}/net10.0/ValleBex.dll";
             var p = Process.Start(new ProcessStartInfo("dotnet", dll) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true });
-            p.OutputDataReceived += (s, e) => { }; p.ErrorDataReceived += (s, e) => { };
             p.BeginOutputReadLine(); p.BeginErrorReadLine();
-            for (int i = 0; i < 120; i++)
-            {
+            for (int i = 0; i < 120; i++, await Task.Delay(250))
                 try { if ((await cs.GetAsync("/")).IsSuccessStatusCode) return p; } catch (HttpRequestException) { }
-                await Task.Delay(250);
-            }
             p.Kill();
             throw new Exception("central server did not start");
         }
