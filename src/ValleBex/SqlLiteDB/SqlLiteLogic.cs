@@ -21,7 +21,7 @@ namespace ValleBex.SqlLiteDB
         public bool SaveBarcodeDetails(PassData pd,bool IsIssue = true)
         {
             bool Result = false;
-            // Rows without barcode, validity or plate are refused. GetAllBarcodeDetails and the
+            // Rows without barcode, and issued rows without validity or plate, are refused. GetAllBarcodeDetails and the
             // expiry purge filter on these columns.
             if (pd.BarcodeData == null || pd.BarcodeData.Length == 0 
                 || (IsIssue && (string.IsNullOrEmpty(pd.dtValidity)|| string.IsNullOrEmpty(pd.PlateNumber))))
