@@ -8,41 +8,22 @@ namespace ETC.Models
 {
     /// <summary>
     /// The ReqGenerateQR request of the Airtel and ICICI generate-qr jobs, filled from the lane's JSON
-    /// body: Head and Txn as in ReqUPIChkTxn, the plaza and lane, and the order's UPI details.
+    /// body: Head and Txn of ReqUPIChkTxn, the plaza and lane, and the order's UPI details.
     /// </summary>
     [XmlRoot("ReqGenerateQR")]
     public class ReqGenerateQR
     {
         [XmlElement("Head")]
-        public ReqHead Head { get; set; }
+        public OBTEROCheckTran.ReqUPIChkTxn.ReqHead Head { get; set; }
 
         [XmlElement("Txn")]
-        public ReqTxn Txn { get; set; }
+        public OBTEROCheckTran.ReqUPIChkTxn.ReqTxn Txn { get; set; }
 
         [XmlElement("Plaza")]
         public ReqPlaza Plaza { get; set; }
 
         [XmlElement("UPIDetail")]
         public ReqUPIDetail UPIDetail { get; set; }
-
-        public class ReqHead
-        {
-            [XmlAttribute] public string msgId { get; set; }
-            [XmlAttribute] public string orgId { get; set; }
-            [XmlAttribute] public string ts { get; set; }
-            [XmlAttribute] public string ver { get; set; }
-        }
-
-        public class ReqTxn
-        {
-            [XmlAttribute] public string id { get; set; }
-            [XmlAttribute] public string note { get; set; }
-            [XmlAttribute] public string orgTxnId { get; set; }
-            [XmlAttribute] public string refId { get; set; }
-            [XmlAttribute] public string refUrl { get; set; }
-            [XmlAttribute] public string ts { get; set; }
-            [XmlAttribute] public string type { get; set; }
-        }
 
         public class ReqPlaza
         {
