@@ -27,10 +27,10 @@ namespace ValleBex
             return Host.CreateDefaultBuilder(args)
                 .ConfigureWebHostDefaults(webBuilder =>
                 {
-                    // Listens over HTTP on the loopback address on that port.
+                    // Listens over HTTP on every interface on that port.
                     webBuilder
                         .UseStartup<Startup>()
-                        .UseUrls("http://127.0.0.1:" + appPort);
+                        .UseUrls("http://*:" + appPort);
                 });
         }
     }

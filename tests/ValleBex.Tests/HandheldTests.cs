@@ -144,29 +144,35 @@ namespace ValleBex.Tests
             finally { RemoveUsers(); }
         }
 
-        private static async Task<(string Answer, long NewRows)> RecordsOneManualRow(Func<Task<string>> call)
+        private static async Task<(string Answer, long NewRows, string Values)> RecordsOneManualRow(Func<Task<string>> call, string columns)
         {
             long max = Convert.ToInt64(Sql("SELECT IFNULL(MAX(LaneTransactionNumber), 0) FROM lanetransactions"));
             string answer = await call();
-            long rows = Convert.ToInt64(Sql("SELECT COUNT(*) FROM lanetransactions WHERE LaneTransactionNumber > @p0 AND IsManual = 1 AND TDateTime >= CURDATE()", max));
+            string after = " FROM lanetransactions WHERE LaneTransactionNumber > @p0 AND IsManual = 1 AND TDateTime >= CURDATE()";
+            long rows = Convert.ToInt64(Sql("SELECT COUNT(*)" + after, max));
+            string values = Convert.ToString(Sql("SELECT CONCAT_WS(',', " + columns + ")" + after, max));
             Sql("DELETE FROM lanetransactions WHERE LaneTransactionNumber > @p0 AND IsManual = 1 AND ProjectID IS NULL", max);
-            return (answer, rows);
+            return (answer, rows, values);
         }
 
         [Fact]
-        public async Task GetHHTransaction_records_a_row()
+        public async Task GetHHTransaction_records_a_row_with_its_values()
         {
-            var (answer, rows) = await RecordsOneManualRow(() => Ok("/api/GetHHTransaction", "{\"PlazaLaneTransactionNumber\":9001,\"OperationCollectionNumber\":12,\"ReceiptNumber\":3301,\"TagID\":\"HH4TAG30\",\"TagClassID\":4,\"LaneID\":5,\"LaneDirectionID\":1}", "application/json"));
+            var (answer, rows, values) = await RecordsOneManualRow(() => Ok("/api/GetHHTransaction", "{\"PlazaLaneTransactionNumber\":9001,\"OperationCollectionNumber\":12,\"ReceiptNumber\":3301,\"TagID\":\"HH4TAG30\",\"TagClassID\":4,\"LaneID\":5,\"LaneDirectionID\":1}", "application/json"),
+                "PlazaLaneTransactionNumber, OperationCollectionNumber, ReceiptNumber, CardID, ClassID, LaneID, LaneDirectionID");
             Assert.Equal("done", answer);
             Assert.Equal(1, rows);
+            Assert.Equal("9001,12,3301,HH4TAG30,4,5,1", values);
         }
 
         [Fact]
-        public async Task CashTransaction_records_a_row()
+        public async Task CashTransaction_records_a_row_with_its_values()
         {
-            var (answer, rows) = await RecordsOneManualRow(() => Ok("/api/CashTransaction", "{\"laneid\":\"5\",\"classid\":\"4\",\"mop\":\"1\",\"platenumber\":\"HH4PL31\",\"fare\":\"85\",\"receiptnumber\":\"3302\",\"transactionnumber\":\"\",\"userinfoid\":\"1\"}", "application/json"));
+            var (answer, rows, values) = await RecordsOneManualRow(() => Ok("/api/CashTransaction", "{\"laneid\":\"5\",\"classid\":\"4\",\"mop\":\"1\",\"platenumber\":\"HH4PL31\",\"fare\":\"85\",\"receiptnumber\":\"3302\",\"transactionnumber\":\"\",\"userinfoid\":\"1\"}", "application/json"),
+                "LaneID, ClassID, MOP, VehicleNumber, ReceiptNumber, Fare");
             Assert.Contains("\"transactionnumber\":\"1\"", answer);
             Assert.Equal(1, rows);
+            Assert.Equal("5,4,1,HH4PL31,3302,85.00", values);
         }
 
         [Fact]

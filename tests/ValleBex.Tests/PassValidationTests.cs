@@ -244,6 +244,8 @@ namespace ValleBex.Tests
                 Assert.Equal("1/1/1/1", await Body("/IssuePassDetails", $"5,{a},1,1,1,PA"));
                 await service.Post("/AddValidatedPassDetails", a + ",1,0,1");
                 Assert.Equal("2", await Central("GetIssueEntryValidated", a));
+                Assert.Equal("0/0", await Body("/IssuePassDetails", "2,BADPASS00000001,x,1,1,KA1")); // refused by the central: not kept
+                Assert.DoesNotContain("2,BADPASS00000001,x,1,1,KA1", PassList.lstIssuePassDataFailled);
 
                 gBaseDta.PlazaServicePath = dead; // central unreachable: both are kept
                 Assert.Equal("1/1/0", await Body("/IssuePassDetails", $"5,{b},1,1,1,PB"));

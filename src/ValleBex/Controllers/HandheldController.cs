@@ -399,7 +399,7 @@ namespace ValleBex.Controllers
                 Parameters.Add("Fare", transaction.fare.ToString());
                 Parameters.Add("TransactionNumber", "0");
 
-                var tranxID = MySqlHelper.ExecuteProcedure(Parameters, "USP_HH_Transaction_IU", 2, "");
+                var tranxID = MySqlHelper.ExecuteProcedure(Parameters, "USP_HH_CashTransaction_IU", 2, "");
                 if (tranxID > 0)
                 {
                     transaction.transactionnumber = tranxID.ToString();

@@ -287,7 +287,7 @@ namespace ValleBex.Controllers
 
                         }
 
-                        if (!returnCentralstatus.Contains("1/"))
+                        if (!IsGoodSent) // the central did not answer: kept to send again
                         {
                             var _resultPass = PassList.lstIssuePassDataFailled.FirstOrDefault(p => p.Equals(id));
 
@@ -304,7 +304,7 @@ namespace ValleBex.Controllers
                                 {
                                     returnCentralstatus = PostDataToCentral(ApiPath, item, out IsGoodSent);
                                     returnCentralstatus = Regex.Replace(returnCentralstatus, "[^0-9a-zA-Z/._]", string.Empty);
-                                    if (returnCentralstatus.Contains("1/"))
+                                    if (IsGoodSent) // taken or refused by the central
                                     {
                                         PassList.lstIssuePassDataFailled.Remove(item);
                                     }
@@ -385,10 +385,10 @@ namespace ValleBex.Controllers
                     resultContent.Wait();
 
                     HttpResponseMessage result = resultContent.Result;
+                    IsValid = true; // the central answered
                     if (result.StatusCode.Equals(System.Net.HttpStatusCode.Accepted))
                     {
                         returnstatus = resultContent.Result.Content.ReadAsStringAsync().Result.ToString();
-                        IsValid = true;
                         return returnstatus;
                     }
                     else

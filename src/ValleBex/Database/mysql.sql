@@ -50,6 +50,12 @@ CREATE TABLE IF NOT EXISTS lanetransactions (
   KEY (VehicleNumber, TDateTime),
   KEY (TDateTime)
 );
+-- Values of the handheld transactions (USP_HH_Transaction_IU, USP_HH_CashTransaction_IU); added
+-- this way so that a database made before them gets them too.
+ALTER TABLE lanetransactions ADD COLUMN IF NOT EXISTS PlazaLaneTransactionNumber BIGINT NULL,
+  ADD COLUMN IF NOT EXISTS OperationCollectionNumber BIGINT NULL, ADD COLUMN IF NOT EXISTS ReceiptNumber BIGINT NULL,
+  ADD COLUMN IF NOT EXISTS ClassID INT NULL, ADD COLUMN IF NOT EXISTS MOP VARCHAR(10) NULL,
+  ADD COLUMN IF NOT EXISTS Fare DECIMAL(10,2) NULL;
 
 -- Column 3 (index 2) must be APIPath: TagDetailsController reads Rows[0][2] of "select *".
 CREATE TABLE IF NOT EXISTS fastagapiconfig (
@@ -140,11 +146,24 @@ INSERT IGNORE INTO msettings (SettingName, DefaultValue1, Description) VALUES
 
 DELIMITER //
 
--- Handheld transaction (GetHHTransaction and CashTransaction). The two callers share no parameter
--- name, and MySql.Data refuses a declared one that is missing, so it records a manual row only.
-CREATE OR REPLACE PROCEDURE USP_HH_Transaction_IU()
+-- Handheld tag transaction (GetHHTransaction): a manual row with the tag in CardID.
+CREATE OR REPLACE PROCEDURE USP_HH_Transaction_IU(IN _PlazaLaneTransactionNumber BIGINT,
+  IN _OperationCollectionNumber BIGINT, IN _ReceiptNumber BIGINT, IN _TagID VARCHAR(64), IN _TagClassID INT,
+  IN _LaneID INT, IN _LaneDirectionID INT)
 BEGIN
-  INSERT INTO lanetransactions (TDateTime, IsManual) VALUES (NOW(), 1);
+  INSERT INTO lanetransactions (PlazaLaneTransactionNumber, OperationCollectionNumber, ReceiptNumber, CardID,
+    ClassID, LaneID, LaneDirectionID, TDateTime, IsManual)
+  VALUES (_PlazaLaneTransactionNumber, _OperationCollectionNumber, _ReceiptNumber, _TagID, _TagClassID, _LaneID,
+    _LaneDirectionID, NOW(), 1);
+END //
+
+-- Handheld cash transaction (CashTransaction): a manual row; TransactionNumber 0 makes a new number.
+CREATE OR REPLACE PROCEDURE USP_HH_CashTransaction_IU(IN LaneID INT, IN ClassID INT, IN MOP VARCHAR(10),
+  IN PlateNumber VARCHAR(20), IN ReceiptNumber BIGINT, IN Fare DECIMAL(10,2), IN TransactionNumber BIGINT)
+BEGIN
+  INSERT INTO lanetransactions (LaneTransactionNumber, LaneID, ClassID, MOP, VehicleNumber, ReceiptNumber, Fare,
+    TDateTime, IsManual)
+  VALUES (NULLIF(TransactionNumber, 0), LaneID, ClassID, MOP, PlateNumber, ReceiptNumber, Fare, NOW(), 1);
 END //
 
 -- Manual transactions of the previous day and of today for a plaza (rows without a plaza count
