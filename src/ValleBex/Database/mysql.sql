@@ -50,6 +50,7 @@ CREATE TABLE IF NOT EXISTS lanetransactions (
   KEY (VehicleNumber, TDateTime),
   KEY (TDateTime)
 );
+
 -- Values of the handheld transactions (USP_HH_Transaction_IU, USP_HH_CashTransaction_IU); added
 -- this way so that a database made before them gets them too.
 ALTER TABLE lanetransactions ADD COLUMN IF NOT EXISTS PlazaLaneTransactionNumber BIGINT NULL,
