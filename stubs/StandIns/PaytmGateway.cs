@@ -1,4 +1,4 @@
-// Stand-in for the Paytm payment gateway (QR creation, order status, refund, refund status): not the real service.
+// Stand-in for the Paytm payment gateway (QR creation, order status, refund, refund status, link creation at POST /paytm/link/create): not the real service.
 // Requests are {"body":{...},"head":{"signature":...}} as PayTm.cs sends them; answers are {"head":{...},"body":{...}}.
 // Every order is pending until POST /paytm/mark-paid (plain-text order id) marks it paid.
 using System.Collections.Concurrent;
@@ -13,6 +13,7 @@ namespace StandIns
         // QR amount by order, transaction id by paid order, kept refunds by "order|refId".
         static readonly ConcurrentDictionary<string, string> amounts = new(), paid = new();
         static readonly ConcurrentDictionary<string, JsonObject> refunds = new();
+        static long links;
 
         static async Task<JsonObject> Body(HttpRequest r) =>
             JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())?["body"] as JsonObject ?? new JsonObject();
@@ -43,6 +44,21 @@ namespace StandIns
                     ["qrCodeId"] = "QR_" + order,
                     ["qrData"] = qrData,
                     ["image"] = Convert.ToBase64String(PngByteQRCodeHelper.GetQRCode(qrData, QRCodeGenerator.ECCLevel.M, 4))
+                });
+            });
+
+            app.MapPost("/paytm/link/create", async (HttpRequest r) =>
+            {
+                var b = await Body(r);
+                if (string.IsNullOrEmpty(b["linkName"]?.ToString()))
+                    return Answer(new JsonObject { ["resultInfo"] = Info("FAILURE", "400", "Link name is missing") });
+                long id = 100000 + Interlocked.Increment(ref links);
+                return Answer(new JsonObject
+                {
+                    ["resultInfo"] = Info("SUCCESS", "200", "Payment link is created"),
+                    ["linkId"] = id, ["linkName"] = b["linkName"]?.ToString(),
+                    ["linkDescription"] = b["linkDescription"]?.ToString(), ["linkType"] = b["linkType"]?.ToString(),
+                    ["shortUrl"] = $"http://{r.Host}/paytm/link/{id}"
                 });
             });
 

@@ -1,7 +1,8 @@
--- Points the Paytm gateway calls of PayTm.cs (fastagapiconfig APIID 1-4, MerchantID 1) at the stand-in on 127.0.0.1:5090.
+-- Points the Paytm gateway calls of PayTm.cs (fastagapiconfig APIID 1-5, MerchantID 1) at the stand-in on 127.0.0.1:5090.
 INSERT INTO fastagapiconfig (APIID, APIPath, APIName, MerchantID, Active) VALUES
   (1, 'http://127.0.0.1:5090/paytm/qr/create', 'Paytm QR create', 1, 1),
   (2, 'http://127.0.0.1:5090/paytm/order/status', 'Paytm order status', 1, 1),
   (3, 'http://127.0.0.1:5090/paytm/refund/apply', 'Paytm refund', 1, 1),
-  (4, 'http://127.0.0.1:5090/paytm/refund/status', 'Paytm refund status', 1, 1)
+  (4, 'http://127.0.0.1:5090/paytm/refund/status', 'Paytm refund status', 1, 1),
+  (5, 'http://127.0.0.1:5090/paytm/link/create', 'Paytm link create', 1, 1)
 ON DUPLICATE KEY UPDATE APIPath = VALUES(APIPath), APIName = VALUES(APIName), Active = 1;

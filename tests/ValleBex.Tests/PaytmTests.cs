@@ -6,19 +6,19 @@ using Xunit;
 
 namespace ValleBex.Tests
 {
-    /// <summary>Paytm jobs 45-52 against the gateway stand-in (fastagapiconfig APIID 1-4, MerchantID 1, pointed at it per test).</summary>
+    /// <summary>Paytm jobs 45-52 against the gateway stand-in (fastagapiconfig APIID 1-5, MerchantID 1, pointed at it per test).</summary>
     [Collection("service")]
     public class PaytmTests : IDisposable
     {
         private readonly ServiceFixture service;
         private readonly List<object[]> saved = new();
-        private static readonly string[] routes = { "qr/create", "order/status", "refund/apply", "refund/status" };
+        private static readonly string[] routes = { "qr/create", "order/status", "refund/apply", "refund/status", "link/create" };
 
         public PaytmTests(ServiceFixture service)
         {
             this.service = service;
             using (var c = Open())
-            using (var r = new MySqlCommand("SELECT APIID, APIPath, APIName, Active FROM fastagapiconfig WHERE APIID IN (1,2,3,4) AND MerchantID=1", c).ExecuteReader())
+            using (var r = new MySqlCommand("SELECT APIID, APIPath, APIName, Active FROM fastagapiconfig WHERE APIID IN (1,2,3,4,5) AND MerchantID=1", c).ExecuteReader())
                 while (r.Read()) { var row = new object[4]; r.GetValues(row); saved.Add(row); }
             Point(service.StandIns + "/paytm/");
         }
@@ -26,7 +26,7 @@ namespace ValleBex.Tests
         public void Dispose()
         {
             using var c = Open();
-            new MySqlCommand("DELETE FROM fastagapiconfig WHERE APIID IN (1,2,3,4) AND MerchantID=1", c).ExecuteNonQuery();
+            new MySqlCommand("DELETE FROM fastagapiconfig WHERE APIID IN (1,2,3,4,5) AND MerchantID=1", c).ExecuteNonQuery();
             foreach (var row in saved) Insert(c, row[0], row[1], row[2], row[3]);
         }
 
@@ -43,8 +43,8 @@ namespace ValleBex.Tests
         private static void Point(string baseUrl)
         {
             using var c = Open();
-            new MySqlCommand("DELETE FROM fastagapiconfig WHERE APIID IN (1,2,3,4) AND MerchantID=1", c).ExecuteNonQuery();
-            for (int i = 0; i < 4; i++) Insert(c, i + 1, baseUrl + routes[i], "paytm test", 1);
+            new MySqlCommand("DELETE FROM fastagapiconfig WHERE APIID IN (1,2,3,4,5) AND MerchantID=1", c).ExecuteNonQuery();
+            for (int i = 0; i < routes.Length; i++) Insert(c, i + 1, baseUrl + routes[i], "paytm test", 1);
         }
 
         private static string NewOrder() => "T7" + Guid.NewGuid().ToString("N").Substring(0, 12);
@@ -135,6 +135,16 @@ namespace ValleBex.Tests
         }
 
         [Fact]
+        public async Task LinkPaytm_answers_the_link_the_gateway_created()
+        {
+            var (status, answer, body) = await Call("/Paytm/link-paytm", new { });
+            Assert.Equal(200, status);
+            Assert.Equal("Webhook link successfully", answer.GetProperty("message").GetString());
+            Assert.Equal("SUCCESS", body.GetProperty("resultInfo").GetProperty("resultStatus").GetString());
+            Assert.Equal("Test", body.GetProperty("linkName").GetString());
+        }
+
+        [Fact]
         public async Task PaymentStatus_form_post_is_echoed_and_logged()
         {
             string order = NewOrder();
@@ -180,6 +190,9 @@ namespace ValleBex.Tests
             var (status, answer, _) = await Call("/Paytm/check-transaction-status", new { OrderId = order, Amount = "10", LaneId = "3" });
             Assert.Equal(400, status);
             Assert.Equal("FAILED", answer.GetProperty("status").GetString());
+            (status, answer, _) = await Call("/Paytm/link-paytm", new { });
+            Assert.Equal(400, status);
+            Assert.Equal("Webhook link failed", answer.GetProperty("message").GetString());
         }
     }
 }

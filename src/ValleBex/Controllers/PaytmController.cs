@@ -270,7 +270,7 @@ namespace ValleBex.Controllers
                 var requestBody = new Dictionary<string, Dictionary<string, string>> { { "body", body }, { "head", head } };
                 string post_data = Newtonsoft.Json.JsonConvert.SerializeObject(requestBody);
 
-                string url = "https://securegw-stage.paytm.in/link/create";
+                string url = SqlLiteDB.MySqlHelper.GetDataTableByQuery("Select APIPath from fastagapiconfig where APIID In (5) and MerchantID=1 and Active=1;").Rows[0][0].ToString();
                 WebRequest webRequest = WebRequest.Create(url);    //creating the webrequest
                 HttpWebRequest request = (HttpWebRequest)webRequest;
                 request.Method = "POST";
