@@ -1,5 +1,6 @@
-// Stand-in for the Paytm payment gateway (QR creation, order status, refund, refund status, link creation at POST /paytm/link/create): not the real service.
-// Requests are {"body":{...},"head":{"signature":...}} as PayTm.cs sends them; answers are {"head":{...},"body":{...}}.
+// Stand-in for the Paytm payment gateway (QR creation, order status, refund, refund status,
+// link creation at POST /paytm/link/create): not the real service.
+// Requests are {"body":{...},"head":{"signature":...}} as PayTm.cs and PaytmController send them; answers are {"head":{...},"body":{...}}.
 // Every order is pending until POST /paytm/mark-paid (plain-text order id) marks it paid.
 using System.Collections.Concurrent;
 using System.Globalization;

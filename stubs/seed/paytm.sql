@@ -1,4 +1,4 @@
--- Points the Paytm gateway calls of PayTm.cs (fastagapiconfig APIID 1-5, MerchantID 1) at the stand-in on 127.0.0.1:5090.
+-- Points the Paytm gateway calls (fastagapiconfig APIID 1-5, MerchantID 1: 1-4 from PayTm.cs, 5 from PaytmController.LinkPaytm) at the stand-in on 127.0.0.1:5090.
 INSERT INTO fastagapiconfig (APIID, APIPath, APIName, MerchantID, Active) VALUES
   (1, 'http://127.0.0.1:5090/paytm/qr/create', 'Paytm QR create', 1, 1),
   (2, 'http://127.0.0.1:5090/paytm/order/status', 'Paytm order status', 1, 1),
