@@ -30,7 +30,7 @@ namespace Rallelor.DataShare.Service.Helper
             {
                 Common.WriteErrorLog("GenrateKey(), Going to get Rallelor Private Key Path from DB.", "PendingTrxn");
                 GetPrivateKeyPath();
-                aes256Key = AES256Encryption.Generate256BitHexKey();
+                string newKey = AES256Encryption.Generate256BitHexKey();
 
                 string CertificatePath = Config.MSICertificatePath;
 
@@ -40,10 +40,11 @@ namespace Rallelor.DataShare.Service.Helper
                 X509Certificate2 x509 = col[0];
                 using (RSA rsa = (RSA)x509.PublicKey.Key)
                 {
-                    byte[] originalData = Encoding.Default.GetBytes(aes256Key);
+                    byte[] originalData = Encoding.Default.GetBytes(newKey);
                     byte[] encryptedData = rsa.Encrypt(
                     originalData, RSAEncryptionPadding.OaepSHA1);
                     secureKey = Convert.ToBase64String(encryptedData);
+                    aes256Key = newKey;
                     Common.WriteErrorLog("Secure key Generated successfully. Secure key(" + secureKey + ")", "PendingTrxn");
 
                 }
