@@ -178,6 +178,16 @@ namespace ValleBex.Tests
         }
 
         [Fact]
+        public void XmlHelper_makes_one_serializer_for_a_root_override_and_reuses_it()
+        {
+            var request = new ValleBex.UPI.PlazaReqChktxnStatus();
+            Assert.Contains("<PlazaReqStatus ", ValleBex.UPI.XmlHelper.Serialize(request, "PlazaReqStatus"));
+            int made = AppDomain.CurrentDomain.GetAssemblies().Count(a => a.IsDynamic);
+            ValleBex.UPI.XmlHelper.Serialize(request, "PlazaReqStatus");
+            Assert.Equal(made, AppDomain.CurrentDomain.GetAssemblies().Count(a => a.IsDynamic));
+        }
+
+        [Fact]
         public async Task Empty_webhook_bodies_are_refused_by_Airtel_and_ICICI_and_ignored_by_JIO_and_YES()
         {
             foreach (string api in new[] { "AirtelUPI", "ICICIUPI" })

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using System;
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.IO;
 using System.Security.Cryptography;
@@ -261,11 +262,14 @@ namespace ValleBex.UPI
 
     public static class XmlHelper
     {
+        // A serializer made with a root override is not cached by XmlSerializer itself, so keep one per (type, root).
+        private static readonly ConcurrentDictionary<(Type, string), XmlSerializer> RootSerializers = new ConcurrentDictionary<(Type, string), XmlSerializer>();
+
         public static string Serialize<T>(T obj, string rootOverride = null)
         {
             var serializer = string.IsNullOrWhiteSpace(rootOverride)
                 ? new XmlSerializer(typeof(T))
-                : new XmlSerializer(typeof(T), new XmlRootAttribute(rootOverride));
+                : RootSerializers.GetOrAdd((typeof(T), rootOverride), key => new XmlSerializer(key.Item1, new XmlRootAttribute(key.Item2)));
 
             using (var sw = new StringWriter())
             {
