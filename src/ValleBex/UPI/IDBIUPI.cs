@@ -93,6 +93,8 @@ namespace ValleBex.UPI
 
                 }
 
+                if (string.IsNullOrEmpty(outresult))
+                    return BadRequest();
                 return Ok(outresult);
 
             }

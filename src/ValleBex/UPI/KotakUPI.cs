@@ -259,6 +259,8 @@ namespace ValleBex.UPI
                 // 3 Send POST request
                 var response = await ApiClient.ApiClient.PostJsonAsync(bankUrl, jsonData , "");
                 TransactionLogger.LogToTextFile(null, " KOTAK  QR RESPONSE  : " + JsonConvert.SerializeObject(response));
+                if (response.Data == null)
+                    return BadRequest();
                 return Ok(response.Data);
             }
             catch (Exception ex)
