@@ -20,7 +20,7 @@ namespace ValleBex.Controllers
                 if (PassList.lstIssuePassData.Count().Equals(0))
                 {
                     var iSqlLdb = new SqlLiteLogic();
-                    PassList.lstIssuePassData = iSqlLdb.GetAllBarcodeDetails();
+                    lock (PassList.LockObject) PassList.lstIssuePassData = iSqlLdb.GetAllBarcodeDetails();
                 }
 
                 if (!String.IsNullOrEmpty(id))
@@ -29,7 +29,7 @@ namespace ValleBex.Controllers
                     // only those not yet synced to plaza P.
                     bool all = id.Contains(',') && !id.StartsWith("0,");
                     id = id.Split(',').Last();
-                    passDatas = PassList.lstIssuePassData.Where(p =>
+                    lock (PassList.LockObject) passDatas = PassList.lstIssuePassData.Where(p =>
                     (p.SychPlazaID != null) && (all || p.SychPlazaID.Split(',').Contains(id) == false)).ToList();
 
                     if (passDatas.Count() > 0)
@@ -38,7 +38,7 @@ namespace ValleBex.Controllers
                                   join y in passDatas
                                   on x.BarcodeData equals y.BarcodeData
                                   select new { x, y };
-                        foreach (var s in scd)
+                        lock (PassList.LockObject) foreach (var s in scd)
                         {
                             if (s.x.SychPlazaID.Split(',', StringSplitOptions.None).Contains(id)==false)
                             {

@@ -18,7 +18,7 @@ namespace ValleBex.Controllers
             
             try
             {
-                passDatas_ = PassList.lstValidatedPassDataFilled.ToList();
+                lock (PassList.LockObject) passDatas_ = PassList.lstValidatedPassDataFilled.ToList();
             }
             catch (Exception Ex) { }
             

@@ -21,12 +21,12 @@ namespace ValleBex.Controllers
                 {
                     if (!da[0].Equals("0"))
                     {
-                        passDatas = PassList.lstValidatedPassData.Where(p =>
+                        lock (PassList.LockObject) passDatas = PassList.lstValidatedPassData.Where(p =>
                        !p.PlazaID.ToString().Equals(da[1])).ToList();
                     }
                     else
                     {
-                        passDatas = PassList.lstValidatedPassData.Where(p =>
+                        lock (PassList.LockObject) passDatas = PassList.lstValidatedPassData.Where(p =>
                        !("," + p.SychPlazaID).Contains("," + da[1] + ",")).ToList();
                     }
 
@@ -34,7 +34,7 @@ namespace ValleBex.Controllers
                     {
                         var scd = from x in PassList.lstValidatedPassData join y in passDatas
                                   on x.BarcodeData equals y.BarcodeData select new { x, y };
-                        foreach (var s in scd)
+                        lock (PassList.LockObject) foreach (var s in scd)
                         {
                             s.x.SychPlazaID += String.Format("{0},", da[1]);
                         }

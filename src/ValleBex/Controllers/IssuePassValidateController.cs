@@ -32,7 +32,7 @@ namespace ValleBex.Controllers {
             try {
                 // The raw body is compared without trimming, so a trailing newline or space finds
                 // no pass.
-                PassData PD = PassList.lstIssuePassData.FirstOrDefault(p => p.BarcodeData == id);
+                PassData PD; lock (PassList.LockObject) PD = PassList.lstIssuePassData.FirstOrDefault(p => p.BarcodeData == id);
                 if (PD != null) {
                     if (PD.ValidateType.Equals(1)) {   // UPI lane                
                         if (PD.FinalOut.Equals(0)) {
@@ -86,7 +86,7 @@ namespace ValleBex.Controllers {
         private IActionResult GetIssueRJInValidated(String id) {
             string ret = "0";
             try {
-                PassData PD = PassList.lstIssuePassData.FirstOrDefault(p => p.BarcodeData == id);
+                PassData PD; lock (PassList.LockObject) PD = PassList.lstIssuePassData.FirstOrDefault(p => p.BarcodeData == id);
                 if (PD != null) {
                     if (PD.ValidateType.Equals(2)) {  // RETURN                        
                         if (PD.FinalOut.Equals(0)) {

@@ -54,7 +54,7 @@ namespace ValleBex.Controllers {
                     // With ExpiredBarcodeDeleteTime 24 at 10:00, passes valid only until before
                     // 10:00 the previous day are removed.
                     DateTime dt = DateTime.Now.AddHours(-gBaseDta.ExpiredBarcodeDeleteTime);
-                    int n = PassList.lstIssuePassData.RemoveAll(p => Convert.ToDateTime(p.dtValidity) < dt);
+                    int n; lock (PassList.LockObject) n = PassList.lstIssuePassData.RemoveAll(p => Convert.ToDateTime(p.dtValidity) < dt);
                     if (n > 0) {
                         // Delete from sqlite DB also 
                         SqlLiteLogic.DeleteExpiredBarcode();
@@ -64,7 +64,7 @@ namespace ValleBex.Controllers {
                 }
                 else if (IsOnce) {
                     SqlLiteLogic DS = new SqlLiteLogic();
-                    PassList.lstIssuePassData = DS.GetAllBarcodeDetails(); 
+                    lock (PassList.LockObject) PassList.lstIssuePassData = DS.GetAllBarcodeDetails();
                     IsOnce = false;
                 }
 
@@ -205,18 +205,18 @@ namespace ValleBex.Controllers {
                     lstPD = GetOtherIssuePass();
 
                     foreach (PassData PD in lstPD) {
-                        int r = PassList.lstIssuePassData.Where(a => a.BarcodeData == PD.BarcodeData).Count();
+                        int r; lock (PassList.LockObject) r = PassList.lstIssuePassData.Where(a => a.BarcodeData == PD.BarcodeData).Count();
                         if(r == 0) {
                             // New barcodes go into memory and SQLite with the insert flag true;
                             // known ones are updated with false.
-                            PassList.lstIssuePassData.Add(PD);                            
+                            lock (PassList.LockObject) PassList.lstIssuePassData.Add(PD);
                             SqlLiteLogic DS = new SqlLiteLogic();                    
                             bool res = DS.SaveBarcodeDetails(PD,true);
                         }
                         else {
                             // ToList forces the lazy Select to run; without it no field would be
                             // copied.
-                            PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(PD.BarcodeData)).Select(u => { //Update 
+                            lock (PassList.LockObject) PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(PD.BarcodeData)).Select(u => { //Update 
                                 u.SychPlazaID = PD.SychPlazaID;
                                 u.FisrtOut = PD.FisrtOut;
                                 u.SecondIn = PD.SecondIn;

@@ -52,7 +52,7 @@ namespace ValleBex.Controllers
             {
                 string _value = "";
 
-                PassData _passDetails = PassList.lstIssuePassData.LastOrDefault(p => p.BarcodeData == id);
+                PassData _passDetails; lock (PassList.LockObject) _passDetails = PassList.lstIssuePassData.LastOrDefault(p => p.BarcodeData == id);
                 Common.WriteEventLog("Request Pass ID " + id, "IssuePassDetails");
 
                 if (_passDetails == null)
@@ -98,7 +98,7 @@ namespace ValleBex.Controllers
             string returnstatus = "0";
             try
             {
-                PassData _passDetails = PassList.lstIssuePassData.FirstOrDefault(p => p.PlateNumber.ToUpper() == id.ToUpper() && p.FinalOut.Equals(0));
+                PassData _passDetails; lock (PassList.LockObject) _passDetails = PassList.lstIssuePassData.FirstOrDefault(p => p.PlateNumber.ToUpper() == id.ToUpper() && p.FinalOut.Equals(0));
 
                 if (_passDetails == null)
                 {
@@ -167,10 +167,10 @@ namespace ValleBex.Controllers
                             pd.FinalOut = Convert.ToInt32(pars[3]);
                             pd.SychPlazaID = "";
 
-                            var _passDetails = PassList.lstIssuePassData.FirstOrDefault(p => p.BarcodeData == pd.BarcodeData);
+                            PassData _passDetails; lock (PassList.LockObject) _passDetails = PassList.lstIssuePassData.FirstOrDefault(p => p.BarcodeData == pd.BarcodeData);
                             if(_passDetails != null)
                             {
-                                PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(pd.BarcodeData)).Select(u => { u.FisrtOut = pd.FisrtOut; u.SecondIn = pd.SecondIn; u.FinalOut = pd.FinalOut; u.SychPlazaID = pd.SychPlazaID; return u; }).ToList();
+                                lock (PassList.LockObject) PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(pd.BarcodeData)).Select(u => { u.FisrtOut = pd.FisrtOut; u.SecondIn = pd.SecondIn; u.FinalOut = pd.FinalOut; u.SychPlazaID = pd.SychPlazaID; return u; }).ToList();
                                 returnStatus = "1";
                                 var _issue = new SqlLiteLogic();
                                 var ret = _issue.SaveBarcodeDetails(pd,false);
@@ -185,7 +185,7 @@ namespace ValleBex.Controllers
                                 pd.SychPlazaID = "";
                                 pd.PlateNumber = "";
 
-                                PassList.lstIssuePassData.Add(pd);
+                                lock (PassList.LockObject) PassList.lstIssuePassData.Add(pd);
                                 returnStatus = "1";
 
                                 var _issue = new SqlLiteLogic();
@@ -250,7 +250,7 @@ namespace ValleBex.Controllers
                                 pd.SecondIn = 0;
                                 pd.FinalOut = 0;
 
-                                PassList.lstIssuePassData.Add(pd);
+                                lock (PassList.LockObject) PassList.lstIssuePassData.Add(pd);
 
                                 returnstatus = "1";
 
@@ -289,24 +289,25 @@ namespace ValleBex.Controllers
 
                         if (!IsGoodSent) // the central did not answer: kept to send again
                         {
-                            var _resultPass = PassList.lstIssuePassDataFailled.FirstOrDefault(p => p.Equals(id));
+                            string _resultPass; lock (PassList.LockObject) _resultPass = PassList.lstIssuePassDataFailled.FirstOrDefault(p => p.Equals(id));
 
                             if (_resultPass == null)
                             {
-                                PassList.lstIssuePassDataFailled.Add(id);
+                                lock (PassList.LockObject) PassList.lstIssuePassDataFailled.Add(id);
                             }
                         }
                         else
                         {
                             if (PassList.lstIssuePassDataFailled.Count() > 0)
                             {
-                                foreach (var item in PassList.lstIssuePassDataFailled.ToList())
+                                List<string> kept; lock (PassList.LockObject) kept = PassList.lstIssuePassDataFailled.ToList();
+                                foreach (var item in kept)
                                 {
                                     returnCentralstatus = PostDataToCentral(ApiPath, item, out IsGoodSent);
                                     returnCentralstatus = Regex.Replace(returnCentralstatus, "[^0-9a-zA-Z/._]", string.Empty);
                                     if (IsGoodSent) // taken or refused by the central
                                     {
-                                        PassList.lstIssuePassDataFailled.Remove(item);
+                                        lock (PassList.LockObject) PassList.lstIssuePassDataFailled.Remove(item);
                                     }
                                 }
                             }
@@ -343,23 +344,24 @@ namespace ValleBex.Controllers
 
                 if (returnCentralstatus.Equals("0"))
                 {
-                    var _resultValid = PassList.lstValidatedPassDataFilled.FirstOrDefault(p => p.Equals(id));
+                    string _resultValid; lock (PassList.LockObject) _resultValid = PassList.lstValidatedPassDataFilled.FirstOrDefault(p => p.Equals(id));
 
                     if (_resultValid == null)
                     {
-                        PassList.lstValidatedPassDataFilled.Add(id);
+                        lock (PassList.LockObject) PassList.lstValidatedPassDataFilled.Add(id);
                     }
                 }
 
                 if (PassList.lstValidatedPassDataFilled.Count() > 0)
                 {
-                    foreach(var item in PassList.lstValidatedPassDataFilled.ToList())
+                    List<string> kept; lock (PassList.LockObject) kept = PassList.lstValidatedPassDataFilled.ToList();
+                    foreach(var item in kept)
                     {
                         returnCentralstatus = PostDataToCentral(ApiPath, item, out IsGoodSent);
                         returnCentralstatus = Regex.Replace(returnCentralstatus, "[^0-9a-zA-Z/._]", string.Empty);
                         if (IsGoodSent && returnCentralstatus.Equals("1"))
                         {
-                            PassList.lstValidatedPassDataFilled.Remove(item);
+                            lock (PassList.LockObject) PassList.lstValidatedPassDataFilled.Remove(item);
                         }
                     }
                 }

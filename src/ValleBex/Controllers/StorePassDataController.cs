@@ -45,12 +45,12 @@ namespace ValleBex.Controllers
                         pd.SecondIn = 0;
                         pd.FinalOut = 0;
 
-                        PassData? result = (from p in PassList.lstIssuePassData
+                        PassData? result; lock (PassList.LockObject) result = (from p in PassList.lstIssuePassData
                                             where p.BarcodeData.Equals(pd.BarcodeData)
                                             select p).FirstOrDefault();
                         if (result == null)
                         {
-                            PassList.lstIssuePassData.Add(pd);
+                            lock (PassList.LockObject) PassList.lstIssuePassData.Add(pd);
                             myBody = "1";
                             SqlLiteLogic obj = new SqlLiteLogic();
                             bool isSaved = obj.SaveBarcodeDetails(pd);
@@ -82,12 +82,12 @@ namespace ValleBex.Controllers
                 {
                     foreach (var objPass in jsonParam)
                     {
-                        PassData? result = (from p in PassList.lstIssuePassData
+                        PassData? result; lock (PassList.LockObject) result = (from p in PassList.lstIssuePassData
                                             where p.BarcodeData.Equals(objPass.BarcodeData)
                                             select p).FirstOrDefault();
                         if (result == null || result.FinalOut.Equals(1))
                         {
-                            PassList.lstIssuePassData.Add(objPass);
+                            lock (PassList.LockObject) PassList.lstIssuePassData.Add(objPass);
                             myBody = "1";
                             SqlLiteLogic obj = new SqlLiteLogic();
                             bool isSaved = obj.SaveBarcodeDetails(objPass);
@@ -131,12 +131,12 @@ namespace ValleBex.Controllers
                         pd.FinalOut = Convert.ToInt32(list[3]);
                         pd.SychPlazaID = "";
 
-                        PassData? result = (from p in PassList.lstIssuePassData
+                        PassData? result; lock (PassList.LockObject) result = (from p in PassList.lstIssuePassData
                                             where p.BarcodeData.Equals(pd.BarcodeData)
                                             select p).FirstOrDefault();
                         if (result != null)
                         {
-                            PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(pd.BarcodeData)).Select(
+                            lock (PassList.LockObject) PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(pd.BarcodeData)).Select(
                                     u =>
                                     {
                                         u.FisrtOut = pd.FisrtOut;
@@ -186,12 +186,12 @@ namespace ValleBex.Controllers
                         pd.FinalOut = Convert.ToInt32(list[3]);
                         pd.SychPlazaID = "";
 
-                        PassData? result = (from p in PassList.lstIssuePassData
+                        PassData? result; lock (PassList.LockObject) result = (from p in PassList.lstIssuePassData
                                             where p.BarcodeData.Equals(pd.BarcodeData)
                                             select p).FirstOrDefault();
                         if (result != null)
                         {
-                            PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(pd.BarcodeData)).Select(
+                            lock (PassList.LockObject) PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(pd.BarcodeData)).Select(
                                     u =>
                                     {
                                         u.FisrtOut = pd.FisrtOut;

@@ -4,11 +4,12 @@ using Newtonsoft.Json;
 namespace ValleBex.SqlLiteDB
 {
     /// <summary>
-    /// Process-wide lists with no locking here, so concurrent callers must coordinate their own
-    /// access.
+    /// Process-wide lists shared by all requests. The pass lists and the two retry lists are
+    /// searched, copied and changed only under LockObject.
     /// </summary>
     public static class PassList
     {
+        public static readonly object LockObject = new object();
         public static List<PassData> lstValidatedPassData = new List<PassData>();
         public static List<PassData> lstIssuePassData = new List<PassData>();
 
@@ -25,8 +26,11 @@ namespace ValleBex.SqlLiteDB
         {
             PassData copy = JsonConvert.DeserializeObject<PassData>(JsonConvert.SerializeObject(pd));
             copy.SychPlazaID = "";
-            lstValidatedPassData.RemoveAll(p => p.BarcodeData == copy.BarcodeData);
-            lstValidatedPassData.Add(copy);
+            lock (LockObject)
+            {
+                lstValidatedPassData.RemoveAll(p => p.BarcodeData == copy.BarcodeData);
+                lstValidatedPassData.Add(copy);
+            }
         }
     }
 }
