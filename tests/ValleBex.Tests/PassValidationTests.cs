@@ -214,9 +214,10 @@ namespace ValleBex.Tests
         }
 
         [Fact]
-        public async Task Batch_writer_stores_queued_passes()
+        public async Task Batch_writer_stores_queued_passes_beside_one_already_stored()
         {
             var passes = Enumerable.Range(0, 11).Select(i => NewPass(U(), 1)).ToList();
+            new SqlLiteLogic().SaveBarcodeDetails(passes[0]); // its row fails in the batch; the others are kept
             var writer = new SqlliteThreading();
             passes.ForEach(writer.ContinousDataAdd);
             for (int i = 0; i < 60 && Row(passes[10].BarcodeData) == null; i++) await Task.Delay(500); // the loop wakes every 20 s

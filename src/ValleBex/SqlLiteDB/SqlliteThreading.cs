@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Microsoft.EntityFrameworkCore;
 
 namespace ValleBex.SqlLiteDB
 {
@@ -53,16 +54,18 @@ namespace ValleBex.SqlLiteDB
                                     try
                                     {
                                         objDB.tblBarcodeDetails.Add(passData);
+                                        objDB.SaveChanges();
                                     }
                                     catch (Exception exp)
                                     {
+                                        objDB.Entry(passData).State = EntityState.Detached;
                                         Common.WriteErrorLog($"Failed to add data: {passData.BarcodeData}. Error: {exp}", "SqlLiteDB");
                                     }
                                 }
 
-                                // One SaveChanges for the whole batch. If it fails, for example on
-                                // a duplicate BarcodeData, the entire batch is logged and
-                                // discarded, never re-queued.
+                                // Each row is saved on its own: a row that fails, for example on a
+                                // duplicate BarcodeData, is logged and dropped (never re-queued)
+                                // and the other rows are kept, so this leaves nothing to write.
                                 objDB.SaveChangesAsync().GetAwaiter().GetResult();
                             }
                         }
