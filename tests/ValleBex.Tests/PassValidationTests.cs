@@ -281,6 +281,30 @@ namespace ValleBex.Tests
             }
         }
 
+        [Fact]
+        public async Task Plaza_does_not_resend_kept_validations_to_a_central_that_did_not_answer()
+        {
+            var down = new TcpListener(IPAddress.Loopback, 0); // takes each connection and closes it unanswered
+            down.Start();
+            int posts = 0;
+            _ = Task.Run(async () => { while (true) { using var s = await down.AcceptSocketAsync(); Interlocked.Increment(ref posts); } });
+            var saved = (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp);
+            string body = U() + ",1,0,1";
+            try
+            {
+                (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp) = ("2", $"http://127.0.0.1:{((IPEndPoint)down.LocalEndpoint).Port}/", true);
+                await service.Post("/AddValidatedPassDetails", body);
+                Assert.Contains(body, PassList.lstValidatedPassDataFilled);
+                Assert.Equal(1, posts);
+            }
+            finally
+            {
+                (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp) = saved;
+                PassList.lstValidatedPassDataFilled.Remove(body);
+                down.Stop();
+            }
+        }
+
         private static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

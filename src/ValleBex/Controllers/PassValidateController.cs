@@ -303,8 +303,8 @@ namespace ValleBex.Controllers
                                 List<string> kept; lock (PassList.LockObject) kept = PassList.lstIssuePassDataFailled.ToList();
                                 foreach (var item in kept)
                                 {
-                                    returnCentralstatus = PostDataToCentral(ApiPath, item, out IsGoodSent);
-                                    returnCentralstatus = Regex.Replace(returnCentralstatus, "[^0-9a-zA-Z/._]", string.Empty);
+                                    string keptstatus = PostDataToCentral(ApiPath, item, out IsGoodSent); // the answer stays the current pass's
+                                    keptstatus = Regex.Replace(keptstatus, "[^0-9a-zA-Z/._]", string.Empty);
                                     if (IsGoodSent) // taken or refused by the central
                                     {
                                         lock (PassList.LockObject) PassList.lstIssuePassDataFailled.Remove(item);
@@ -352,7 +352,7 @@ namespace ValleBex.Controllers
                     }
                 }
 
-                if (PassList.lstValidatedPassDataFilled.Count() > 0)
+                if (IsGoodSent && PassList.lstValidatedPassDataFilled.Count() > 0) // the central answered: kept ones are sent again
                 {
                     List<string> kept; lock (PassList.LockObject) kept = PassList.lstValidatedPassDataFilled.ToList();
                     foreach(var item in kept)
