@@ -134,6 +134,17 @@ namespace ValleBex.Tests
         }
 
         [Fact]
+        public async Task StoreValidatedPassList_updates_every_pass_of_the_list()
+        {
+            string a = U(), b = U();
+            await Issue(a, 2); await Issue(b, 2);
+            Assert.Equal("1", await Body("/StoreValidatedPassList", $"{a},1,0,0,{b},1,1,1"));
+            Assert.Equal("1,1,1", Row(b));
+            Assert.Equal("0", await Body("/StoreValidatedPassList", $"{a},1,1,0,{U()},1,1,1")); // one pass unknown
+            Assert.Equal("1,1,0", Row(a));
+        }
+
+        [Fact]
         public async Task GetValidatedPassDetails_answers_valid_expired_or_none()
         {
             string bc = U();

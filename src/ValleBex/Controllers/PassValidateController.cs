@@ -234,7 +234,7 @@ namespace ValleBex.Controllers
                         if (id.Trim().Length > 15)
                         {
                             var pars = id.Split(',');
-                            if(pars.Length > 3)
+                            if(pars.Length > 5)
                             {
                                 PassData pd = new PassData();
 

@@ -30,7 +30,7 @@ namespace ValleBex.Controllers
                 if (reqParam.Trim().Length > 15)
                 {
                     string[] list = reqParam.Split(',');
-                    if (list.Length > 3)
+                    if (list.Length > 5)
                     {
                         PassData pd = new PassData();
                         pd.PlazaID = Convert.ToInt32(list[0]);
@@ -76,6 +76,7 @@ namespace ValleBex.Controllers
         public async Task<string> StoreIssuePassList([FromBody] List<PassData> jsonParam)
         {
             string myBody = "0";
+            bool isSaved = true; // false from the first pass not saved, so the answer keeps "1/0"
             try
             {
                 if (jsonParam != null && jsonParam.Count > 0)
@@ -90,12 +91,12 @@ namespace ValleBex.Controllers
                             lock (PassList.LockObject) PassList.lstIssuePassData.Add(objPass);
                             myBody = "1";
                             SqlLiteLogic obj = new SqlLiteLogic();
-                            bool isSaved = obj.SaveBarcodeDetails(objPass);
+                            isSaved = obj.SaveBarcodeDetails(objPass) && isSaved;
                             myBody = myBody + "/" + ((isSaved) ? '1' : '0');
                         }
                         else if (result != null)
                         {
-                            myBody = "1/1";
+                            myBody = "1/" + ((isSaved) ? '1' : '0');
                         }
                     }
                 }
@@ -103,6 +104,7 @@ namespace ValleBex.Controllers
             catch (Exception ex)
             {
                 Common.WriteErrorLog("Err=" + ex.Message, "StorePass");
+                Response.StatusCode = StatusCodes.Status400BadRequest;
                 return ex.Message;
             }
             return myBody;
@@ -148,7 +150,7 @@ namespace ValleBex.Controllers
                             SqlLiteLogic obj = new SqlLiteLogic();
                             bool isSaved = obj.SaveBarcodeDetails(pd, false);
                             PassList.AddValidatedPass(result);
-                            myBody = "1";
+                            myBody = isSaved ? "1" : "0";
                         }
                     }
                 }
@@ -177,13 +179,15 @@ namespace ValleBex.Controllers
                 if (reqParam.Trim().Length > 15)
                 {
                     string[] list = reqParam.Split(',');
-                    if (list.Length > 3)
+                    // Four fields a pass, "barcode,firstOut,secondIn,finalOut,barcode,...": the answer
+                    // is "1" only when every pass is known and saved.
+                    for (int i = 0; i + 3 < list.Length; i += 4)
                     {
                         PassData pd = new PassData();
-                        pd.BarcodeData = list[0];
-                        pd.FisrtOut = Convert.ToInt32(list[1]);
-                        pd.SecondIn = Convert.ToInt32(list[2]);
-                        pd.FinalOut = Convert.ToInt32(list[3]);
+                        pd.BarcodeData = list[i];
+                        pd.FisrtOut = Convert.ToInt32(list[i + 1]);
+                        pd.SecondIn = Convert.ToInt32(list[i + 2]);
+                        pd.FinalOut = Convert.ToInt32(list[i + 3]);
                         pd.SychPlazaID = "";
 
                         PassData? result; lock (PassList.LockObject) result = (from p in PassList.lstIssuePassData
@@ -203,8 +207,9 @@ namespace ValleBex.Controllers
                             SqlLiteLogic obj = new SqlLiteLogic();
                             bool isSaved = obj.SaveBarcodeDetails(pd, false);
                             PassList.AddValidatedPass(result);
-                            myBody = "1";
+                            myBody = (isSaved && (i == 0 || myBody.Equals("1"))) ? "1" : "0";
                         }
+                        else myBody = "0";
                     }
                 }
             }
