@@ -36,14 +36,15 @@ namespace ValleBex.Controllers
                                   on x.BarcodeData equals y.BarcodeData select new { x, y };
                         lock (PassList.LockObject) foreach (var s in scd)
                         {
-                            s.x.SychPlazaID += String.Format("{0},", da[1]);
+                            if (!("," + s.x.SychPlazaID).Contains("," + da[1] + ","))
+                                s.x.SychPlazaID += String.Format("{0},", da[1]);
                         }
                     }
                     else
                         return NotFound();
                 }
             }
-            catch { }
+            catch (Exception ex) { return BadRequest(ex.Message); }
             return Ok(passDatas);
         }
     }
