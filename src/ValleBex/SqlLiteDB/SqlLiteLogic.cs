@@ -171,7 +171,7 @@ namespace ValleBex.SqlLiteDB
         }
 
         /// <summary>
-        /// Removes tags whose TransTime is older than ExpiredBarcodeDeleteTime hours, creating the
+        /// Removes tags whose TransTime is older than ExpiredTagsDeleteTime hours, creating the
         /// schema first if it is missing.
         /// </summary>
         public static void DeleteAllTagData()
@@ -184,7 +184,7 @@ namespace ValleBex.SqlLiteDB
 
                     // Loads every tag and filters in memory, because TransTime is text parsed by
                     // Convert.ToDateTime. One unparsable value throws and aborts the whole purge.
-                    var expiredTags = objDB.tblTags.ToList().Where(x => Convert.ToDateTime(x.TransTime) < DateTime.Now.AddHours(-Config.ExpiredBarcodeDeleteTime)).ToList();
+                    var expiredTags = objDB.tblTags.ToList().Where(x => Convert.ToDateTime(x.TransTime) < DateTime.Now.AddHours(-Config.ExpiredTagsDeleteTime)).ToList();
                     if (expiredTags.Any())
                     {
                         objDB.tblTags.RemoveRange(expiredTags);
