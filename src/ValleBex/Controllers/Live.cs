@@ -84,9 +84,10 @@ namespace ValleBex.Controllers {
                     if (LanID.Length > 0 && LaneStatus.Length > 0) {
                         Tag obj = TagList.lstTags.Where(x => x.LaneID.Equals(LanID)).FirstOrDefault();
                         if (obj != null) {
-                            if (obj.IsProcessed.Equals(false)) {
+                            if (obj.IsProcessed.Equals(false) && !LaneStatus.Equals("0")) {
                                 // A pending tag is sent once as "lane/tag" and then marked
-                                // processed so later heartbeats skip it.
+                                // processed so later heartbeats skip it. A lane-down heartbeat
+                                // gets R1/R0 instead, so the tag waits for the lane's next one.
                                 ret = $"{obj.LaneID}/{obj.TagID}";
                                 obj.IsProcessed = true;
                             }
@@ -265,6 +266,7 @@ namespace ValleBex.Controllers {
                 }
             }
             catch{
+                throw; // SynchDataFromCServer answers the failure; a non-success answer only means nothing new
             }
             return lstPD;
         }
