@@ -134,6 +134,17 @@ namespace ValleBex.Tests
         }
 
         [Fact]
+        public async Task StoreValidatedPassList_updates_every_pass_of_the_list()
+        {
+            string a = U(), b = U();
+            await Issue(a, 2); await Issue(b, 2);
+            Assert.Equal("1", await Body("/StoreValidatedPassList", $"{a},1,0,0,{b},1,1,1"));
+            Assert.Equal("1,1,1", Row(b));
+            Assert.Equal("0", await Body("/StoreValidatedPassList", $"{a},1,1,0,{U()},1,1,1")); // one pass unknown
+            Assert.Equal("1,1,0", Row(a));
+        }
+
+        [Fact]
         public async Task GetValidatedPassDetails_answers_valid_expired_or_none()
         {
             string bc = U();
@@ -214,9 +225,10 @@ namespace ValleBex.Tests
         }
 
         [Fact]
-        public async Task Batch_writer_stores_queued_passes()
+        public async Task Batch_writer_stores_queued_passes_beside_one_already_stored()
         {
             var passes = Enumerable.Range(0, 11).Select(i => NewPass(U(), 1)).ToList();
+            new SqlLiteLogic().SaveBarcodeDetails(passes[0]); // its row fails in the batch; the others are kept
             var writer = new SqlliteThreading();
             passes.ForEach(writer.ContinousDataAdd);
             for (int i = 0; i < 60 && Row(passes[10].BarcodeData) == null; i++) await Task.Delay(500); // the loop wakes every 20 s
@@ -277,6 +289,30 @@ namespace ValleBex.Tests
                 (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp, gBaseDta.PlazaID, Config.CentralServerPath) = saved;
                 process.Kill(); process.WaitForExit();
                 Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public async Task Plaza_does_not_resend_kept_validations_to_a_central_that_did_not_answer()
+        {
+            var down = new TcpListener(IPAddress.Loopback, 0); // takes each connection and closes it unanswered
+            down.Start();
+            int posts = 0;
+            _ = Task.Run(async () => { while (true) { using var s = await down.AcceptSocketAsync(); Interlocked.Increment(ref posts); } });
+            var saved = (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp);
+            string body = U() + ",1,0,1";
+            try
+            {
+                (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp) = ("2", $"http://127.0.0.1:{((IPEndPoint)down.LocalEndpoint).Port}/", true);
+                await service.Post("/AddValidatedPassDetails", body);
+                Assert.Contains(body, PassList.lstValidatedPassDataFilled);
+                Assert.Equal(1, posts);
+            }
+            finally
+            {
+                (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp) = saved;
+                PassList.lstValidatedPassDataFilled.Remove(body);
+                down.Stop();
             }
         }
 
