@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using MySql.Data.MySqlClient;
 using ValleBex.Controllers;
@@ -163,6 +164,22 @@ namespace ValleBex.Tests
         {
             var (_, _, body) = await Call("/Paytm/generate-qr", new { OrderId = NewOrder(), Amount = amount, LaneId = "3" });
             Assert.Contains("am=" + sent + "&", body.GetProperty("qrData").GetString());
+        }
+
+        [Fact]
+        public async Task Qr_and_refund_amounts_are_read_with_a_dot_whatever_the_host_culture()
+        {
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE"); // the service's requests run on pool threads
+            try
+            {
+                var (_, _, qr) = await Call("/Paytm/generate-qr", new { OrderId = NewOrder(), Amount = "12.5", LaneId = "3" });
+                Assert.Contains("am=12.50&", qr.GetProperty("qrData").GetString());
+                string order = NewOrder(), txnId = await MarkPaid(order);
+                var (_, _, refund) = await Call("/Paytm/initiate-refund", new { OrderId = order, TransactionId = txnId, RefundAmount = "20.5" });
+                Assert.Equal("20.50", refund.GetProperty("refundAmount").GetString());
+            }
+            finally { CultureInfo.DefaultThreadCurrentCulture = culture; }
         }
 
         [Theory]

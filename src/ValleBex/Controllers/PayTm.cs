@@ -154,13 +154,13 @@ namespace ValleBex.Controllers
             try
             {
                 // Amount is re-formatted to two decimals with an invariant dot, e.g. "150" becomes
-                // "150.00" and "12.5" becomes "12.50". double.Parse reads the input with the
-                // current culture.
+                // "150.00" and "12.5" becomes "12.50". double.Parse also reads the input with the
+                // invariant dot.
                 var body = new Dictionary<string, string>
                 {
                     { "mid", PayTm.MID },
                     { "orderId", OrderId },
-                    { "amount", double.Parse(Amount).ToString("F2", CultureInfo.InvariantCulture) },
+                    { "amount", double.Parse(Amount, CultureInfo.InvariantCulture).ToString("F2", CultureInfo.InvariantCulture) },
                     { "businessType", "UPI_QR_CODE" },
                     { "posId", "L_" + LaneId }
                 };
@@ -227,7 +227,7 @@ namespace ValleBex.Controllers
                 {
                     { "mid", PayTm.MID },
                     { "orderId", OrderId },
-                    { "amount", double.Parse(Amount).ToString("F2", CultureInfo.InvariantCulture) },
+                    { "amount", double.Parse(Amount, CultureInfo.InvariantCulture).ToString("F2", CultureInfo.InvariantCulture) },
                     { "businessType", "UPI_QR_CODE" },
                     { "posId", "L_" + LaneId }
                 };
@@ -364,7 +364,7 @@ namespace ValleBex.Controllers
                 { "orderId", transactionData.OrderId },
                 { "txnId", transactionData.TransactionId },
                 { "refId", string.Format("REFUNDID_{0}", DateTime.Now.Ticks % 1000000000) },
-                { "refundAmount", double.Parse(transactionData.RefundAmount).ToString("F2", CultureInfo.InvariantCulture) }
+                { "refundAmount", double.Parse(transactionData.RefundAmount, CultureInfo.InvariantCulture).ToString("F2", CultureInfo.InvariantCulture) }
             };
 
             // Generate checksum from stringified body
