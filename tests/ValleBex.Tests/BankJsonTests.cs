@@ -94,6 +94,19 @@ namespace ValleBex.Tests
             Assert.Equal(0, (int)(await Post("/api/IDFCUPI/tran-status", new { TransactionId = NewId() }, Idfc("/idfc/upi")))["status"]);
         }
 
+        [Fact]
+        public async Task Idfc_tran_status_success_writes_the_status_into_the_order_row()
+        {
+            string id = NewId();
+            var row = await WithRow(id, async () =>
+            {
+                await IdfcQr(id);
+                await MarkPaid("idfc", id);
+                Assert.Equal(1, (int)(await Post("/api/IDFCUPI/tran-status", new { TransactionId = id, TransactionId2 = "C" + id }, Idfc("/idfc/upi")))["status"]);
+            }, "CallBackResCode,CallBackTxnId");
+            Assert.Equal(new[] { "000", "C" + id }, row);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)] // a callback without TimeStamp must still update the row (NULL time, not '')

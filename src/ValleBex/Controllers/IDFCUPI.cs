@@ -228,7 +228,7 @@ namespace ValleBex.Controllers
                         var callbackdateTime = TransactionLogger.ToMySqlDateTime6(result.TimeStamp);
 
                         //Update Callback Response 
-                        string query = "update Merchantrefund set CallBackHMAC='" + MySqlEsc(result.HMAC) + "',Callbackresponsedatetime=" + (callbackdateTime == null ? "NULL" : "'" + callbackdateTime + "'") + " , CallBackResCode='" + MySqlEsc(result.ResCode) + "' ,CallBackResDesc='" + MySqlEsc(result.ResDesc) + "',CallBackTxnId='" + MySqlEsc(result.TxnId) + "'\r\n" +
+                        string query = "update merchanttransactions set CallBackHMAC='" + MySqlEsc(result.HMAC) + "',Callbackresponsedatetime=" + (callbackdateTime == null ? "NULL" : "'" + callbackdateTime + "'") + " , CallBackResCode='" + MySqlEsc(result.ResCode) + "' ,CallBackResDesc='" + MySqlEsc(result.ResDesc) + "',CallBackTxnId='" + MySqlEsc(result.TxnId) + "'\r\n" +
                                      "                                 where QRReqId = '" + MySqlEsc(result.OrgTxnRefId) + "'";
                         var result1 = MySqlHelper.ExecuteIUQuery(query, 0);
 

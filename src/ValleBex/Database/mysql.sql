@@ -1,5 +1,5 @@
 -- ValleBex MySQL/MariaDB schema, written from the queries and procedure calls in the code.
--- Needs lower_case_table_names=1 (the code writes MUserInfo/muserinfo, MUserRole, Merchantrefund).
+-- Needs lower_case_table_names=1 (the code writes MUserInfo/muserinfo, MUserRole).
 -- Safe to load again: tables are created only if missing, procedures are replaced.
 
 CREATE TABLE IF NOT EXISTS muserrole (
