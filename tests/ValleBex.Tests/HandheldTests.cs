@@ -176,6 +176,13 @@ namespace ValleBex.Tests
         }
 
         [Fact]
+        public async Task CashTransaction_refuses_a_body_it_cannot_read_or_save()
+        {
+            Assert.Equal(400, (await service.Post("/api/CashTransaction", "{\"laneid\":\"5\",", "application/json")).Status);
+            Assert.Equal(400, (await service.Post("/api/CashTransaction", "{\"laneid\":\"five\",\"classid\":\"4\",\"mop\":\"1\",\"platenumber\":\"HH4PL32\",\"fare\":\"85\",\"receiptnumber\":\"3303\"}", "application/json")).Status);
+        }
+
+        [Fact]
         public async Task CheckTransactionLimit_answers_0_or_1_and_0_for_a_bad_body()
         {
             Assert.Contains(await Ok("/api/CheckTransactionLimit", "5,44,4432"), new[] { "0", "1" });

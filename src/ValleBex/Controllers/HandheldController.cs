@@ -404,8 +404,14 @@ namespace ValleBex.Controllers
                 {
                     transaction.transactionnumber = tranxID.ToString();
                 }
+                else
+                    return BadRequest(transaction);
             }
-            catch (Exception) { }
+            catch (Exception Ex)
+            {
+                Common.WriteErrorLog("CashTransaction(), Err=" + Ex.Message, "HHTransaction");
+                return BadRequest(transaction);
+            }
             return Accepted("0", transaction);
         }
 
