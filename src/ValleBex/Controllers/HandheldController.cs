@@ -43,24 +43,27 @@ namespace ValleBex.Controllers
                 var data = Result.Split(',');
                 if (data.Length.Equals(3))
                 {
-                    var tag = TagList.lstTags.Where(x => x.LaneID.Equals(data[0].Trim())).FirstOrDefault();
-                    if (tag == null)
+                    lock (TagList.lstTags)
                     {
-                        Tag tg = new Tag();
-                        tg.LaneID = data[0].Trim();
-                        tg.TagID = data[1].Trim() + "/" + data[2].Trim();
-                        tg.LoginUser = (string.IsNullOrEmpty(tg.LoginUser)) ? "" : tg.LoginUser;
-                        tg.IsProcessed = false;
-                        tg.TagAddTime = DateTime.Now;
-                        TagList.lstTags.Add(tg);
-                        Common.WriteEventLog("Received TagID=" + tg.TagID, "PushTag");
-                    }
-                    else
-                    {
-                        tag.TagID = data[1].Trim() + "/" + data[2].Trim();
-                        tag.IsProcessed = false;
-                        tag.TagAddTime = DateTime.Now;
-                        Common.WriteEventLog("Received-1 TagID=" + tag.TagID, "PushTag");
+                        var tag = TagList.lstTags.Where(x => x.LaneID.Equals(data[0].Trim())).FirstOrDefault();
+                        if (tag == null)
+                        {
+                            Tag tg = new Tag();
+                            tg.LaneID = data[0].Trim();
+                            tg.TagID = data[1].Trim() + "/" + data[2].Trim();
+                            tg.LoginUser = (string.IsNullOrEmpty(tg.LoginUser)) ? "" : tg.LoginUser;
+                            tg.IsProcessed = false;
+                            tg.TagAddTime = DateTime.Now;
+                            TagList.lstTags.Add(tg);
+                            Common.WriteEventLog("Received TagID=" + tg.TagID, "PushTag");
+                        }
+                        else
+                        {
+                            tag.TagID = data[1].Trim() + "/" + data[2].Trim();
+                            tag.IsProcessed = false;
+                            tag.TagAddTime = DateTime.Now;
+                            Common.WriteEventLog("Received-1 TagID=" + tag.TagID, "PushTag");
+                        }
                     }
 
                 }
@@ -131,19 +134,22 @@ namespace ValleBex.Controllers
         {
             try
             {
-                if (TagList.lstTags != null && TagList.lstTags.Count > 0)
+                lock (TagList.lstTags)
                 {
-                    var tag = TagList.lstTags.Where(x => x.LaneID.Equals(LaneID)).FirstOrDefault();
-
-                    if (tag != null && DateTime.Now > tag.LaneUpTime)
+                    if (TagList.lstTags != null && TagList.lstTags.Count > 0)
                     {
-                        return Accepted();
+                        var tag = TagList.lstTags.Where(x => x.LaneID.Equals(LaneID)).FirstOrDefault();
+
+                        if (tag != null && DateTime.Now > tag.LaneUpTime)
+                        {
+                            return Accepted();
+                        }
+                        else
+                            return BadRequest();
                     }
                     else
                         return BadRequest();
                 }
-                else
-                    return BadRequest();
             }
             catch (Exception Ex)
             {
@@ -165,24 +171,27 @@ namespace ValleBex.Controllers
                 }
 
 
-                if (TagList.lstTags != null && TagList.lstTags.Count > 0)
+                lock (TagList.lstTags)
                 {
-                    TagList.lstTags.RemoveAll(x => (DateTime.Now.Subtract(x.LaneUpTime).TotalSeconds >= 10));
+                    if (TagList.lstTags != null && TagList.lstTags.Count > 0)
+                    {
+                        TagList.lstTags.RemoveAll(x => (DateTime.Now.Subtract(x.LaneUpTime).TotalSeconds >= 10));
 
-                    var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
-                    if (tag != null && tag.LaneUpTime > DateTime.Now)
-                    {
-                        return Accepted(0);
-                    }
-                    else if (tag != null)
-                    {
-                        return Accepted(Convert.ToDouble(tag.LaneID));
+                        var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
+                        if (tag != null && tag.LaneUpTime > DateTime.Now)
+                        {
+                            return Accepted(0);
+                        }
+                        else if (tag != null)
+                        {
+                            return Accepted(Convert.ToDouble(tag.LaneID));
+                        }
+                        else
+                            return Accepted(0);
                     }
                     else
                         return Accepted(0);
                 }
-                else
-                    return Accepted(0);
             }
             catch (Exception Ex)
             {
@@ -240,23 +249,26 @@ namespace ValleBex.Controllers
                 }
 
 
-                if (TagList.lstTags != null && TagList.lstTags.Count > 0)
+                lock (TagList.lstTags)
                 {
-                    if (userid != "0")
+                    if (TagList.lstTags != null && TagList.lstTags.Count > 0)
                     {
-                        var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
-                        if (tag != null)
-                            return Accepted("0", tag);
+                        if (userid != "0")
+                        {
+                            var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
+                            if (tag != null)
+                                return Accepted("0", tag);
+                        }
+                        else
+                        {
+                            return Accepted("0", TagList.lstTags.ToList());
+                        }
                     }
                     else
-                    {
-                        return Accepted("0", TagList.lstTags);
-                    }
-                }
-                else
-                    return Accepted("0", "No data Found.");
+                        return Accepted("0", "No data Found.");
 
-                return Accepted("0", "No data Found.");
+                    return Accepted("0", "No data Found.");
+                }
             }
             catch (Exception Ex)
             {
