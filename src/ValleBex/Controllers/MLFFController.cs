@@ -153,6 +153,7 @@ namespace ValleBex.Controllers
             }
             catch (Exception ex)
             {
+                Common.WriteErrorLog(ex.ToString(), "MLLFTag");
             }
             return res;
         }
@@ -170,7 +171,8 @@ namespace ValleBex.Controllers
                     MLFFQualTag qualTag = JsonConvert.DeserializeObject<MLFFQualTag>(result);
                     if (qualTag != null)
                     {
-                        PassList.lstMLLFData.Add(qualTag);
+                        lock (PassList.lstMLLFData)
+                            PassList.lstMLLFData.Add(qualTag);
                     }
                 }
                 return Ok();
@@ -196,14 +198,17 @@ namespace ValleBex.Controllers
                     result = stream.ReadToEndAsync().Result;
                 }
                 LaneID = Config.LaneName + result.Trim().PadLeft(2, '0');
-                if (PassList.lstMLLFData.Count > 0)
+                lock (PassList.lstMLLFData)
                 {
-                    MLFFQualTag qual = PassList.lstMLLFData.ToList().FirstOrDefault();
-                    PassList.lstMLLFData.Remove(qual);
-                    return Ok(qual.PLATE);
+                    if (PassList.lstMLLFData.Count > 0)
+                    {
+                        MLFFQualTag qual = PassList.lstMLLFData.ToList().FirstOrDefault();
+                        PassList.lstMLLFData.Remove(qual);
+                        return Ok(qual.PLATE);
+                    }
+                    else
+                        return Ok("");
                 }
-                else
-                    return Ok("");
             }
             catch (Exception ex)
             {
