@@ -114,8 +114,8 @@ namespace ValleBex.Controllers
                 SqlLiteLogic sqlLiteLogic = new SqlLiteLogic();
                 SqlLiteLogic.DeleteExpiredBarcode();
             }
-            Startup.countTest ++;
-            return Accepted("0", Startup.countTest);
+            int count = System.Threading.Interlocked.Increment(ref Startup.countTest);
+            return Accepted("0", count);
         }
         [HttpPost]
         [Route("api/GetBarcodeDetails")]
@@ -124,8 +124,8 @@ namespace ValleBex.Controllers
             List<PassData> PDat = new List<PassData>();
             SqlLiteLogic sqlLiteLogic = new SqlLiteLogic();
             List<PassData> Rpasses = sqlLiteLogic.GetAllBarcodeDetails() as List<PassData>;
-            Startup.countTest++;
-            return Accepted("0", Startup.countTest);
+            int count = System.Threading.Interlocked.Increment(ref Startup.countTest);
+            return Accepted("0", count);
         }
 
         [HttpPost]

@@ -110,7 +110,7 @@ namespace ValleBex.Controllers
                 {
                     string strRequestXML = GetTagRequest(arrinput[0], arrinput[1], arrinput[2].ToString(), arrinput[3], Convert.ToInt32(arrinput[4]));
 
-                    if (strRequestXML != null)
+                    if (!string.IsNullOrEmpty(strRequestXML))
                     {
                         bool IsValid = false;
                         string _file = SignXmlFile(strRequestXML, Config.ApiCertificatePath, out IsValid);
@@ -664,7 +664,7 @@ namespace ValleBex.Controllers
             }
             catch (Exception ex)
             {
-                SqlLiteDB.Common.WriteErrorLog("Failed to found Data Table from stored procedure GetTagRequest()", ex.Message);
+                SqlLiteDB.Common.WriteErrorLog("Failed to found Data Table from stored procedure GetTagRequest(), Err=" + ex.Message, "TagDetails");
             }
             return strReq.Replace("$RequestNo", DateTime.Now.ToString("yyMMddHHmmssffff"));
         }

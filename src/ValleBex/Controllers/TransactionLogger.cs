@@ -10,13 +10,12 @@ namespace ValleBex.Controllers
 public static class TransactionLogger
     {
         /// <summary>
-        /// Hashes the local time to the millisecond with SHA-256 and keeps the first 16 uppercase
-        /// hex characters, which is 8 bytes. Calls within the same millisecond return the same
-        /// value.
+        /// Hashes 32 random bytes with SHA-256 and keeps the first 16 uppercase hex characters,
+        /// which is 8 bytes, so every call gives a new value that the time does not tell.
         /// </summary>
         public static string GenerateSecretKeyFromNow()
         {
-            string input = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            string input = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             string strSecretKey = "";
             using (SHA256 sha256 = SHA256.Create())
             {

@@ -85,6 +85,7 @@ namespace ValleBex.Controllers
 
                     // Pick a pool at random so we never exceed budgets
                     bool pickNumber = (one[0] % 2 == 0);
+                    rng.GetBytes(one); // a fresh byte picks the character, so every digit and letter can come
 
                     if (pickNumber && numCount > 0)
                     {
