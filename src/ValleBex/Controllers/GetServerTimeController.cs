@@ -36,6 +36,7 @@ namespace ValleBex.Controllers
             string status = "R0";
             try
             {
+                lock (TagList.lstTags)
                 if (TagList.lstTags != null && TagList.lstTags.Count > 0)
                 {
                     var tag = TagList.lstTags.Where(x => x.LaneID.Equals(LaneID)).FirstOrDefault();

@@ -80,6 +80,7 @@ namespace ValleBex.Controllers {
                     LanID = ss[0].Trim(); LaneStatus = ss[1].Trim(); LogInUser = ss[2].Trim();
                 }                
                 // 1/0/plaza
+                lock (TagList.lstTags) // shared with the handheld requests
                 if (TagList.lstTags.Count > 0) {                    
                     if (LanID.Length > 0 && LaneStatus.Length > 0) {
                         Tag obj = TagList.lstTags.Where(x => x.LaneID.Equals(LanID)).FirstOrDefault();
