@@ -135,21 +135,19 @@ namespace ValleBex.Controllers
             try
             {
                 lock (TagList.lstTags)
+                if (TagList.lstTags != null && TagList.lstTags.Count > 0)
                 {
-                    if (TagList.lstTags != null && TagList.lstTags.Count > 0)
-                    {
-                        var tag = TagList.lstTags.Where(x => x.LaneID.Equals(LaneID)).FirstOrDefault();
+                    var tag = TagList.lstTags.Where(x => x.LaneID.Equals(LaneID)).FirstOrDefault();
 
-                        if (tag != null && DateTime.Now > tag.LaneUpTime)
-                        {
-                            return Accepted();
-                        }
-                        else
-                            return BadRequest();
+                    if (tag != null && DateTime.Now > tag.LaneUpTime)
+                    {
+                        return Accepted();
                     }
                     else
                         return BadRequest();
                 }
+                else
+                    return BadRequest();
             }
             catch (Exception Ex)
             {
@@ -172,26 +170,24 @@ namespace ValleBex.Controllers
 
 
                 lock (TagList.lstTags)
+                if (TagList.lstTags != null && TagList.lstTags.Count > 0)
                 {
-                    if (TagList.lstTags != null && TagList.lstTags.Count > 0)
-                    {
-                        TagList.lstTags.RemoveAll(x => (DateTime.Now.Subtract(x.LaneUpTime).TotalSeconds >= 10));
+                    TagList.lstTags.RemoveAll(x => (DateTime.Now.Subtract(x.LaneUpTime).TotalSeconds >= 10));
 
-                        var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
-                        if (tag != null && tag.LaneUpTime > DateTime.Now)
-                        {
-                            return Accepted(0);
-                        }
-                        else if (tag != null)
-                        {
-                            return Accepted(Convert.ToDouble(tag.LaneID));
-                        }
-                        else
-                            return Accepted(0);
+                    var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
+                    if (tag != null && tag.LaneUpTime > DateTime.Now)
+                    {
+                        return Accepted(0);
+                    }
+                    else if (tag != null)
+                    {
+                        return Accepted(Convert.ToDouble(tag.LaneID));
                     }
                     else
                         return Accepted(0);
                 }
+                else
+                    return Accepted(0);
             }
             catch (Exception Ex)
             {
@@ -250,25 +246,23 @@ namespace ValleBex.Controllers
 
 
                 lock (TagList.lstTags)
+                if (TagList.lstTags != null && TagList.lstTags.Count > 0)
                 {
-                    if (TagList.lstTags != null && TagList.lstTags.Count > 0)
+                    if (userid != "0")
                     {
-                        if (userid != "0")
-                        {
-                            var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
-                            if (tag != null)
-                                return Accepted("0", tag);
-                        }
-                        else
-                        {
-                            return Accepted("0", TagList.lstTags.ToList());
-                        }
+                        var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
+                        if (tag != null)
+                            return Accepted("0", tag);
                     }
                     else
-                        return Accepted("0", "No data Found.");
-
-                    return Accepted("0", "No data Found.");
+                    {
+                        return Accepted("0", TagList.lstTags.ToList());
+                    }
                 }
+                else
+                    return Accepted("0", "No data Found.");
+
+                return Accepted("0", "No data Found.");
             }
             catch (Exception Ex)
             {

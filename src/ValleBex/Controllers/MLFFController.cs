@@ -199,16 +199,14 @@ namespace ValleBex.Controllers
                 }
                 LaneID = Config.LaneName + result.Trim().PadLeft(2, '0');
                 lock (PassList.lstMLLFData)
+                if (PassList.lstMLLFData.Count > 0)
                 {
-                    if (PassList.lstMLLFData.Count > 0)
-                    {
-                        MLFFQualTag qual = PassList.lstMLLFData.ToList().FirstOrDefault();
-                        PassList.lstMLLFData.Remove(qual);
-                        return Ok(qual.PLATE);
-                    }
-                    else
-                        return Ok("");
+                    MLFFQualTag qual = PassList.lstMLLFData.ToList().FirstOrDefault();
+                    PassList.lstMLLFData.Remove(qual);
+                    return Ok(qual.PLATE);
                 }
+                else
+                    return Ok("");
             }
             catch (Exception ex)
             {
