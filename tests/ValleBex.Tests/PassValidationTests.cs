@@ -247,27 +247,27 @@ namespace ValleBex.Tests
             Sql(Path.Combine(dir, "RALDALINPassValidateDB.db"), File.ReadAllText(ServiceFixture.Root + "/src/ValleBex/Database/sqlite.sql"));
             var cs = new HttpClient { BaseAddress = new Uri(central) };
             async Task<string> Central(string path, string body) => await (await cs.PostAsync(path, new StringContent(body))).Content.ReadAsStringAsync();
-            var saved = (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp, gBaseDta.PlazaID, Config.CentralServerPath);
+            var saved = (BaseData.ServiceRunningOn, BaseData.PlazaServicePath, BaseData.IsCentralServerUp, BaseData.PlazaID, Config.CentralServerPath);
             var process = await StartCentral(dir, cs);
             try
             {
-                (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp, gBaseDta.PlazaID, Config.CentralServerPath) = ("2", central, true, "4711", central);
+                (BaseData.ServiceRunningOn, BaseData.PlazaServicePath, BaseData.IsCentralServerUp, BaseData.PlazaID, Config.CentralServerPath) = ("2", central, true, "4711", central);
                 string a = U(), b = U(), c = U(), d = U();
                 Assert.Equal("1/1/1/1", await Body("/IssuePassDetails", $"5,{a},1,1,1,PA"));
                 await service.Post("/AddValidatedPassDetails", a + ",1,0,1");
                 Assert.Equal("2", await Central("GetIssueEntryValidated", a));
                 Assert.Equal("0/0", await Body("/IssuePassDetails", "2,BADPASS00000001,x,1,1,KA1")); // refused by the central: not kept
-                Assert.DoesNotContain("2,BADPASS00000001,x,1,1,KA1", PassList.lstIssuePassDataFailled);
+                Assert.DoesNotContain("2,BADPASS00000001,x,1,1,KA1", PassList.lstIssuePassDataFailed);
 
-                gBaseDta.PlazaServicePath = dead; // central unreachable: both are kept
+                BaseData.PlazaServicePath = dead; // central unreachable: both are kept
                 Assert.Equal("1/1/0", await Body("/IssuePassDetails", $"5,{b},1,1,1,PB"));
-                Assert.Contains($"5,{b},1,1,1,PB", PassList.lstIssuePassDataFailled);
+                Assert.Contains($"5,{b},1,1,1,PB", PassList.lstIssuePassDataFailed);
                 await service.Post("/AddValidatedPassDetails", b + ",1,0,1");
                 Assert.Contains(b + ",1,0,1", await Get("/GetValidatedFailledData"));
 
-                gBaseDta.PlazaServicePath = central; // back: the next calls carry the kept ones
+                BaseData.PlazaServicePath = central; // back: the next calls carry the kept ones
                 await service.Post("/IssuePassDetails", $"5,{c},1,1,1,PC");
-                Assert.DoesNotContain($"5,{b},1,1,1,PB", PassList.lstIssuePassDataFailled);
+                Assert.DoesNotContain($"5,{b},1,1,1,PB", PassList.lstIssuePassDataFailed);
                 await service.Post("/AddValidatedPassDetails", c + ",1,0,0");
                 Assert.Equal("2", await Central("GetIssueEntryValidated", b));
                 Assert.DoesNotContain(b, await Get("/GetValidatedFailledData"));
@@ -286,7 +286,7 @@ namespace ValleBex.Tests
             }
             finally
             {
-                (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp, gBaseDta.PlazaID, Config.CentralServerPath) = saved;
+                (BaseData.ServiceRunningOn, BaseData.PlazaServicePath, BaseData.IsCentralServerUp, BaseData.PlazaID, Config.CentralServerPath) = saved;
                 process.Kill(); process.WaitForExit();
                 Directory.Delete(dir, true);
             }
@@ -299,19 +299,19 @@ namespace ValleBex.Tests
             down.Start();
             int posts = 0;
             _ = Task.Run(async () => { while (true) { using var s = await down.AcceptSocketAsync(); Interlocked.Increment(ref posts); } });
-            var saved = (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp);
+            var saved = (BaseData.ServiceRunningOn, BaseData.PlazaServicePath, BaseData.IsCentralServerUp);
             string body = U() + ",1,0,1";
             try
             {
-                (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp) = ("2", $"http://127.0.0.1:{((IPEndPoint)down.LocalEndpoint).Port}/", true);
+                (BaseData.ServiceRunningOn, BaseData.PlazaServicePath, BaseData.IsCentralServerUp) = ("2", $"http://127.0.0.1:{((IPEndPoint)down.LocalEndpoint).Port}/", true);
                 await service.Post("/AddValidatedPassDetails", body);
-                Assert.Contains(body, PassList.lstValidatedPassDataFilled);
+                Assert.Contains(body, PassList.lstValidatedPassDataFailed);
                 Assert.Equal(1, posts);
             }
             finally
             {
-                (gBaseDta.ServiceRunningOn, gBaseDta.PlazaServicePath, gBaseDta.IsCentralServerUp) = saved;
-                PassList.lstValidatedPassDataFilled.Remove(body);
+                (BaseData.ServiceRunningOn, BaseData.PlazaServicePath, BaseData.IsCentralServerUp) = saved;
+                PassList.lstValidatedPassDataFailed.Remove(body);
                 down.Stop();
             }
         }

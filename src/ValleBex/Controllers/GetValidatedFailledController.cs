@@ -18,7 +18,7 @@ namespace ValleBex.Controllers
             
             try
             {
-                lock (PassList.LockObject) passDatas_ = PassList.lstValidatedPassDataFilled.ToList();
+                lock (PassList.LockObject) passDatas_ = PassList.lstValidatedPassDataFailed.ToList();
             }
             catch (Exception Ex) { }
             

@@ -39,10 +39,10 @@ namespace ValleBex.Controllers {
             try {
                 // Empty or zero settings are filled from Config on every heartbeat;
                 // SynchDataFromCS repeats this because either call may come first.
-                if (string.IsNullOrEmpty(SqlLiteDB.gBaseDta.PlazaID)) { SqlLiteDB.gBaseDta.PlazaID = Config.PlazaID.ToString(); }
-                if (string.IsNullOrEmpty(SqlLiteDB.gBaseDta.ServiceRunningOn)) { SqlLiteDB.gBaseDta.ServiceRunningOn = Config.ServiceRunningOn.ToString(); }
-                if (string.IsNullOrEmpty(SqlLiteDB.gBaseDta.PlazaServicePath)) { SqlLiteDB.gBaseDta.PlazaServicePath = Config.CentralServerPath; }
-                if (SqlLiteDB.gBaseDta.ExpiredBarcodeDeleteTime.Equals(0)) { SqlLiteDB.gBaseDta.ExpiredBarcodeDeleteTime = Config.ExpiredBarcodeDeleteTime; }
+                if (string.IsNullOrEmpty(SqlLiteDB.BaseData.PlazaID)) { SqlLiteDB.BaseData.PlazaID = Config.PlazaID.ToString(); }
+                if (string.IsNullOrEmpty(SqlLiteDB.BaseData.ServiceRunningOn)) { SqlLiteDB.BaseData.ServiceRunningOn = Config.ServiceRunningOn.ToString(); }
+                if (string.IsNullOrEmpty(SqlLiteDB.BaseData.PlazaServicePath)) { SqlLiteDB.BaseData.PlazaServicePath = Config.CentralServerPath; }
+                if (SqlLiteDB.BaseData.ExpiredBarcodeDeleteTime.Equals(0)) { SqlLiteDB.BaseData.ExpiredBarcodeDeleteTime = Config.ExpiredBarcodeDeleteTime; }
                 
                 // The one-time SQLite load runs only when the purge branch is skipped, so it waits
                 // for an empty list or a call in an hour already purged.
@@ -53,7 +53,7 @@ namespace ValleBex.Controllers {
                     Hour = DateTime.Now.Hour;
                     // With ExpiredBarcodeDeleteTime 24 at 10:00, passes valid only until before
                     // 10:00 the previous day are removed.
-                    DateTime dt = DateTime.Now.AddHours(-gBaseDta.ExpiredBarcodeDeleteTime);
+                    DateTime dt = DateTime.Now.AddHours(-BaseData.ExpiredBarcodeDeleteTime);
                     int n; lock (PassList.LockObject) n = PassList.lstIssuePassData.RemoveAll(p => Convert.ToDateTime(p.dtValidity) < dt);
                     if (n > 0) {
                         // Delete from sqlite DB also 
@@ -68,7 +68,7 @@ namespace ValleBex.Controllers {
                     IsOnce = false;
                 }
 
-                if (SqlLiteDB.gBaseDta.ServiceRunningOn.Equals("2")) { SqlLiteDB.gBaseDta.IsCentralServerUp = true; }
+                if (SqlLiteDB.BaseData.ServiceRunningOn.Equals("2")) { SqlLiteDB.BaseData.IsCentralServerUp = true; }
 
                 // Body is "lane/status/user/reversibleLane", e.g. "5/1/op1/6". With fewer than
                 // three parts LanID stays empty and no lane is registered; a missing fourth part
@@ -154,7 +154,7 @@ namespace ValleBex.Controllers {
         private bool IsCentralServiceLive() {
             bool ret = false;
             string respBody = ""; string ApiPath = "";
-            ApiPath = $"{gBaseDta.PlazaServicePath}live";
+            ApiPath = $"{BaseData.PlazaServicePath}live";
             try {
                 using (HttpClient _httpClient = new HttpClient()) {
                     var content = new StringContent("0", Encoding.UTF8, "text/plain");
@@ -183,17 +183,17 @@ namespace ValleBex.Controllers {
         [HttpPost]
         [Route("SynchDataFromCS")]
         public IActionResult SynchDataFromCS() {
-            if (string.IsNullOrEmpty(SqlLiteDB.gBaseDta.PlazaID)) { SqlLiteDB.gBaseDta.PlazaID = Config.PlazaID.ToString(); }
-            if (string.IsNullOrEmpty(SqlLiteDB.gBaseDta.ServiceRunningOn)) { SqlLiteDB.gBaseDta.ServiceRunningOn = Config.ServiceRunningOn.ToString(); }
-            if (string.IsNullOrEmpty(SqlLiteDB.gBaseDta.PlazaServicePath)) { SqlLiteDB.gBaseDta.PlazaServicePath = Config.CentralServerPath; }
-            if (SqlLiteDB.gBaseDta.ExpiredBarcodeDeleteTime.Equals(0)) { SqlLiteDB.gBaseDta.ExpiredBarcodeDeleteTime = Config.ExpiredBarcodeDeleteTime; }
+            if (string.IsNullOrEmpty(SqlLiteDB.BaseData.PlazaID)) { SqlLiteDB.BaseData.PlazaID = Config.PlazaID.ToString(); }
+            if (string.IsNullOrEmpty(SqlLiteDB.BaseData.ServiceRunningOn)) { SqlLiteDB.BaseData.ServiceRunningOn = Config.ServiceRunningOn.ToString(); }
+            if (string.IsNullOrEmpty(SqlLiteDB.BaseData.PlazaServicePath)) { SqlLiteDB.BaseData.PlazaServicePath = Config.CentralServerPath; }
+            if (SqlLiteDB.BaseData.ExpiredBarcodeDeleteTime.Equals(0)) { SqlLiteDB.BaseData.ExpiredBarcodeDeleteTime = Config.ExpiredBarcodeDeleteTime; }
 
             var dummy = "";
             using (StreamReader stream = new StreamReader(Request.Body, Encoding.UTF8)) {
                 // The body is read only to drain the request; its content is ignored and the call
                 // alone marks the central server as up.
                 dummy = stream.ReadToEndAsync().Result;
-                SqlLiteDB.gBaseDta.IsCentralServerUp = true;
+                SqlLiteDB.BaseData.IsCentralServerUp = true;
             }
             return SynchDataFromCServer();
         }
@@ -203,7 +203,7 @@ namespace ValleBex.Controllers {
                 List<PassData> lstPD = new List<PassData>();
 
                 // Get all plaza data     ,if service run on Central server,do not require this 
-                if (SqlLiteDB.gBaseDta.ServiceRunningOn != "3") {
+                if (SqlLiteDB.BaseData.ServiceRunningOn != "3") {
                     lstPD = GetOtherIssuePass();
 
                     foreach (PassData PD in lstPD) {
@@ -244,14 +244,14 @@ namespace ValleBex.Controllers {
             List<PassData> lstPD = new List<PassData>();
             try {
                 // The prefix is "1" when the local list is empty and "0" otherwise.
-                string id = "0," + SqlLiteDB.gBaseDta.PlazaID;
+                string id = "0," + SqlLiteDB.BaseData.PlazaID;
                 if (PassList.lstIssuePassData.Count().Equals(0)) {
-                    id = "1," + SqlLiteDB.gBaseDta.PlazaID;
+                    id = "1," + SqlLiteDB.BaseData.PlazaID;
                 }
                 
                 
                 // When the server is not marked up, an empty list is returned and nothing syncs.
-                if (SqlLiteDB.gBaseDta.IsCentralServerUp) {
+                if (SqlLiteDB.BaseData.IsCentralServerUp) {
                     using (var httpClient = new HttpClient()) {
                         httpClient.BaseAddress = new Uri(Config.CentralServerPath);
                         var req = httpClient.GetAsync("api/GetPassData/GetAllIssuePassData?id=" + id);

@@ -171,8 +171,8 @@ namespace ValleBex.Controllers
                     MLFFQualTag qualTag = JsonConvert.DeserializeObject<MLFFQualTag>(result);
                     if (qualTag != null)
                     {
-                        lock (PassList.lstMLLFData)
-                            PassList.lstMLLFData.Add(qualTag);
+                        lock (PassList.lstMLFFData)
+                            PassList.lstMLFFData.Add(qualTag);
                     }
                 }
                 return Ok();
@@ -198,11 +198,11 @@ namespace ValleBex.Controllers
                     result = stream.ReadToEndAsync().Result;
                 }
                 LaneID = Config.LaneName + result.Trim().PadLeft(2, '0');
-                lock (PassList.lstMLLFData)
-                if (PassList.lstMLLFData.Count > 0)
+                lock (PassList.lstMLFFData)
+                if (PassList.lstMLFFData.Count > 0)
                 {
-                    MLFFQualTag qual = PassList.lstMLLFData.ToList().FirstOrDefault();
-                    PassList.lstMLLFData.Remove(qual);
+                    MLFFQualTag qual = PassList.lstMLFFData.ToList().FirstOrDefault();
+                    PassList.lstMLFFData.Remove(qual);
                     return Ok(qual.PLATE);
                 }
                 else

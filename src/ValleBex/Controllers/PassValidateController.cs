@@ -193,7 +193,7 @@ namespace ValleBex.Controllers
                             }                           
                             PassList.AddValidatedPass(_passDetails ?? pd);
 
-                            if (gBaseDta.ServiceRunningOn.Equals("2"))
+                            if (BaseData.ServiceRunningOn.Equals("2"))
                             {
                                 string ret = ValidatedPassDetails(id);
                             }
@@ -268,14 +268,14 @@ namespace ValleBex.Controllers
                     }
 
                     returnCentralstatus = "-1";
-                    if (gBaseDta.ServiceRunningOn.Equals("2"))
+                    if (BaseData.ServiceRunningOn.Equals("2"))
                     {
                         bool IsGoodSent = false;
-                        string ApiPath = gBaseDta.PlazaServicePath + "StoreIssuePassData";
+                        string ApiPath = BaseData.PlazaServicePath + "StoreIssuePassData";
 
                         try
                         {
-                            if (gBaseDta.IsCentralServerUp)
+                            if (BaseData.IsCentralServerUp)
                             {
                                 returnCentralstatus = PostDataToCentral(ApiPath, id, out IsGoodSent);
                                 returnCentralstatus = Regex.Replace(returnCentralstatus, "[^0-9a-zA-Z/._]", string.Empty);
@@ -289,25 +289,25 @@ namespace ValleBex.Controllers
 
                         if (!IsGoodSent) // the central did not answer: kept to send again
                         {
-                            string _resultPass; lock (PassList.LockObject) _resultPass = PassList.lstIssuePassDataFailled.FirstOrDefault(p => p.Equals(id));
+                            string _resultPass; lock (PassList.LockObject) _resultPass = PassList.lstIssuePassDataFailed.FirstOrDefault(p => p.Equals(id));
 
                             if (_resultPass == null)
                             {
-                                lock (PassList.LockObject) PassList.lstIssuePassDataFailled.Add(id);
+                                lock (PassList.LockObject) PassList.lstIssuePassDataFailed.Add(id);
                             }
                         }
                         else
                         {
-                            if (PassList.lstIssuePassDataFailled.Count() > 0)
+                            if (PassList.lstIssuePassDataFailed.Count() > 0)
                             {
-                                List<string> kept; lock (PassList.LockObject) kept = PassList.lstIssuePassDataFailled.ToList();
+                                List<string> kept; lock (PassList.LockObject) kept = PassList.lstIssuePassDataFailed.ToList();
                                 foreach (var item in kept)
                                 {
                                     string keptstatus = PostDataToCentral(ApiPath, item, out IsGoodSent); // the answer stays the current pass's
                                     keptstatus = Regex.Replace(keptstatus, "[^0-9a-zA-Z/._]", string.Empty);
                                     if (IsGoodSent) // taken or refused by the central
                                     {
-                                        lock (PassList.LockObject) PassList.lstIssuePassDataFailled.Remove(item);
+                                        lock (PassList.LockObject) PassList.lstIssuePassDataFailed.Remove(item);
                                     }
                                 }
                             }
@@ -335,33 +335,33 @@ namespace ValleBex.Controllers
             bool IsGoodSent = false;
             try
             {
-                string ApiPath = gBaseDta.PlazaServicePath + "StoreValidatedPassData";
+                string ApiPath = BaseData.PlazaServicePath + "StoreValidatedPassData";
 
-                if (gBaseDta.IsCentralServerUp)
+                if (BaseData.IsCentralServerUp)
                 {
                     returnCentralstatus = PostDataToCentral(ApiPath, id, out IsGoodSent);
                 }
 
                 if (returnCentralstatus.Equals("0"))
                 {
-                    string _resultValid; lock (PassList.LockObject) _resultValid = PassList.lstValidatedPassDataFilled.FirstOrDefault(p => p.Equals(id));
+                    string _resultValid; lock (PassList.LockObject) _resultValid = PassList.lstValidatedPassDataFailed.FirstOrDefault(p => p.Equals(id));
 
                     if (_resultValid == null)
                     {
-                        lock (PassList.LockObject) PassList.lstValidatedPassDataFilled.Add(id);
+                        lock (PassList.LockObject) PassList.lstValidatedPassDataFailed.Add(id);
                     }
                 }
 
-                if (IsGoodSent && PassList.lstValidatedPassDataFilled.Count() > 0) // the central answered: kept ones are sent again
+                if (IsGoodSent && PassList.lstValidatedPassDataFailed.Count() > 0) // the central answered: kept ones are sent again
                 {
-                    List<string> kept; lock (PassList.LockObject) kept = PassList.lstValidatedPassDataFilled.ToList();
+                    List<string> kept; lock (PassList.LockObject) kept = PassList.lstValidatedPassDataFailed.ToList();
                     foreach(var item in kept)
                     {
                         returnCentralstatus = PostDataToCentral(ApiPath, item, out IsGoodSent);
                         returnCentralstatus = Regex.Replace(returnCentralstatus, "[^0-9a-zA-Z/._]", string.Empty);
                         if (IsGoodSent && returnCentralstatus.Equals("1"))
                         {
-                            lock (PassList.LockObject) PassList.lstValidatedPassDataFilled.Remove(item);
+                            lock (PassList.LockObject) PassList.lstValidatedPassDataFailed.Remove(item);
                         }
                     }
                 }

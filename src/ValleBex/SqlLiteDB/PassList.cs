@@ -13,10 +13,10 @@ namespace ValleBex.SqlLiteDB
         public static List<PassData> lstValidatedPassData = new List<PassData>();
         public static List<PassData> lstIssuePassData = new List<PassData>();
 
-        public static List<string> lstIssuePassDataFailled = new List<string>();
-        public static List<string> lstValidatedPassDataFilled = new List<string>();
+        public static List<string> lstIssuePassDataFailed = new List<string>();
+        public static List<string> lstValidatedPassDataFailed = new List<string>();
 
-        public static List<MLFFQualTag> lstMLLFData = new List<MLFFQualTag>();
+        public static List<MLFFQualTag> lstMLFFData = new List<MLFFQualTag>();
 
         /// <summary>
         /// Keeps the latest state of a validated pass, once per barcode, for /api/GetValidatedPass. It is

@@ -3,7 +3,7 @@ namespace ValleBex.SqlLiteDB
     /// <summary>
     /// Process-wide static settings. They hold empty or zero values until assigned elsewhere.
     /// </summary>
-    public class gBaseDta
+    public class BaseData
     {
         public static string PlazaID = "";
         public static string ServiceRunningOn = "";
