@@ -39,25 +39,25 @@ namespace ValleBex.UPI
             {
                 string BankUri = Request.Headers["BankUri"].FirstOrDefault();
                 string YesAven = Request.Headers["YesAven"].FirstOrDefault();
-                string[] ciph = Config.KeyIv.Split("|");
+                string[] keyIv = Config.KeyIv.Split("|");
                 if (YesAven == "1")
                 {
-                    ciph = Config.KeyIvYesAven.Split("|");
+                    keyIv = Config.KeyIvYesAven.Split("|");
                 }
 
-                string kavl = ciph[0].Trim();
-                string ivvl = ciph[1].Trim();
+                string keyText = keyIv[0].Trim();
+                string ivText = keyIv[1].Trim();
                 string reqData = JsonConvert.SerializeObject(qrRequest);
 
                 TransactionLogger.LogToTextFile(null, "IDBI QR REQUEST : " + reqData + " BANK URI : " + BankUri, true);
 
 
-                byte[] key = Convert.FromBase64String(kavl.Trim());
-                byte[] iv = Convert.FromBase64String(ivvl.Trim());
+                byte[] key = Convert.FromBase64String(keyText.Trim());
+                byte[] iv = Convert.FromBase64String(ivText.Trim());
 
                 string encrypted = AesGcmUtil.Encrypt(reqData, key, iv);
 
-                var enreq = new EnceyptPaymentRequest
+                var enreq = new EncryptedPaymentRequest
                 {
                     mid = qrRequest.mid,
                     custRef = qrRequest.custRef,
@@ -69,23 +69,22 @@ namespace ValleBex.UPI
                 string outresult = string.Empty;
                 if (response.Status && !string.IsNullOrEmpty(response.Data))
                 {
-                    var enres = JsonConvert.DeserializeObject<EnceyptPaymentRequest>(response.Data);
+                    var enres = JsonConvert.DeserializeObject<EncryptedPaymentRequest>(response.Data);
                     string decrypted = AesGcmUtil.Decrypt(enres.response, key, iv);
                     var qrResponse = JsonConvert.DeserializeObject<QrResponse>(decrypted);
 
-                    string qrImge = "";
+                    string qrImage = "";
               if (YesAven == "1")
                     {
-                        qrImge = UpiHelper.GenerateQrBase64New(qrResponse.qrIntent,8);
+                        qrImage = UpiHelper.GenerateQrBase64New(qrResponse.qrIntent,8);
                     }
                else
 
                     {
-                        string qrimg = await GetImageBase64Async(qrResponse.qrPath);
-                        qrImge = qrimg;
+                        qrImage = await GetImageBase64Async(qrResponse.qrPath);
 
                     }
-                    qrResponse.qrPath = qrImge;
+                    qrResponse.qrPath = qrImage;
                     outresult = JsonConvert.SerializeObject(qrResponse);
 
                     TransactionLogger.LogToTextFile(null, "IDBI QR GENERATION RESPONSE : " + outresult, true);
@@ -112,26 +111,26 @@ namespace ValleBex.UPI
         {
             try
             {
-                string[] ciph = Config.KeyIv.Split("|");
-                string kavl = ciph[0].Trim();
-                string ivvl = ciph[1].Trim();
+                string[] keyIv = Config.KeyIv.Split("|");
+                string keyText = keyIv[0].Trim();
+                string ivText = keyIv[1].Trim();
                 string ClientId = Request.Headers["ClientId"];
                 string ClientSecret = Request.Headers["ClientSecret"];
                 string Status = "";
                 string Message = "";
                 MerchantTransaction merchanttrans = new MerchantTransaction();
                 string sqlcomm = "";
-                string bodysStrQr = "";
+                string body = "";
 
 
                 try
                 {
                     using (var reader = new StreamReader(Request.Body, Encoding.UTF8))
                     {
-                        bodysStrQr = reader.ReadToEndAsync().Result;
-                        if (!string.IsNullOrWhiteSpace(bodysStrQr))
+                        body = reader.ReadToEndAsync().Result;
+                        if (!string.IsNullOrWhiteSpace(body))
                         {
-                            TransactionLogger.LogToTextFile(null, "IDBI Payment Webhook Received:\n" + bodysStrQr, true);
+                            TransactionLogger.LogToTextFile(null, "IDBI Payment Webhook Received:\n" + body, true);
                         }
                     }
                 }
@@ -143,14 +142,14 @@ namespace ValleBex.UPI
                 sqlcomm = "select ClientId ,ClientSecretKey from mmerchant where MerchantID=1 limit 1";
 
 
-                TransactionLogger.LogToTextFile(null, "IDBI CallBack Response : " + bodysStrQr, true);
+                TransactionLogger.LogToTextFile(null, "IDBI CallBack Response : " + body, true);
 
-                var enres = JsonConvert.DeserializeObject<EnceyptPaymentRequest>(bodysStrQr);
+                var enres = JsonConvert.DeserializeObject<EncryptedPaymentRequest>(body);
 
 
 
-                byte[] key = Convert.FromBase64String(kavl.Trim());
-                byte[] iv = Convert.FromBase64String(ivvl.Trim());
+                byte[] key = Convert.FromBase64String(keyText.Trim());
+                byte[] iv = Convert.FromBase64String(ivText.Trim());
 
                 string decrypted = AesGcmUtil.Decrypt(enres.response, key, iv);
                 var cbResult = JsonConvert.DeserializeObject<CallBackResponse>(decrypted);
@@ -159,7 +158,7 @@ namespace ValleBex.UPI
                 sqlcomm = "update merchanttransactions set CallBackResCode='" + SqlEscape(cbResult.respCode) + "' ,CallBackResDesc='" + SqlEscape(cbResult.respMessage) + "',CallBackTxnId='" + SqlEscape(cbResult.bankRefId) + "'\r\n                                   where QRReqId = '" + SqlEscape(cbResult.custRef) + "'";
                 int result = MySqlHelper.ExecuteIUQuery(sqlcomm, 0);
 
-                return Ok(new { Message = "Data received successfully", Status = "SUCCESS", Data = bodysStrQr });
+                return Ok(new { Message = "Data received successfully", Status = "SUCCESS", Data = body });
 
 
 
@@ -177,26 +176,26 @@ namespace ValleBex.UPI
             try
             {
 
-                string[] ciph = Config.KeyIvYesAven.Split("|");
-                string kavl = ciph[0].Trim();
-                string ivvl = ciph[1].Trim();
+                string[] keyIv = Config.KeyIvYesAven.Split("|");
+                string keyText = keyIv[0].Trim();
+                string ivText = keyIv[1].Trim();
                 string ClientId = Request.Headers["ClientId"];
                 string ClientSecret = Request.Headers["ClientSecret"];
                 string Status = "";
                 string Message = "";
                 MerchantTransaction merchanttrans = new MerchantTransaction();
                 string sqlcomm = "";
-                string bodysStrQr = "";
+                string body = "";
 
 
                 try
                 {
                     using (var reader = new StreamReader(Request.Body, Encoding.UTF8))
                     {
-                        bodysStrQr = reader.ReadToEndAsync().Result;
-                        if (!string.IsNullOrWhiteSpace(bodysStrQr))
+                        body = reader.ReadToEndAsync().Result;
+                        if (!string.IsNullOrWhiteSpace(body))
                         {
-                            TransactionLogger.LogToTextFile(null, "YES MAXIMUX Payment Webhook Received:\n" + bodysStrQr, true);
+                            TransactionLogger.LogToTextFile(null, "YES MAXIMUX Payment Webhook Received:\n" + body, true);
                         }
                     }
                 }
@@ -208,13 +207,13 @@ namespace ValleBex.UPI
 
                 sqlcomm = "select ClientId ,ClientSecretKey from mmerchant where MerchantID=1 limit 1";
 
-                TransactionLogger.LogToTextFile(null, "YES MAXIMUX CallBack Response : " + bodysStrQr, true);
+                TransactionLogger.LogToTextFile(null, "YES MAXIMUX CallBack Response : " + body, true);
 
-                var enres = JsonConvert.DeserializeObject<EnceyptPaymentRequest>(bodysStrQr);
+                var enres = JsonConvert.DeserializeObject<EncryptedPaymentRequest>(body);
 
 
-                byte[] key = Convert.FromBase64String(kavl.Trim());
-                byte[] iv = Convert.FromBase64String(ivvl.Trim());
+                byte[] key = Convert.FromBase64String(keyText.Trim());
+                byte[] iv = Convert.FromBase64String(ivText.Trim());
 
                 string decrypted = AesGcmUtil.Decrypt(enres.response, key, iv);
                 var cbResult = JsonConvert.DeserializeObject<CallBackResponse>(decrypted);
@@ -222,7 +221,7 @@ namespace ValleBex.UPI
                 sqlcomm = "update merchanttransactions set CallBackResCode='" + SqlEscape(cbResult.respCode) + "' ,CallBackResDesc='" + SqlEscape(cbResult.respMessage) + "',CallBackTxnId='" + SqlEscape(cbResult.bankRefId) + "'\r\n                                   where QRReqId = '" + SqlEscape(cbResult.custRef) + "'";
                 int result = MySqlHelper.ExecuteIUQuery(sqlcomm, 0);
 
-                return Ok(new { Message = "Data received successfully", Status = "SUCCESS", Data = bodysStrQr });
+                return Ok(new { Message = "Data received successfully", Status = "SUCCESS", Data = body });
             }
             catch (Exception ex)
             {
@@ -232,14 +231,14 @@ namespace ValleBex.UPI
         }
         // Data Holder
 
-        public class PaymentTranStatustusReq
+        public class PaymentTranStatusRequest
         {
             public string mid { get; set; }
             public string bankrefID { get; set; }
             public string custRef { get; set; }
             public string paymentId { get; set; }
         }
-        public class PaymentTranStatustusResponse
+        public class PaymentTranStatusResponse
         {
             public string mid { get; set; }
             public string plazaId { get; set; }
@@ -268,26 +267,26 @@ namespace ValleBex.UPI
 
                 string BankUri = Request.Headers["BankUri"].FirstOrDefault();
                 string YesAven = Request.Headers["YesAven"].FirstOrDefault();
-                string[] ciph = Config.KeyIv.Split("|");
+                string[] keyIv = Config.KeyIv.Split("|");
                 if (YesAven == "1")
                 {
-                    ciph = Config.KeyIvYesAven.Split("|");
+                    keyIv = Config.KeyIvYesAven.Split("|");
                 }
-                string kavl = ciph[0].Trim();
-                string ivvl = ciph[1].Trim();
+                string keyText = keyIv[0].Trim();
+                string ivText = keyIv[1].Trim();
 
-                string bodysStrQr = "";
+                string body = "";
 
 
                 using (var reader = new StreamReader(Request.Body, Encoding.UTF8))
                 {
-                    bodysStrQr = reader.ReadToEndAsync().Result;
+                    body = reader.ReadToEndAsync().Result;
 
-                    if (!string.IsNullOrWhiteSpace(bodysStrQr))
+                    if (!string.IsNullOrWhiteSpace(body))
                     {
-                        var checkStatus = JsonConvert.DeserializeObject<UpiHelper.CheckStatus>(bodysStrQr);
+                        var checkStatus = JsonConvert.DeserializeObject<UpiHelper.CheckStatus>(body);
 
-                        var statusRequest = new PaymentTranStatustusReq
+                        var statusRequest = new PaymentTranStatusRequest
                         {
                             mid = checkStatus.Extra2,
                             bankrefID = checkStatus.TransactionId2,
@@ -301,12 +300,12 @@ namespace ValleBex.UPI
 
 
 
-                        byte[] key = Convert.FromBase64String(kavl.Trim());
-                        byte[] iv = Convert.FromBase64String(ivvl.Trim());
+                        byte[] key = Convert.FromBase64String(keyText.Trim());
+                        byte[] iv = Convert.FromBase64String(ivText.Trim());
 
                         string encrypted = AesGcmUtil.Encrypt(statusReqData, key, iv);
 
-                        var enreq = new EnceyptPaymentRequest
+                        var enreq = new EncryptedPaymentRequest
                         {
                             mid = checkStatus.Extra2,
                             custRef = checkStatus.TransactionId,
@@ -319,9 +318,9 @@ namespace ValleBex.UPI
                         string qrrestatus = string.Empty;
                         if (responseQR.Status && !string.IsNullOrEmpty(responseQR.Data))
                         {
-                            var enres = JsonConvert.DeserializeObject<EnceyptPaymentRequest>(responseQR.Data);
+                            var enres = JsonConvert.DeserializeObject<EncryptedPaymentRequest>(responseQR.Data);
                             string decrypted = AesGcmUtil.Decrypt(enres.response, key, iv);
-                            var qrStatus = JsonConvert.DeserializeObject<PaymentTranStatustusResponse>(decrypted);
+                            var qrStatus = JsonConvert.DeserializeObject<PaymentTranStatusResponse>(decrypted);
 
                             TransactionLogger.LogToTextFile(null, "IDBI QR TRAN STATUS RESPONSE : " + decrypted, true);
 
@@ -441,7 +440,7 @@ namespace ValleBex.UPI
 
 
 
-        public class EnceyptPaymentRequest
+        public class EncryptedPaymentRequest
         {
             public string mid { get; set; }
             public string custRef { get; set; }
