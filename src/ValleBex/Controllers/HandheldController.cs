@@ -20,13 +20,13 @@ namespace ValleBex.Controllers
         {
             try
             {
-                string tagretData = "0";
+                string tagData = "0";
                 using (StreamReader reader = new StreamReader(Request.Body, Encoding.UTF8))
                 {
-                    tagretData = reader.ReadToEndAsync().Result;
+                    tagData = reader.ReadToEndAsync().Result;
                 }
 
-                var json = StoreTagID(tagretData);
+                var json = StoreTagID(tagData);
                 return json;
             }
             catch (Exception Ex)
@@ -102,14 +102,14 @@ namespace ValleBex.Controllers
         [Route("api/GetBlacklistStatus")]
         public IActionResult GetBlacklistStatus()
         {
-            string tagretData = "0";
+            string tagData = "0";
             try
             {
                 using (StreamReader reader = new StreamReader(Request.Body, Encoding.UTF8))
                 {
-                    tagretData = reader.ReadToEndAsync().Result;
+                    tagData = reader.ReadToEndAsync().Result;
 
-                    System.Data.DataTable dt = MySqlHelper.GetDataTableByQuery("select * from ihmclblacklistfinaltagdetails where TagID='" + EscapeSql(tagretData) + "';", 2);
+                    System.Data.DataTable dt = MySqlHelper.GetDataTableByQuery("select * from ihmclblacklistfinaltagdetails where TagID='" + EscapeSql(tagData) + "';", 2);
                     if (dt != null & dt.Rows.Count.Equals(0))
                     {
                         return Accepted();
@@ -118,7 +118,7 @@ namespace ValleBex.Controllers
             }
             catch (Exception Ex)
             {
-                Common.WriteErrorLog("GetBlacklistStatus(" + tagretData + "), Err=" + Ex.Message, "HHTransaction");
+                Common.WriteErrorLog("GetBlacklistStatus(" + tagData + "), Err=" + Ex.Message, "HHTransaction");
             }
             return BadRequest();
         }
@@ -174,7 +174,7 @@ namespace ValleBex.Controllers
                 {
                     TagList.lstTags.RemoveAll(x => (DateTime.Now.Subtract(x.LaneUpTime).TotalSeconds >= 10));
 
-                    var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
+                    var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
                     if (tag != null && tag.LaneUpTime > DateTime.Now)
                     {
                         return Accepted(0);
@@ -250,7 +250,7 @@ namespace ValleBex.Controllers
                 {
                     if (userid != "0")
                     {
-                        var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
+                        var tag = TagList.lstTags.Where(x => x.LoginUser.ToUpper().Equals(userid.ToUpper())).FirstOrDefault();
                         if (tag != null)
                             return Accepted("0", tag);
                     }
@@ -314,7 +314,7 @@ namespace ValleBex.Controllers
                 {
                     CaseData = reader.ReadToEndAsync().Result;
                 }
-                user = JsonSerializer.Deserialize<User>("" + CaseData + "");
+                user = JsonSerializer.Deserialize<User>(CaseData);
                 user.userinfoid = -1;
                 user.msg = "Unknown Error.";
 
@@ -394,7 +394,7 @@ namespace ValleBex.Controllers
                 {
                     CaseData = reader.ReadToEndAsync().Result;
                 }
-                transaction = JsonSerializer.Deserialize<Transaction>("" + CaseData + "");
+                transaction = JsonSerializer.Deserialize<Transaction>(CaseData);
 
                 Dictionary<string, string> Parameters = new Dictionary<string, string>();
                 Parameters.Add("LaneID", transaction.laneid.ToString());
@@ -433,9 +433,9 @@ namespace ValleBex.Controllers
                 {
                     Result = reader.ReadToEndAsync().Result;
 
-                    var manualTxn = Convert.ToBoolean(MySqlHelper.GetOrCalculateDailyManualTranxPC(Result));
+                    var manualTxn = MySqlHelper.GetOrCalculateDailyManualTranxPC(Result);
 
-                    return Accepted((manualTxn == true) ? 1 : 0);
+                    return Accepted(manualTxn ? 1 : 0);
                 }
             }
             catch (Exception Ex)
