@@ -108,7 +108,7 @@ namespace ValleBex.Controllers
                 string[] arrinput = Result.Split(",");
                 if (arrinput.Length.Equals(5))
                 {
-                    string strRequestXML = GetTagRequest(arrinput[0], arrinput[1], arrinput[2].ToString(), arrinput[3], Convert.ToInt32(arrinput[4]));
+                    string strRequestXML = GetTagRequest(arrinput[0], arrinput[1], arrinput[2], arrinput[3], Convert.ToInt32(arrinput[4]));
 
                     if (!string.IsNullOrEmpty(strRequestXML))
                     {
@@ -117,7 +117,7 @@ namespace ValleBex.Controllers
                         if (IsValid)
                         {
                             string _path = Config.ReqFilePath + Config.Seperator + DateTime.Now.ToString("yyyy-MM-dd");
-                            string FileName = arrinput[2].ToString();
+                            string FileName = arrinput[2];
 
                             SqlLiteDB.Common.SaveBlacklistDataToXML(FileName, _file, _path);
 
@@ -401,7 +401,7 @@ namespace ValleBex.Controllers
                     using (var client = new HttpClient())
                     {
                         client.Timeout = TimeSpan.FromSeconds(Config.TimeOutInSec);
-                        var content = new StringContent(Result, UTF8Encoding.UTF8, "application/xml");
+                        var content = new StringContent(Result, Encoding.UTF8, "application/xml");
 
                         SqlLiteDB.Common.WriteErrorLog("PostDataToApi-0 Request going to bank", "TagDetails");
                         var response = client.PostAsync(ApiPath, content);
@@ -427,7 +427,7 @@ namespace ValleBex.Controllers
                         client.DefaultRequestHeaders.Add("X-IBM-Client-Secret", Config.ClientSecret);
                         client.DefaultRequestHeaders.Add("X-IBM-Client-Id", Config.ClientID);
 
-                        var content = new StringContent(Result, UTF8Encoding.UTF8, "application/xml");
+                        var content = new StringContent(Result, Encoding.UTF8, "application/xml");
 
                         SqlLiteDB.Common.WriteErrorLog("PostDataToApi-1 Request going to bank", "TagDetails");
                         var response = client.PostAsync(ApiPath, content);
@@ -465,7 +465,7 @@ namespace ValleBex.Controllers
                         client.DefaultRequestHeaders.Add("X-IBM-Client-Secret", Config.ClientSecret);
                         client.DefaultRequestHeaders.Add("X-IBM-Client-Id", Config.ClientID);
 
-                        var content = new StringContent(Result, UTF8Encoding.UTF8, "application/xml");
+                        var content = new StringContent(Result, Encoding.UTF8, "application/xml");
 
                         SqlLiteDB.Common.WriteErrorLog("PostDataToApi-1 Request going to bank", "TagDetails");
                         var response = client.PostAsync(ApiPath, content);
@@ -571,7 +571,7 @@ namespace ValleBex.Controllers
             return handler;
         }
 
-        public static string SignXmlFile(string textToSigning, string PrivateKey, out bool IsValid)
+        public static string SignXmlFile(string textToSigning, string CertificatePath, out bool IsValid)
         {
             string resultVal = "";
             try
@@ -591,16 +591,16 @@ namespace ValleBex.Controllers
                 signer.AddReference(reference);
 
                 KeyInfo keyInfo = new KeyInfo();
-                X509Certificate2 cert2 = new X509Certificate2(PrivateKey, Config.PrivatekeyPwd, X509KeyStorageFlags.Exportable);
+                X509Certificate2 cert2 = new X509Certificate2(CertificatePath, Config.PrivatekeyPwd, X509KeyStorageFlags.Exportable);
 
-                string publicKey = cert2.PrivateKey.ToXmlString(true);
+                string privateKeyXml = cert2.PrivateKey.ToXmlString(true);
 
                 RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048);
                 key.PersistKeyInCsp = false;
 
-                key.FromXmlString(publicKey);
+                key.FromXmlString(privateKeyXml);
 
-                KeyInfoX509Data X509KeyInfo = new KeyInfoX509Data((X509Certificate)cert2);
+                KeyInfoX509Data X509KeyInfo = new KeyInfoX509Data(cert2);
                 X509KeyInfo.AddSubjectName(cert2.Subject);
                 keyInfo.AddClause(X509KeyInfo);
 
@@ -638,7 +638,7 @@ namespace ValleBex.Controllers
                 dictionary.Add("ProjectID", projectId);
                 dictionary.Add("PlazaID", plazaId);
                 dictionary.Add("FastagReq_FileID", fileType);
-                dictionary.Add("CCHTRANSACTIONID", SearchData.ToString());
+                dictionary.Add("CCHTRANSACTIONID", SearchData);
                 dictionary.Add("OperationType", "1");
 
                 DataSet ds = MySqlHelper.GetDataTableByProcedure(dictionary, "usp_FasTag_RequestBlacklist_Get");

@@ -13,7 +13,7 @@ public static class TransactionLogger
         /// Hashes 32 random bytes with SHA-256 and keeps the first 16 uppercase hex characters,
         /// which is 8 bytes, so every call gives a new value that the time does not tell.
         /// </summary>
-        public static string GenerateSecretKeyFromNow()
+        public static string GenerateSecretKey()
         {
             string input = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             string strSecretKey = "";
@@ -30,7 +30,7 @@ public static class TransactionLogger
             try
             {
                 // Drive is used as a plain prefix to "BelroTo", so it must end with a separator.
-                string baseFolder = (@Config.Drive == null ? @"D:\\" : @Config.Drive) + "BelroTo" + Config.Seperator + "Log" + Config.Seperator + "RALDALINPassValidate";
+                string baseFolder = (Config.Drive == null ? @"D:\\" : Config.Drive) + "BelroTo" + Config.Seperator + "Log" + Config.Seperator + "RALDALINPassValidate";
 
                 // One folder per local date. CreateDirectory also creates any missing parent
                 // folders.
