@@ -162,7 +162,7 @@ namespace ValleBex.Controllers {
                     res.Wait();
                     HttpResponseMessage responseMessage = res.Result;
                     // Only 202 counts as live; any other status is logged and treated as down.
-                    if (((int)responseMessage.StatusCode).Equals(202)) {
+                    if (responseMessage.StatusCode.Equals(System.Net.HttpStatusCode.Accepted)) {
                         respBody = res.Result.Content.ReadAsStringAsync().Result;
                         ret = true;
                     }

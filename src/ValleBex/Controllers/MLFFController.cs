@@ -58,7 +58,7 @@ namespace ValleBex.Controllers
                     postTask.Wait();
                     var result = postTask.Result;
 
-                    if (((int)result.StatusCode).Equals(200))
+                    if (result.StatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
                         string data = postTask.Result.Content.ReadAsStringAsync().Result;
                         MLFFTag mLFFTag = JsonConvert.DeserializeObject<MLFFTag>(data);
@@ -145,7 +145,7 @@ namespace ValleBex.Controllers
                     postTask.Wait();
                     var result = postTask.Result;
 
-                    if (((int)result.StatusCode).Equals(200))
+                    if (result.StatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
                         res = "ok";
                     }
@@ -245,7 +245,7 @@ namespace ValleBex.Controllers
                     postTask.Wait();
                     var result = postTask.Result;
 
-                    if (((int)result.StatusCode).Equals(200))
+                    if (result.StatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
                         string data = postTask.Result.Content.ReadAsStringAsync().Result;
                         if (data.Length > 5)

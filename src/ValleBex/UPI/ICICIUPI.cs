@@ -69,13 +69,13 @@ namespace ValleBex.UPI
                 if (response == null)
                 {
                     TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION ERROR: Null response from ApiClient", true);
-                    return StatusCode(502, "No response from upstream service");
+                    return StatusCode(StatusCodes.Status502BadGateway, "No response from upstream service");
                 }
 
                 if (response.Data == null)
                 {
                     TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION ERROR: Response Data is null", true);
-                    return StatusCode(502, "Empty response from upstream service");
+                    return StatusCode(StatusCodes.Status502BadGateway, "Empty response from upstream service");
                 }
 
                 string xmlWithoutSig = AirtelNew.RemoveSignature(response.Data);
