@@ -342,7 +342,7 @@ namespace ValleBex.Controllers
                         string pass = "";
                         try
                         {
-                            var tt = Guid.Parse(Convert.ToString(dt.Rows[0]["SecurityKey"]));
+                            Guid.Parse(Convert.ToString(dt.Rows[0]["SecurityKey"]));
                         }
                         catch
                         {

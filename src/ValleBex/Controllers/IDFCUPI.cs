@@ -39,8 +39,6 @@ namespace ValleBex.Controllers
                 string audience = Request.Headers["AudienceUrl"].FirstOrDefault();
                 string clientId = Request.Headers["ClientId"].FirstOrDefault();
                 string kid = Request.Headers["Kid"].FirstOrDefault();
-                string vpaId = Request.Headers["VpaId"].FirstOrDefault();
-                string terminalId = Request.Headers["TerminalId"].FirstOrDefault();
 
                 var requestdata = JsonConvert.SerializeObject(request);
 
@@ -108,7 +106,7 @@ namespace ValleBex.Controllers
                     //Update Callback Response 
                     string query = "update merchanttransactions set CallBackHMAC='" + MySqlEsc(input.HMAC) + "',Callbackresponsedatetime=" + (callbackdateTime == null ? "NULL" : "'" + callbackdateTime + "'") + " , CallBackResCode='" + MySqlEsc(input.ResCode) + "' ,CallBackResDesc='" + MySqlEsc(input.ResDesc) + "',CallBackTxnId='" + MySqlEsc(input.TxnId) + "'\r\n" +
                                  "                                 where QRReqId = '" + MySqlEsc(input.OrgTxnRefId) + "'";
-                     var result = MySqlHelper.ExecuteIUQuery(query, 0);
+                     MySqlHelper.ExecuteIUQuery(query, 0);
                      
                      var result1 = new MerchantStatusUpdateResponse
                     {
@@ -149,26 +147,24 @@ namespace ValleBex.Controllers
              
             try
             {
-                keyHex = Config.IdfcSecretKey;
                 string BankUrl = Request.Headers["BankUri"].FirstOrDefault();
                 string tokenUrl = Request.Headers["TokenUrl"].FirstOrDefault();
                 string audience = Request.Headers["AudienceUrl"].FirstOrDefault();
                 string clientId = Request.Headers["ClientId"].FirstOrDefault();
                 string kid = Request.Headers["Kid"].FirstOrDefault();
-                string vpaId = Request.Headers["VpaId"].FirstOrDefault();
                 string terminalId = Request.Headers["TerminalId"].FirstOrDefault();
                 string mobile = Request.Headers["Mobile"].FirstOrDefault();
                 string mkey = Request.Headers["MerchantKey"].FirstOrDefault();
 
                 // ---------- body ----------
-                string requstbody = "";
+                string requestBody = "";
                 
                     using (var reader = new StreamReader(Request.Body, Encoding.UTF8))
                 {
-                    requstbody = reader.ReadToEndAsync().Result;
+                    requestBody = reader.ReadToEndAsync().Result;
                     }
 
-                var reqobj = JsonConvert.DeserializeObject<UpiHelper.CheckStatus>(requstbody);
+                var reqobj = JsonConvert.DeserializeObject<UpiHelper.CheckStatus>(requestBody);
                 var helper= Config.IdfcMcHmac.Split("|");
                 // Use TerminalId from header (if present) for safety
                 var reqData = new
@@ -191,7 +187,7 @@ namespace ValleBex.Controllers
                 var requestdata = JsonConvert.SerializeObject(reqData);
 
 
-                TransactionLogger.LogToTextFile(null, "IDFC TRAN STATUS  REQUEST : " + requstbody + " , actual req " + MaskSecrets(JsonConvert.SerializeObject(reqData), helper[0], helper[1]), true);
+                TransactionLogger.LogToTextFile(null, "IDFC TRAN STATUS  REQUEST : " + requestBody + " , actual req " + MaskSecrets(JsonConvert.SerializeObject(reqData), helper[0], helper[1]), true);
 
                 var scope = "merchant-upi-services-fin acquirer-merchant-fetch-dynamic-qr";
                 var gen = new GenerateToken(
@@ -230,7 +226,7 @@ namespace ValleBex.Controllers
                         //Update Callback Response 
                         string query = "update merchanttransactions set CallBackHMAC='" + MySqlEsc(result.HMAC) + "',Callbackresponsedatetime=" + (callbackdateTime == null ? "NULL" : "'" + callbackdateTime + "'") + " , CallBackResCode='" + MySqlEsc(result.ResCode) + "' ,CallBackResDesc='" + MySqlEsc(result.ResDesc) + "',CallBackTxnId='" + MySqlEsc(result.TxnId) + "'\r\n" +
                                      "                                 where QRReqId = '" + MySqlEsc(result.OrgTxnRefId) + "'";
-                        var result1 = MySqlHelper.ExecuteIUQuery(query, 0);
+                        MySqlHelper.ExecuteIUQuery(query, 0);
 
                         return Ok(response);
                     }

@@ -192,12 +192,10 @@ namespace ValleBex.Controllers
             try
             {
                 string result = "0";
-                string LaneID = "";
                 using (StreamReader stream = new StreamReader(Request.Body, Encoding.UTF8))
                 {
                     result = stream.ReadToEndAsync().Result;
                 }
-                LaneID = Config.LaneName + result.Trim().PadLeft(2, '0');
                 lock (PassList.lstMLFFData)
                 if (PassList.lstMLFFData.Count > 0)
                 {
@@ -275,7 +273,7 @@ namespace ValleBex.Controllers
                     {
                         foreach (MLFFTagDetails tag in mlFFTag.data)
                         {
-                            bool res = SqlLiteLogic.SaveMLFFTag(tag);
+                            SqlLiteLogic.SaveMLFFTag(tag);
                         }
                     }
                 }

@@ -107,11 +107,9 @@ namespace ValleBex.Controllers
         [Route("api/TestData")]
         public IActionResult TestData(PassData PD)
         {
-            List<PassData> PDat = new List<PassData>();
             for (int i = 0; i < 1; i++)
             {
                 PD.BarcodeData = PD.BarcodeData + i.ToString();
-                SqlLiteLogic sqlLiteLogic = new SqlLiteLogic();
                 SqlLiteLogic.DeleteExpiredBarcode();
             }
             int count = System.Threading.Interlocked.Increment(ref Startup.countTest);
@@ -121,9 +119,8 @@ namespace ValleBex.Controllers
         [Route("api/GetBarcodeDetails")]
         public IActionResult GetBarcodeDetails(PassData PD)
         {
-            List<PassData> PDat = new List<PassData>();
             SqlLiteLogic sqlLiteLogic = new SqlLiteLogic();
-            List<PassData> Rpasses = sqlLiteLogic.GetAllBarcodeDetails() as List<PassData>;
+            sqlLiteLogic.GetAllBarcodeDetails();
             int count = System.Threading.Interlocked.Increment(ref Startup.countTest);
             return Accepted("0", count);
         }

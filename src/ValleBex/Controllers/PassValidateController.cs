@@ -173,7 +173,7 @@ namespace ValleBex.Controllers
                                 lock (PassList.LockObject) PassList.lstIssuePassData.Where(w => w.BarcodeData.Equals(pd.BarcodeData)).Select(u => { u.FisrtOut = pd.FisrtOut; u.SecondIn = pd.SecondIn; u.FinalOut = pd.FinalOut; u.SychPlazaID = pd.SychPlazaID; return u; }).ToList();
                                 returnStatus = "1";
                                 var _issue = new SqlLiteLogic();
-                                var ret = _issue.SaveBarcodeDetails(pd,false);
+                                _issue.SaveBarcodeDetails(pd,false);
                             }
                             else
                             {
@@ -189,13 +189,13 @@ namespace ValleBex.Controllers
                                 returnStatus = "1";
 
                                 var _issue = new SqlLiteLogic();
-                                var ret = _issue.SaveBarcodeDetails(pd,true);
+                                _issue.SaveBarcodeDetails(pd,true);
                             }                           
                             PassList.AddValidatedPass(_passDetails ?? pd);
 
                             if (BaseData.ServiceRunningOn.Equals("2"))
                             {
-                                string ret = ValidatedPassDetails(id);
+                                ValidatedPassDetails(id);
                             }
                         }
                     }

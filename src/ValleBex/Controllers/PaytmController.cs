@@ -54,8 +54,6 @@ namespace ValleBex.Controllers
 
                 if (result?.Body != null)
                 {
-                    string image = result.Body.Image ?? string.Empty;
-
                     string timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
                     TransactionData transaction = new TransactionData()
@@ -271,16 +269,15 @@ namespace ValleBex.Controllers
                 string post_data = Newtonsoft.Json.JsonConvert.SerializeObject(requestBody);
 
                 string url = SqlLiteDB.MySqlHelper.GetDataTableByQuery("Select APIPath from fastagapiconfig where APIID In (5) and MerchantID=1 and Active=1;").Rows[0][0].ToString();
-                WebRequest webRequest = WebRequest.Create(url);    //creating the webrequest
-                HttpWebRequest request = (HttpWebRequest)webRequest;
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "POST";
                 request.ContentType = "application/json";
                 request.ContentLength = post_data.Length;
-                using (StreamWriter requestWriter = new StreamWriter(((WebRequest)request).GetRequestStream()))
+                using (StreamWriter requestWriter = new StreamWriter(request.GetRequestStream()))
                 {
                     requestWriter.Write(post_data);
                 }
-                using (StreamReader responseReader = new StreamReader(((WebRequest)request).GetResponse().GetResponseStream()))
+                using (StreamReader responseReader = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
                     response = responseReader.ReadToEnd();
                     Console.WriteLine("Create Link Response: " + response);

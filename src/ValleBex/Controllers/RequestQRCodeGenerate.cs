@@ -35,12 +35,10 @@ namespace ValleBex.Controllers
                 }
                 string responseString = await PayTm.CreateQrCodeAsync("1", laneId, orderId, amount);
 
-                PaytmQrStatusResponse Res = null;
-                Res = Newtonsoft.Json.JsonConvert.DeserializeObject<PaytmQrStatusResponse>(responseString);
+                PaytmQrStatusResponse Res = Newtonsoft.Json.JsonConvert.DeserializeObject<PaytmQrStatusResponse>(responseString);
 
                 if (Res?.Body != null)
                 {
-                    string qrbase64 = Res.Body.Image ?? string.Empty;
                     TransactionData txnData = new TransactionData()
                     {
                         TransactionId = "NA",

@@ -108,10 +108,8 @@ namespace ValleBex.SqlLiteDB
                     }
                 }
             }
-            catch (Exception msg)
+            catch
             {
-                string message = msg.Message;
-                var errorMessage = message;
             }
         }
 

@@ -152,12 +152,12 @@ namespace ValleBex.SqlLiteDB
                     string qr = "DELETE FROM tblBarcodeDetails " +
                                             $"WHERE dtValidity < date('now', '{tbBarcode} hours') " +
                                             "AND dtValidity IS NOT NULL AND BarcodeData IS NOT NULL";
-                    int row = objDB.Database.ExecuteSqlRaw(qr);
+                    objDB.Database.ExecuteSqlRaw(qr);
                     // Tags use their own retention setting, ExpiredTagsDeleteTime.
                     qr = "DELETE FROM tblTags " +
                                           $"WHERE Transtime < date('now', '{tbTag} hours') " +
                                           "AND Transtime IS NOT NULL";
-                    int row1 = objDB.Database.ExecuteSqlRaw(qr);
+                    objDB.Database.ExecuteSqlRaw(qr);
                 }
 
             }

@@ -38,10 +38,9 @@ namespace ValleBex.UPI
                     }
                 }
                 string xml = ReqGenerateQrSigner.CreateSignedXml(model, pfxPath, "<PFX_PASSWORD>");
-                string xmlBody = xml;
                 TransactionLogger.LogToTextFile(null, "AIRTEL QR GENERATION REQ : " + xml, true);
                
-                var apiResponse = await ApiClient.ApiClient.PostJsonXMLNew(bankUrl, xmlBody);
+                var apiResponse = await ApiClient.ApiClient.PostJsonXMLNew(bankUrl, xml);
                 TransactionLogger.LogToTextFile(null, "AIRTEL QR GENERATION RESPONSE : " + Newtonsoft.Json.JsonConvert.SerializeObject(apiResponse), true);
                 if (apiResponse == null)
                 {
@@ -137,13 +136,10 @@ namespace ValleBex.UPI
                 string xml = await Task.Run(() =>
                     XmlAutoSignIn.CreateSignedXml(model1, pfxPath, pfxPassword)
                 );
-                string xmlBody = xml;
-                TransactionLogger.LogToTextFile(null, "AIRTEL TRANSACTION STATUS REQ XML: " + xmlBody, true);
-                string api = bankUrl;
-                var apiResponse = await ApiClient.ApiClient.PostJsonAsyncXml(api, xmlBody);
+                TransactionLogger.LogToTextFile(null, "AIRTEL TRANSACTION STATUS REQ XML: " + xml, true);
+                var apiResponse = await ApiClient.ApiClient.PostJsonAsyncXml(bankUrl, xml);
                 TransactionLogger.LogToTextFile(null, "AIRTEL TRANSACTION STATUS RESPONSE: " + apiResponse?.ToString(), true);
                 var data = Mode.AirtelQrResponse.DeserializeTranStatus(apiResponse.Data);
-                var s1 = Newtonsoft.Json.JsonConvert.SerializeObject(data);
                 var res = data?.Txn?.Resp?.TxnStatusReqList?.Status?.FirstOrDefault();
                 if (string.Equals(res?.ErrCode?.Trim(), "000", StringComparison.OrdinalIgnoreCase))
                 {
@@ -231,7 +227,6 @@ namespace ValleBex.UPI
                 var bankResponse = await ApiClient.ApiClient.PostJsonAsyncXml(bankUrl, signedXml);
                 TransactionLogger.LogToTextFile(null, "AIRTEL TRANSACTION STATUS RESPONSE: " + bankResponse?.ToString(), true);
                 var statusResponse = Mode.AirtelQrResponse.DeserializeTranStatus(bankResponse.Data);
-                var statusJson = Newtonsoft.Json.JsonConvert.SerializeObject(statusResponse);
                 if (statusResponse.Txn.Resp.Result.ToUpper().Trim() == "ACCEPTED")
                 {
                     response.Status = 1;
@@ -255,8 +250,7 @@ namespace ValleBex.UPI
                 string bodyXml;
                 using (var bodyReader = new StreamReader(Request.Body, Encoding.UTF8, false, 1024, true))
                 {
-                    string s = await bodyReader.ReadToEndAsync();
-                    bodyXml = s;
+                    bodyXml = await bodyReader.ReadToEndAsync();
                     Request.Body.Position = 0;
                 }
 

@@ -57,11 +57,10 @@ namespace ValleBex.UPI
                  );
 
                 // Request XML
-                string requestXml = xml;
                 TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION REQ : " + xml, true);
 
                 // 4. Call OBTERO API (XML)
-                ApiClient.ApiResponse<string> response = await ApiClient.ApiClient.PostJsonXMLNew(apiUrl, requestXml, "");
+                ApiClient.ApiResponse<string> response = await ApiClient.ApiClient.PostJsonXMLNew(apiUrl, xml, "");
 
                 TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION RESPONSE : " + JsonConvert.SerializeObject(response), true);
 
@@ -151,12 +150,8 @@ namespace ValleBex.UPI
                 };
 
 
-                var reqData = rootObject;
-
-
-
                 var model = JsonConvert.DeserializeObject<ReqUPIChkTxn>(
-                         JsonConvert.SerializeObject(reqData));
+                         JsonConvert.SerializeObject(rootObject));
 
 
                 // 3. Prepare paths
@@ -174,19 +169,15 @@ namespace ValleBex.UPI
                     OBTEROXmlAutoSignIn.CreateSignedXml(model, pfxPath, privateKeyPassword));
 
                 // Request XML
-                string requestXml = xml;
                 TransactionLogger.LogToTextFile(null, "OBTERO TRANSACTION STATUS REQ XML: " + xml, true);
 
                 // 5. Call OBTERO API (XML)
-                ApiClient.ApiResponse<string> response = await ApiClient.ApiClient.PostJsonAsyncXml(apiUrl, requestXml, "");
+                ApiClient.ApiResponse<string> response = await ApiClient.ApiClient.PostJsonAsyncXml(apiUrl, xml, "");
                 TransactionLogger.LogToTextFile(null, "OBTERO TRANSACTION STATUS RESPONSE: " + response, true);
 
                 var tranStatus = OBTEROQrResponse.DeserializeTranStatus(response.Data);
 
 
-
-                // 6. Convert to JSON string
-                var transactionResponse = JsonConvert.SerializeObject(tranStatus);
 
                 var status = tranStatus?
                              .Txn?

@@ -65,7 +65,6 @@ namespace ValleBex.UPI
                 };
                 string bodyRequest = JsonConvert.SerializeObject(enreq);
                 var response = await ApiClient.ApiClient.PostJsonAsync(BankUri, bodyRequest);
-                string jsonResult = JsonConvert.SerializeObject(response);
                 string outresult = string.Empty;
                 if (response.Status && !string.IsNullOrEmpty(response.Data))
                 {
@@ -114,11 +113,6 @@ namespace ValleBex.UPI
                 string[] keyIv = Config.KeyIv.Split("|");
                 string keyText = keyIv[0].Trim();
                 string ivText = keyIv[1].Trim();
-                string ClientId = Request.Headers["ClientId"];
-                string ClientSecret = Request.Headers["ClientSecret"];
-                string Status = "";
-                string Message = "";
-                MerchantTransaction merchanttrans = new MerchantTransaction();
                 string sqlcomm = "";
                 string body = "";
 
@@ -156,7 +150,7 @@ namespace ValleBex.UPI
 
 
                 sqlcomm = "update merchanttransactions set CallBackResCode='" + SqlEscape(cbResult.respCode) + "' ,CallBackResDesc='" + SqlEscape(cbResult.respMessage) + "',CallBackTxnId='" + SqlEscape(cbResult.bankRefId) + "'\r\n                                   where QRReqId = '" + SqlEscape(cbResult.custRef) + "'";
-                int result = MySqlHelper.ExecuteIUQuery(sqlcomm, 0);
+                MySqlHelper.ExecuteIUQuery(sqlcomm, 0);
 
                 return Ok(new { Message = "Data received successfully", Status = "SUCCESS", Data = body });
 
@@ -179,11 +173,6 @@ namespace ValleBex.UPI
                 string[] keyIv = Config.KeyIvYesAven.Split("|");
                 string keyText = keyIv[0].Trim();
                 string ivText = keyIv[1].Trim();
-                string ClientId = Request.Headers["ClientId"];
-                string ClientSecret = Request.Headers["ClientSecret"];
-                string Status = "";
-                string Message = "";
-                MerchantTransaction merchanttrans = new MerchantTransaction();
                 string sqlcomm = "";
                 string body = "";
 
@@ -219,7 +208,7 @@ namespace ValleBex.UPI
                 var cbResult = JsonConvert.DeserializeObject<CallBackResponse>(decrypted);
 
                 sqlcomm = "update merchanttransactions set CallBackResCode='" + SqlEscape(cbResult.respCode) + "' ,CallBackResDesc='" + SqlEscape(cbResult.respMessage) + "',CallBackTxnId='" + SqlEscape(cbResult.bankRefId) + "'\r\n                                   where QRReqId = '" + SqlEscape(cbResult.custRef) + "'";
-                int result = MySqlHelper.ExecuteIUQuery(sqlcomm, 0);
+                MySqlHelper.ExecuteIUQuery(sqlcomm, 0);
 
                 return Ok(new { Message = "Data received successfully", Status = "SUCCESS", Data = body });
             }
@@ -314,8 +303,6 @@ namespace ValleBex.UPI
                         string bodyRequest = JsonConvert.SerializeObject(enreq);
 
                         var responseQR = await ApiClient.ApiClient.PostJsonAsync(BankUri, bodyRequest);
-                        string qrrespone = JsonConvert.SerializeObject(responseQR);
-                        string qrrestatus = string.Empty;
                         if (responseQR.Status && !string.IsNullOrEmpty(responseQR.Data))
                         {
                             var enres = JsonConvert.DeserializeObject<EncryptedPaymentRequest>(responseQR.Data);

@@ -130,8 +130,7 @@ namespace ValleBex.UPI
                 string body;
                 using (var reader = new StreamReader(Request.Body, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 1024, leaveOpen: true))
                 {
-                    var _body = await reader.ReadToEndAsync();
-                    body = _body;
+                    body = await reader.ReadToEndAsync();
 
                     // ✅ Rewind stream for later reads
                     Request.Body.Position = 0;
@@ -155,7 +154,7 @@ namespace ValleBex.UPI
                         var Calldt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                         string sqlUpdate = @"update merchanttransactions set Callbackresponsedatetime='" + Calldt + "' , CallBackResCode='" + SqlValue(parsedData.RESPCODE) + "' ,CallBackResDesc='" + SqlValue(parsedData.status) + @"'
                                     where QRReqId = '" + SqlValue(parsedData.orderId) + @"'";
-                        int Intresult = MySqlHelper.ExecuteIUQuery(sqlUpdate, 0);
+                        MySqlHelper.ExecuteIUQuery(sqlUpdate, 0);
                     }
                 }
 

@@ -279,8 +279,7 @@ namespace ValleBex.UPI
                 string rawData;
                 using (var reader = new StreamReader(Request.Body))
                 {
-                    var body = await reader.ReadToEndAsync();
-                    rawData = body;
+                    rawData = await reader.ReadToEndAsync();
                 }
                 TransactionLogger.LogToTextFile(null, "KOTAK Webhook response :\n" + rawData);
 

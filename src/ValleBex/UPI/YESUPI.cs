@@ -170,13 +170,6 @@ namespace ValleBex.UPI
             try
             {
                 var bankUri = Request.Headers["BankUri"].FirstOrDefault();
-                var tokenUrl = Request.Headers["TokenUrl"].FirstOrDefault();
-                var audienceUrl = Request.Headers["AudienceUrl"].FirstOrDefault();
-                var clientId = Request.Headers["ClientId"].FirstOrDefault();
-                var Kid = Request.Headers["Kid"].FirstOrDefault();
-                var VpaId = Request.Headers["VpaId"].FirstOrDefault();
-                var TerminalId = Request.Headers["TerminalId"].FirstOrDefault();
-                var Mobile = Request.Headers["Mobile"].FirstOrDefault();
                 var MerchantKey = Request.Headers["MerchantKey"].FirstOrDefault();
                 string requestBody = "";
                 
