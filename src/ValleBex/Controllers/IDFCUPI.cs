@@ -86,7 +86,7 @@ namespace ValleBex.Controllers
             {
                 keyHex = Config.IdfcSecretKey;
 
-                // ✅ Allow reading the body more than once (Request is a property here)
+                // Allow reading the body more than once (Request is a property here)
                 Request.EnableBuffering();
 
                 string body;

@@ -33,10 +33,8 @@ namespace ValleBex.UPI
 
             try
             {
-                // 1. API endpoint
                 string apiUrl = Request.Headers["BankUri"].FirstOrDefault();
 
-                // 2. Deserialize request body
                 ReqGenerateQR reqGenerateQR = new ReqGenerateQR();
                 string reqGenerateQRbody = "";
 
@@ -49,7 +47,6 @@ namespace ValleBex.UPI
                     }
                 }
 
-                // 3. Sign XML
                 string xml = ReqGenerateQrSigner.CreateSignedXml(
                 reqGenerateQR,
                 privateKeyPath,
@@ -59,12 +56,10 @@ namespace ValleBex.UPI
                 // Request XML
                 TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION REQ : " + xml, true);
 
-                // 4. Call OBTERO API (XML)
                 ApiClient.ApiResponse<string> response = await ApiClient.ApiClient.PostJsonXMLNew(apiUrl, xml, "");
 
                 TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION RESPONSE : " + JsonConvert.SerializeObject(response), true);
 
-                // 5. Validate response
                 if (response == null)
                 {
                     TransactionLogger.LogToTextFile(null, "OBTERO QR GENERATION ERROR: Null response from ApiClient", true);
@@ -100,10 +95,8 @@ namespace ValleBex.UPI
 
             try
             {
-                // 1. API endpoint
                 string apiUrl = Request.Headers["BankUri"].FirstOrDefault();
 
-                // 2. Deserialize request body and get transaction details
                 string requestBody;
                 using (var reader = new StreamReader(Request.Body, Encoding.UTF8))
                 {
@@ -154,7 +147,6 @@ namespace ValleBex.UPI
                          JsonConvert.SerializeObject(rootObject));
 
 
-                // 3. Prepare paths
                 if (model == null)
                     return BadRequest("Invalid JSON payload");
 
@@ -164,14 +156,12 @@ namespace ValleBex.UPI
                 string privateKeyPassword = "PFX_PASSWORD_PLACEHOLDER";
 
 
-                // 4. Create XML with signature
                 string xml = await Task.Run(() =>
                     OBTEROXmlAutoSignIn.CreateSignedXml(model, pfxPath, privateKeyPassword));
 
                 // Request XML
                 TransactionLogger.LogToTextFile(null, "OBTERO TRANSACTION STATUS REQ XML: " + xml, true);
 
-                // 5. Call OBTERO API (XML)
                 ApiClient.ApiResponse<string> response = await ApiClient.ApiClient.PostJsonAsyncXml(apiUrl, xml, "");
                 TransactionLogger.LogToTextFile(null, "OBTERO TRANSACTION STATUS RESPONSE: " + response, true);
 

@@ -20,23 +20,16 @@ namespace ValleBex.UPI
     [ApiController]
     public class JIOUPI : ControllerBase
     {
-        // ------------------------------------------------------
-        // 1. GENERATE QR ENDPOINT
-        // ------------------------------------------------------
         [HttpPost("generate-qr")]
         public async Task<ActionResult<string>> Generate([FromBody] QrRequest request)
         {
             try
             {
-                // 1️ Extract bank URL from headers
                 var bankuri = Request.Headers["BankUri"].FirstOrDefault();
                 if (string.IsNullOrWhiteSpace(bankuri))
                     return BadRequest("Missing BankUri header.");
 
 
-                // -----------------------------------------------
-                // 2️⃣ Prepare request message
-                // -----------------------------------------------
                 ReqQrCodeGenerate obj = new()
                 {
                     Head = new ReqHead()
@@ -64,20 +57,11 @@ namespace ValleBex.UPI
                     Signature = ""
                 };
 
-                // -----------------------------------------------
-                // 3️⃣ Convert C# object → XML
-                // -----------------------------------------------
                 string xmlReq = XmlHelper.Serialize(obj);
                 TransactionLogger.LogToTextFile(null, "JIO QR REQUEST " + xmlReq);
 
 
-                // -----------------------------------------------
-                // 4️⃣ Locate X509 Certificate file
-                // -----------------------------------------------
                 string certificatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "obtero", "qos.example.pfx");
-                // -----------------------------------------------
-                // 5️⃣ Sign XML
-                // -----------------------------------------------
                 XmlDocument xmlDoc = new XmlDocument() { PreserveWhitespace = true };
                 xmlDoc.LoadXml(xmlReq);
 
@@ -86,14 +70,8 @@ namespace ValleBex.UPI
 
                 Console.WriteLine(data);
 
-                // -----------------------------------------------
-                // 6️⃣ Call UPI Gateway API
-                // -----------------------------------------------
                 var response = await ApiClient.ApiClient.PostJsonAsync(bankuri, data , "");
 
-                // -----------------------------------------------
-                // 7️⃣ Convert XML response → C#
-                // -----------------------------------------------
                 var serializer = new XmlSerializer(typeof(RespQrCodeGenerate));
                 RespQrCodeGenerate resObj;
 
@@ -104,9 +82,6 @@ namespace ValleBex.UPI
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject(resObj);
                 Console.WriteLine(json); 
                 TransactionLogger.LogToTextFile(null, "JIO QR RESPONSE " + json);
-                // -----------------------------------------------
-                // 8️⃣ Convert C# → JSON & return to client
-                // -----------------------------------------------
                 var re = JsonConvert.DeserializeObject<RespQrCodeGenerate>(json);
                 return Ok(JsonConvert.SerializeObject(re));
             }
@@ -117,9 +92,6 @@ namespace ValleBex.UPI
             }
         }
 
-        // ------------------------------------------------------
-        // 3. PAYMENT STATUS WEBHOOK
-        // ------------------------------------------------------
         [HttpPost("payment-status")]
         public async Task<IActionResult> PaymentStatusWebhook()
         {
@@ -132,7 +104,7 @@ namespace ValleBex.UPI
                 {
                     body = await reader.ReadToEndAsync();
 
-                    // ✅ Rewind stream for later reads
+                    // Rewind stream for later reads
                     Request.Body.Position = 0;
                 }
 
@@ -173,9 +145,6 @@ namespace ValleBex.UPI
 
 
 
-		// ------------------------------------------------------
-		// Check tran Status
-		// ------------------------------------------------------
 
 		[HttpPost("tran-status")]
 		public async Task<ActionResult<string>> TranStatus() 
@@ -225,14 +194,8 @@ namespace ValleBex.UPI
 
                 TransactionLogger.LogToTextFile(null, "JIO TRAN STATUS REQUEST   : " + JsonConvert.SerializeObject(obj));
 
-                // -----------------------------------------------
-                // 3️⃣ Convert C# object → XML
-                // -----------------------------------------------
                 string xmlReq = XmlHelper.Serialize(obj);
 
-                // -----------------------------------------------
-                // 5️⃣ Sign XML
-                // -----------------------------------------------
                 XmlDocument xmlDoc = new XmlDocument() { PreserveWhitespace = true };
                 xmlDoc.LoadXml(xmlReq);
 

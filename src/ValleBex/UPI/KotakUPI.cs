@@ -242,21 +242,15 @@ namespace ValleBex.UPI
     [ApiController]
     public class KotakUPI : ControllerBase
     {
-        // =========================================================
-        // 1. GENERATE QR ENDPOINT
-        // =========================================================
         [HttpPost("generate-qr")]
         public async Task<ActionResult<string>> GenerateQr([FromBody] PaymentRequest request)
         {
             try
             {
-                // 1️ Get base target URL from headers
                 string bankUrl = Request.Headers["BankUri"].FirstOrDefault();
 
-                // 2 Convert model to JSON
                 string jsonData = JsonConvert.SerializeObject(request);
                 TransactionLogger.LogToTextFile(null, " KOTAK  QR REQUEST : " + MaskSecret(jsonData, request?.appKey));
-                // 3 Send POST request
                 var response = await ApiClient.ApiClient.PostJsonAsync(bankUrl, jsonData , "");
                 TransactionLogger.LogToTextFile(null, " KOTAK  QR RESPONSE  : " + JsonConvert.SerializeObject(response));
                 if (response.Data == null)
@@ -341,14 +335,11 @@ namespace ValleBex.UPI
                     appKey = body_.Extra2,
                     txnId = body_.TransactionId 
                 };
-                // 1 Get target URL from headers
                 string bankUrl = Request.Headers["BankUri"].FirstOrDefault();
 
-                // 2 Convert model to JSON
                 TransactionLogger.LogToTextFile(null, " KOTAK Transaction Status request  :\n" + MaskSecret(body, body_.Extra2));
                 string jsonData = JsonConvert.SerializeObject(code);
 
-                // 3 Send POST request
                 var resp = await ApiClient.ApiClient.PostJsonAsync(bankUrl, jsonData , "");
                 var data = JsonConvert.DeserializeObject<TransactionCheckResponse>(resp.Data);
 

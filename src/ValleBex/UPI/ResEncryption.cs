@@ -66,32 +66,32 @@ namespace ValleBex.UPI
     [XmlRoot("ReqQrCodeGenerate")]
     public class ReqQrCodeGenerate
     {
-        // ✅ NOT nullable, always initialized
+        // NOT nullable, always initialized
         public ReqHead Head { get; set; } = new ReqHead();
 
-        // ✅ NOT nullable, always initialized
+        // NOT nullable, always initialized
         public ReqBody Body { get; set; } = new ReqBody();
 
-        // ✅ NON-null default value
+        // NON-null default value
         [XmlElement("Signature")]
         public string Signature { get; set; } = "";
     }
 
     public class ReqHead
     {
-        // ✅ Non-null default
+        // Non-null default
         [XmlElement("Ver")]
         public string Ver { get; set; } = "1.0";
 
-        // ✅ Non-null default
+        // Non-null default
         [XmlElement("requestTimestamp")]
         public string requestTimestamp { get; set; } = "";
 
-        // ✅ Required field → set default empty
+        // Required field → set default empty
         [XmlElement("OrgId")]
         public string OrgId { get; set; } = "";
 
-        // ✅ Required element exists → default empty
+        // Required element exists → default empty
         [XmlElement("TxnId")]
         public string TxnId { get; set; } = "";
     }

@@ -65,7 +65,7 @@ namespace ValleBex.UPI
                     Signature = "",
                 };
 
-                // ✅ Serialize using request root name
+                // Serialize using request root name
                 string unsignedXml = ValleBex.UPI.XmlHelper.Serialize(reqObj);
 
 
