@@ -39,7 +39,6 @@ namespace ValleBex
             Config.CentralServerPath = Config.Configuration.GetSection("CentralServerPath").Value.Trim();
             // This plaza's id, by which the central server marks the passes it has synced here.
             Config.PlazaID = Convert.ToInt32(Config.Configuration.GetSection("PlazaID").Value);
-            Config.ServiceRunningOn = Convert.ToInt32(Config.Configuration.GetSection("ServiceRunningOn").Value.Trim());
             Config.ExpiredBarcodeDeleteTime = Convert.ToInt32(Config.Configuration.GetSection("ExpiredBarcodeDeleteTime").Value.Trim());
             Config.ExpiredTagsDeleteTime = Convert.ToInt32(Config.Configuration.GetSection("ExpiredTagsDeleteTime").Value.Trim());
             Config.SameDirection = Convert.ToInt32(Config.Configuration.GetSection("SameDirection").Value.Trim());

@@ -61,12 +61,12 @@ namespace ValleBex.Controllers
                     if (result.StatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
                         string data = postTask.Result.Content.ReadAsStringAsync().Result;
-                        MLFFTag mLFFTag = JsonConvert.DeserializeObject<MLFFTag>(data);
-                        if (mLFFTag.success.Contains("true") && mLFFTag.data != null && mLFFTag.data.Count > 0)
+                        MLFFTag mlffTag = JsonConvert.DeserializeObject<MLFFTag>(data);
+                        if (mlffTag.success.Contains("true") && mlffTag.data != null && mlffTag.data.Count > 0)
                         {
                             if (Config.LaneName.Length > 0)
                             {
-                                var tag = mLFFTag.data.Where(x=>x.LANE_ID.Equals(LaneID)).LastOrDefault();
+                                var tag = mlffTag.data.Where(x=>x.LANE_ID.Equals(LaneID)).LastOrDefault();
                                 if (tag != null)
                                 {
                                     if (tag.MODE.Equals("FASTag"))
@@ -77,7 +77,7 @@ namespace ValleBex.Controllers
                             }
                             else
                             {
-                                var tag = mLFFTag.data.LastOrDefault();
+                                var tag = mlffTag.data.LastOrDefault();
                                 if (tag != null)
                                 { 
                                     if(tag.MODE.Equals("FASTag"))
@@ -268,10 +268,10 @@ namespace ValleBex.Controllers
                 using (StreamReader stream = new StreamReader(Request.Body, Encoding.UTF8))
                 {
                     result = stream.ReadToEndAsync().Result;
-                    MLFFTag mlFFTag = JsonConvert.DeserializeObject<MLFFTag>(result);
-                    if (mlFFTag.success.Contains("true") && mlFFTag.data != null && mlFFTag.data.Count > 0)
+                    MLFFTag mlffTag = JsonConvert.DeserializeObject<MLFFTag>(result);
+                    if (mlffTag.success.Contains("true") && mlffTag.data != null && mlffTag.data.Count > 0)
                     {
-                        foreach (MLFFTagDetails tag in mlFFTag.data)
+                        foreach (MLFFTagDetails tag in mlffTag.data)
                         {
                             SqlLiteLogic.SaveMLFFTag(tag);
                         }

@@ -34,7 +34,7 @@ namespace ValleBex.Controllers
         [HttpPost]
         [Route("GetValidatedPassByPlateNumner")]
 
-        public IActionResult GetValidatedPassByPlateNumner()
+        public IActionResult GetValidatedPassByPlateNumber()
         {
             string results = "";
             using (StreamReader reader = new StreamReader(Request.Body, Encoding.UTF8))

@@ -69,6 +69,6 @@ namespace ValleBex.Controllers
         /// <summary>
         /// When null, the log prints an empty Type.
         /// </summary>
-        public int? Type { get; set; } //0 for order Creation, 1 Transaction Status, 2 Inititate Refund,3 Refund Status
+        public int? Type { get; set; } // 1 QR creation, 2 transaction status, 3 initiate refund, 4 refund status
     }
 }

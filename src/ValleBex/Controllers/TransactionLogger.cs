@@ -52,7 +52,7 @@ public static class TransactionLogger
                  // written.
                  if(!isdataLog)
                 {
-                    //0 - Order Creation, 1-Transaction Status, 2- Inititate Refund, 3 - Refund Status
+                    // 1 - QR Creation, 2 - Transaction Status, 3 - Initiate Refund, 4 - Refund Status
                     logContent.AppendLine($"Type                             : {data.Type}");
                     logContent.AppendLine("Item Description                 : " + itemDescription);
                     logContent.AppendLine("Transaction ID                   : " + data.TransactionId);

@@ -66,7 +66,7 @@ namespace ValleBex.UPI
         }
         public string plazaId { get; set; }
         [HttpPost("tran-status")]
-        public async Task<ActionResult<string>> TranSactionStatus()
+        public async Task<ActionResult<string>> TransactionStatus()
         {
             UpiHelper.TranStatusResponse response = new UpiHelper.TranStatusResponse
             {
@@ -158,7 +158,7 @@ namespace ValleBex.UPI
                 return BadRequest(response);
             }
         }
-        public async Task<ActionResult<string>> TranSactionStatusOldNotInUse()
+        public async Task<ActionResult<string>> TransactionStatusOldNotInUse()
         {
             UpiHelper.TranStatusResponse response = new UpiHelper.TranStatusResponse
             {

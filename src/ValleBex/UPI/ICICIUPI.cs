@@ -87,7 +87,7 @@ namespace ValleBex.UPI
         public string plazaId { get; set; }
 
         [HttpPost("tran-status")]
-        public async Task<ActionResult<string>> TranSactionStatus()
+        public async Task<ActionResult<string>> TransactionStatus()
         {
             var responseData = new TranStatusResponse();
             responseData.Status = 0;
