@@ -42,7 +42,6 @@ namespace ETC.Models
 
             // Remove the outer root element tags from the serialized output
             var rootName = "ReqUPIChkTxn";
-            var startTag = "<" + rootName;
             // Keeps only the text between the first '>' and the last '<'. For
             // "<ReqUPIChkTxn><Head/></ReqUPIChkTxn>" this leaves "<Head/>". A self-closing root
             // has its last '<' at 0, so it fails the check below.

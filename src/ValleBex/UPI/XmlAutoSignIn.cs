@@ -51,8 +51,6 @@ namespace ValleBex.UPI
             string rootElementName = "ReqUPIChkTxn";
 
             // ---- extract inner XML of root ----
-            string startTagPrefix = "<" + rootElementName;
-
             int startTagEnd = xmlStr.IndexOf('>');
             if (startTagEnd < 0)
                 throw new InvalidOperationException("Serialized XML root start not found");
